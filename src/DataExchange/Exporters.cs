@@ -1,5 +1,3 @@
-using DrabeRen.CLREngine;
-using DrabeRen.Common.Graphics;
 using DrabeRen.Common.Utility;
 
 using System;

@@ -1,6 +1,5 @@
 using System;
 
-using DrabeRen.Common.Graphics;
 using DrabeRen.Common.Utility;
 
 namespace DrabeRen.Framework.DataExchange

@@ -4,14 +4,13 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
 using DrabeRen.Common.Helpers;
-using DrabeRen.Framework.GUI;
 using DrabeRen.Framework.Nodes;
 using DrabeRen.Framework.Projects;
-using DrabeRen.Framework.Q3DGUI;
 using DrabeRen.Framework.ParameterSpace;
 
 namespace DrabeRen.Framework.Elements
 {
+    using Console = System.Console;
     /// <summary>
     /// A singleton editor for imported assembly files. Deleting an assembly only queues its file;
     /// the file, its package, its material library and its parameter library are removed on the

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using DrabeRen.Framework.Serialization;
 
 using DrabeRen.Common.Apps;
 using DrabeRen.Common.Helpers;

@@ -1,7 +1,5 @@
 using System;
 
-using DrabeRen.Framework.Serialization;
-using DrabeRen.Framework.Helpers;
 using DrabeRen.Common.Apps;
 
 using System.Collections.Generic;

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using DrabeRen.Framework.Common;
 using DrabeRen.Common.Apps;
 
+using static DrabeRen.Framework.Elements.EditorManager;
+
 namespace DrabeRen.Framework.Elements
 {
     public class EditorManager
@@ -45,6 +47,7 @@ namespace DrabeRen.Framework.Elements
             editors.Add(EditorNode.Instance);
             editors.Add(EditorView3D.Instance);
             editors.Add(EditorAssembly.Instance);
+            editors.Add(EditorGroups.instance);
 
             EditorView3D.Instance.ViewModeChanged += Views_ViewModeChanged;
         }

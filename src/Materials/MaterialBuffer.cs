@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DrabeRen.Resources;
 using System.Resources;
 using System.Windows.Forms;
-using DrabeRen.Serialization;
 using DrabeRen.Framework.Logics;
 
 namespace DrabeRen.Framework.Materials

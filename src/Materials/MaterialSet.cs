@@ -8,6 +8,7 @@ using DrabeRen.Framework.Elements;
 
 namespace DrabeRen.Framework.Materials
 {
+    using File = System.IO.File;
     /// <summary>
     /// Applies saved material templates to the project, copies their textures, and assigns, prunes
     /// or merges materials on scene nodes. All members are static, so Type and the event are shared

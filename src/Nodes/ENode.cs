@@ -2,9 +2,8 @@ namespace DrabeRen.Framework.Nodes
 {
     using System.ComponentModel;
     using System.Collections.Generic;
-    using DrabeRen.Framework.Assemblies;
     using DrabeRen.Framework.Elements;
-    using DrabeRen.Framework.Elements.EditorAssembly;
+    using static DrabeRen.Framework.Elements.EditorAssembly;
 
     /// <summary>
     /// Encapsulates <see cref="Node"/> struct, since sometimes we need a reference to an object

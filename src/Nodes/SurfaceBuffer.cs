@@ -41,7 +41,7 @@ namespace DrabeRen.Framework.Nodes
         PropertyBuffer property_buffer;
 
         // Constructor
-        public SurfaceBuffer(DrabeRen.Framework.Nodes.Object obj, int surface)
+        public SurfaceBuffer(DrabeRen.Object obj, int surface)
         {
             enabled = obj.isEnabled(surface);
             decal = obj.getDecal(surface);
@@ -84,7 +84,7 @@ namespace DrabeRen.Framework.Nodes
         }
 
         // Methods
-        public void Apply(DrabeRen.Framework.Nodes.Object obj, int surface)
+        public void Apply(DrabeRen.Object obj, int surface)
         {
             obj.setEnabled(enabled, surface);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DrabeRen.Common.Apps;
-using DrabeRen.Common.Graphics;
 using DrabeRen.Common.Helpers;
 using DrabeRen.Framework.Elements;
 using DrabeRen.Framework.Logics;
@@ -762,6 +761,7 @@ namespace DrabeRen.Framework.Optimization
         {
             SharpApp.RenderWorldBegin += __before_world;
             SharpApp.RenderWorldEnd += __after_world;
+            OSRender.RenderModeChanged += Render_RenderModeChanged;
 
             //project event handler
             ProjectManager.Instance.ProjectLoad += Instance_ProjectLoad;

@@ -365,7 +365,7 @@ namespace DrabeRen.Framework.ParameterSpace
         /// flagged, then the parameter count with a collection flag per parameter, then the base
         /// state. restoreState must read exactly this order.
         /// </summary>
-        public override void saveState(Common.Graphics.Stream stream)
+        public override void saveState(Stream stream)
         {
             // The count includes objects that write no state, so the reader consumes a flag for
             // each of them and simply skips the ones not flagged.
@@ -376,7 +376,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 stream.writeUChar(Convert.ToByte(needState));
                 if (needState)
                 {
-                    Common.Helpers.Serializer.SaveObjectClass(stream, obj);
+                    DrabeRen.Common.Helpers.Serializer.SaveObjectClass(stream, obj);
                     obj.saveState(stream);
                 }
             }
@@ -394,7 +394,7 @@ namespace DrabeRen.Framework.ParameterSpace
         /// Appends to the current contents without clearing them first, so restoring into a
         /// collection that is not empty keeps its old entries as well.
         /// </summary>
-        public override void restoreState(Common.Graphics.Stream stream)
+        public override void restoreState(Stream stream)
         {
             int objC = stream.readInt2();
             for (int i = 0; i < objC; i++)
@@ -404,7 +404,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 {
                     // Assumes the stored class resolves to a ParameterObject; if it does not, the
                     // cast yields null and the restoreState call that follows throws.
-                    ParameterObject obj=Common.Helpers.Serializer.RestoreObjectClass(stream) as ParameterObject;
+                    ParameterObject obj=DrabeRen.Common.Helpers.Serializer.RestoreObjectClass(stream) as ParameterObject;
                     obj.restoreState(stream);
                     objects.Add(obj);
                 }
@@ -430,17 +430,17 @@ namespace DrabeRen.Framework.ParameterSpace
         /// Only objects that report needWorld are written. A set object is recorded by its type tag
         /// alone, while any other object also stores class info so it can be rebuilt.
         /// </summary>
-        public override void saveWorld(Common.Xml xml)
+        public override void saveWorld(Xml xml)
         {
             if(objects.Count>0)
             {
-                Common.Xml oXml=xml.addChild("objects","");
+                Xml oXml=xml.addChild("objects","");
                 foreach(ParameterObject obj in objects)
                 {
                     bool needWorld=obj.needWorld();
                     if(needWorld)
                     {
-                        Common.Xml objXml=oXml.addChild("object","");
+                        Xml objXml=oXml.addChild("object","");
                         if(obj is ParameterSetObject)
                         {
                             objXml.setArg("type","set_object");
@@ -448,7 +448,7 @@ namespace DrabeRen.Framework.ParameterSpace
                         else
                         {
                             objXml.setArg("type","serial_object");
-                            Common.Helpers.Serializer.SaveObjectClass(objXml.addChild("type_info",""),obj);
+                            DrabeRen.Common.Helpers.Serializer.SaveObjectClass(objXml.addChild("type_info",""),obj);
                         }
                         obj.saveWorld(objXml);
                     }
@@ -457,7 +457,7 @@ namespace DrabeRen.Framework.ParameterSpace
 
             if(parameters.Count>0)
             {
-                Common.Xml paramsXml=null;
+                Xml paramsXml=null;
                 for (int i = 0; i < parameters.Count; i++)
                 {
                     Parameter param = parameters[i];
@@ -473,7 +473,7 @@ namespace DrabeRen.Framework.ParameterSpace
                         paramsXml=xml.addChild("child_parameters","");
                     }
 
-                    Common.Xml pXml=paramsXml.addChild("parameter","");
+                    Xml pXml=paramsXml.addChild("parameter","");
                     if(param is ParameterCollection)
                     {
                         pXml.setIntArg("param_type",1);
@@ -483,14 +483,14 @@ namespace DrabeRen.Framework.ParameterSpace
             }
             base.saveWorld(xml);
         }
-        public override void loadWorld(Common.Xml xml)
+        public override void loadWorld(Xml xml)
         {
             if(xml.isChild("objects")==1)
             {
-                Common.Xml oXml=xml.getChild("objects");
+                Xml oXml=xml.getChild("objects");
                 for (int i = 0; i < oXml.getNumChildren(); i++)
                 {
-                    Common.Xml objXml=oXml.getChild(i);
+                    Xml objXml=oXml.getChild(i);
                     if(objXml.getName()=="object")
                     {
                         ParameterObject obj=null;
@@ -501,8 +501,8 @@ namespace DrabeRen.Framework.ParameterSpace
                         }
                         else if(type=="serial_object")
                         {
-                            Common.Xml typeInfo=objXml.getChild("type_info");
-                            obj=Common.Helpers.Serializer.RestoreObjectClass(typeInfo) as ParameterObject;
+                            Xml typeInfo=objXml.getChild("type_info");
+                            obj=DrabeRen.Common.Helpers.Serializer.RestoreObjectClass(typeInfo) as ParameterObject;
                         }
                         if (obj != null)
                         {
@@ -515,10 +515,10 @@ namespace DrabeRen.Framework.ParameterSpace
 
             if(xml.isChild("child_parameters")==1)
             {
-                Common.Xml paramsXml=xml.getChild("child_parameters");
+                Xml paramsXml=xml.getChild("child_parameters");
                 for (int i = 0; i < paramsXml.getNumChildren(); i++)
                 {
-                    Common.Xml pXml=paramsXml.getChild(i);
+                    Xml pXml=paramsXml.getChild(i);
                     if(pXml.getName()=="parameter")
                     {
                         Parameter p=null;

@@ -16,11 +16,11 @@ namespace DrabeRen.Framework.ParameterSpace
 
         public string Type { get; set; }
 
-        public abstract void saveState(Common.Graphics.Stream stream);
-        public abstract void restoreState(Common.Graphics.Stream stream);
+        public abstract void saveState(Stream stream);
+        public abstract void restoreState(Stream stream);
 
-        public abstract void saveWorld(Common.Xml xml);
-        public abstract void loadWorld(Common.Xml xml);
+        public abstract void saveWorld(Xml xml);
+        public abstract void loadWorld(Xml xml);
 
         public abstract object getBindObject();
     }
@@ -42,27 +42,27 @@ namespace DrabeRen.Framework.ParameterSpace
         /// <summary>
         /// Writes the name before the collection, and restoreState reads them in that same order.
         /// </summary>
-        public override void saveState(Common.Graphics.Stream stream)
+        public override void saveState(Stream stream)
         {
             stream.writeString2(Name);
 
             col.saveState(stream);
         }
 
-        public override void restoreState(Common.Graphics.Stream stream)
+        public override void restoreState(Stream stream)
         {
             Name = stream.readString2();
 
             col.restoreState(stream);
         }
 
-        public override void saveWorld(Common.Xml xml)
+        public override void saveWorld(Xml xml)
         {
             xml.setArg("name", Name);
             col.saveWorld(xml.addChild("parameter_set", ""));
         }
 
-        public override void loadWorld(Common.Xml xml)
+        public override void loadWorld(Xml xml)
         {
             Name =xml.getArg("name");
             if (xml.isChild("parameter_set") == 1)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using DrabeRen.Common.Utility;
-using DrabeRen.Clr.Engine;
 
 namespace DrabeRen.Framework.ParameterSpace
 {

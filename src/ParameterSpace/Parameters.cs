@@ -20,12 +20,12 @@ namespace DrabeRen.Framework.ParameterSpace
             return false;
         }
 
-        public virtual void saveState(Common.Graphics.Stream stream)
+        public virtual void saveState(Stream stream)
         {
 
         }
 
-        public virtual void restoreState(Common.Graphics.Stream stream)
+        public virtual void restoreState(Stream stream)
         {
         }
 
@@ -34,12 +34,12 @@ namespace DrabeRen.Framework.ParameterSpace
             return false;
         }
 
-        public virtual void saveWorld(Common.Xml xml)
+        public virtual void saveWorld(Xml xml)
         {
 
         }
 
-        public virtual void loadWorld(Common.Xml xml)
+        public virtual void loadWorld(Xml xml)
         {
 
         }
@@ -70,12 +70,12 @@ namespace DrabeRen.Framework.ParameterSpace
             return NeedSave;
         }
 
-        void ParameterObject.saveState(Common.Graphics.Stream stream)
+        void ParameterObject.saveState(Stream stream)
         {
             stream.writeInt(Convert.ToInt32(id));
         }
 
-        void ParameterObject.restoreState(Common.Graphics.Stream stream)
+        void ParameterObject.restoreState(Stream stream)
         {
             id =stream.readInt();
         }
@@ -85,12 +85,12 @@ namespace DrabeRen.Framework.ParameterSpace
             return  NeedSave;
         }
 
-        void ParameterObject.saveWorld(Common.Xml xml)
+        void ParameterObject.saveWorld(Xml xml)
         {
             xml.setIntArg("key", id);
         }
 
-        void ParameterObject.loadWorld(Common.Xml xml)
+        void ParameterObject.loadWorld(Xml xml)
         {
             id=xml.getIntArg("key");
         }
@@ -130,12 +130,12 @@ namespace DrabeRen.Framework.ParameterSpace
             return NeedSave;
         }
 
-        void ParameterObject.saveState(Common.Graphics.Stream stream)
+        void ParameterObject.saveState(Stream stream)
         {
             stream.writeString2(id.ToString());
         }
 
-        void ParameterObject.restoreState(Common.Graphics.Stream stream)
+        void ParameterObject.restoreState(Stream stream)
         {
             id = stream.readString2();
         }
@@ -145,12 +145,12 @@ namespace DrabeRen.Framework.ParameterSpace
             return NeedSave;
         }
 
-        void ParameterObject.saveWorld(Common.Xml xml)
+        void ParameterObject.saveWorld(Xml xml)
         {
             xml.setArg("key", id.ToString());
         }
 
-        void ParameterObject.loadWorld(Common.Xml xml)
+        void ParameterObject.loadWorld(Xml xml)
         {
             id = xml.getArg("key");
         }
@@ -346,16 +346,16 @@ namespace DrabeRen.Framework.ParameterSpace
         /// Library sets are resolved by name through the manager; names it cannot find are skipped
         /// without notice.
         /// </summary>
-        public void loadWorld(Common.Xml xml)
+        public void loadWorld(Xml xml)
         {
             if(xml.isChild("library_sets")==1)
             {
-                Common.Xml libXml=xml.getChild("library_sets");
+                Xml libXml=xml.getChild("library_sets");
                 if (libXml.isArg("library") == 1)
                     Library = libXml.getArg("library");
                 for (int i = 0; i < libXml.getNumChildren(); i++)
                 {
-                    Common.Xml setXml=libXml.getChild(i);
+                    Xml setXml=libXml.getChild(i);
                     if(setXml.getName()=="set_name")
                     {
                         string name=setXml.getData();
@@ -374,11 +374,11 @@ namespace DrabeRen.Framework.ParameterSpace
             }
         }
 
-        public void saveWorld(Common.Xml xml)
+        public void saveWorld(Xml xml)
         {
             if(library_sets .Count>0)
             {
-                Common.Xml libXml=xml.addChild("library_sets","");
+                Xml libXml=xml.addChild("library_sets","");
                 libXml.setArg("library", Library);
                 foreach(ParameterSet set in library_sets)
                 {

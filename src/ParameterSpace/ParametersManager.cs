@@ -900,7 +900,7 @@ namespace DrabeRen.Framework.ParameterSpace
                     {
                         xml_obj.setArg("type", "serial_object");
                         //存储类型名称和程序集
-                        Common.Helpers.Serializer.SaveObjectClass(xml_obj.addChild("object_type_info", ""), o);
+                        DrabeRen.Common.Helpers.Serializer.SaveObjectClass(xml_obj.addChild("object_type_info", ""), o);
                     }
                     xml_obj.setArg("key", o.key);
 
@@ -993,7 +993,7 @@ namespace DrabeRen.Framework.ParameterSpace
                                 //删除ParameterObject, 使用 对象类型。
                                 if (xml_obj.isChild("object_type_info") == 1)
                                 {
-                                    obj = Common.Helpers.Serializer.RestoreObjectClass(xml_obj.getChild("object_type_info")) as SerialObject;
+                                    obj = DrabeRen.Common.Helpers.Serializer.RestoreObjectClass(xml_obj.getChild("object_type_info")) as SerialObject;
                                 }
                             }
 

@@ -5,8 +5,8 @@ using System.IO;
 namespace DrabeRen.Framework.Projects
 {
     using DrabeRen.Common;
+    using File = System.IO.File;
     using DrabeRen.Common.Apps;
-    using DrabeRen.Common.Graphics;
     using DrabeRen.Common.Helpers;
     using DrabeRen.Common.Utility.Messages;
     using DrabeRen.Framework.ParameterSpace;
@@ -133,6 +133,8 @@ namespace DrabeRen.Framework.Projects
             // modules.
             if (_proj_xml != null)
             {
+                if (_proj_xml.isChild("modules") == 1)
+                    ModuleManager.instance.project_preload(_current, _proj_xml.getChild("modules"));
                 // Elements are loaded here non-async; the loader thread loads the same section
                 // again with async true, and only the thread handles shared parameters.
                 for (int i = 0; i < _proj_xml.getNumChildren(); ++i)
@@ -593,6 +595,7 @@ namespace DrabeRen.Framework.Projects
             }
             else
             {
+                WorldSaver.SaveEditorResources();
                 string temp_world_name = World.@get().getName();
                 // Saving under the project name makes a world loaded from the template get written
                 // as the project's own world.

@@ -5,6 +5,7 @@ using DrabeRen.Common.Helpers;
 
 namespace DrabeRen.Framework.Projects
 {
+    using File = System.IO.File;
     class WorldSaver
     {
         private static bool need_copy(string file, string folder)

@@ -1,0 +1,153 @@
+// Stand-in for the 3D engine (draberen.clr.engine): Render settings, Gui dictionaries, Image
+// (through System.Drawing), AsyncQueue, Visualizer and Splash. Nothing is drawn. Not the real engine.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+
+namespace DrabeRen
+{
+    public partial class Render
+    {
+        static readonly Render instance = new Render();
+        vec4 ambient = new vec4(0.2f, 0.2f, 0.2f, 1), background = new vec4(0, 0, 0, 1);
+        string post_materials = "";
+        internal int first_frame = 1;
+
+        public static Render get() { return instance; }
+        public vec4 getAmbientColor() { return ambient; }
+        public void setAmbientColor(vec4 color) { ambient = color; }
+        public vec4 getBackgroundColor() { return background; }
+        public void setBackgroundColor(vec4 color) { background = color; }
+        public string getPostMaterials() { return post_materials; }
+        public void setPostMaterials(string names) { post_materials = names ?? ""; }
+        public int isFirstFrame() { return first_frame; }
+    }
+
+    // Dictionaries are plain text files: one "source=translation" a line, split at the first
+    // '='; blank lines and lines starting with '#' are skipped.
+    public partial class Gui
+    {
+        static readonly Gui instance = new Gui();
+        readonly Dictionary<string, string> words = new Dictionary<string, string>();
+        internal readonly List<string> languages = new List<string>();
+
+        public static Gui get() { return instance; }
+
+        public int addDictionary(string file, string language)
+        {
+            string path = FileSystem.findFile(file);
+            if (path == null) return 0;
+            foreach (string line in System.IO.File.ReadAllLines(path))
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0 && !line.StartsWith("#")) words[line.Substring(0, eq)] = line.Substring(eq + 1);
+            }
+            languages.Add(language);
+            return 1;
+        }
+
+        public int hasTranslation(string source) { return source != null && words.ContainsKey(source) ? 1 : 0; }
+        public string translate(string source) { return source != null && words.TryGetValue(source, out string s) ? s : source; }
+    }
+
+    // An image held as a System.Drawing bitmap. Formats: 2 RGB8, 3 RGBA8.
+    public partial class Image
+    {
+        const int FORMAT_RGB8 = 2, FORMAT_RGBA8 = 3;
+        Bitmap bitmap;
+
+        public Image() { }
+        public Image(string file) { load(file); }
+
+        public int load(string file)
+        {
+            string path = FileSystem.findFile(file);
+            if (path == null) return 0;
+            try { using (var b = new Bitmap(path)) bitmap = new Bitmap(b); }
+            catch (ArgumentException) { return 0; }
+            return 1;
+        }
+
+        public int convertToFormat(int format)
+        {
+            if (bitmap == null || (format != FORMAT_RGB8 && format != FORMAT_RGBA8)) return 0;
+            Bitmap b = bitmap.Clone(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                format == FORMAT_RGB8 ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb);
+            bitmap.Dispose();
+            bitmap = b;
+            return 1;
+        }
+
+        // JPEG files get the quality (0..1); other extensions pick PNG, BMP or GIF.
+        public int save(string file, float quality = 1)
+        {
+            if (bitmap == null) return 0;
+            string path = FileSystem.savePath(file);
+            string ext = Path.GetExtension(path).ToLower();
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            if (ext == ".jpg" || ext == ".jpeg")
+            {
+                var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                var param = new EncoderParameters(1);
+                param.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)(quality * 100));
+                bitmap.Save(path, codec, param);
+            }
+            else bitmap.Save(path, ext == ".bmp" ? ImageFormat.Bmp : ext == ".gif" ? ImageFormat.Gif : ImageFormat.Png);
+            return 1;
+        }
+    }
+
+    // Meshes load synchronously, so nothing waits in the queue; whoever loads a mesh reports it
+    // through meshLoaded, which runs the mesh callbacks.
+    public partial class AsyncQueue
+    {
+        public delegate void AsyncQueueCallback(string name, int id);
+        public const int ASYNC_QUEUE_CALLBACK_MESH = 3;
+        static readonly AsyncQueue instance = new AsyncQueue();
+        readonly List<KeyValuePair<int, AsyncQueueCallback>> callbacks = new List<KeyValuePair<int, AsyncQueueCallback>>();
+        internal int loaded_meshes, queued_meshes;
+
+        public static AsyncQueue get() { return instance; }
+        public int getNumLoadedMeshes() { return loaded_meshes; }
+        public int getNumQueuedMeshes() { return queued_meshes; }
+        public void addCallback(int type, AsyncQueueCallback callback) { callbacks.Add(new KeyValuePair<int, AsyncQueueCallback>(type, callback)); }
+
+        internal void meshLoaded(string name, int id)
+        {
+            foreach (var c in callbacks.ToArray()) if (c.Key == ASYNC_QUEUE_CALLBACK_MESH) c.Value(name, id);
+        }
+    }
+
+    // Records what it is asked to draw during the current frame (cleared by each update).
+    public partial class Visualizer
+    {
+        static readonly Visualizer instance = new Visualizer();
+        internal readonly List<object[]> bound_boxes = new List<object[]>();
+        internal readonly List<object[]> messages = new List<object[]>();
+
+        public static Visualizer get() { return instance; }
+        public void renderBoundBox(BoundBox bb, dmat4 transform, vec4 color) { bound_boxes.Add(new object[] { bb, transform, color }); }
+        public void renderMessage3D(dvec3 position, vec3 center, string text, vec4 color, int outline)
+        {
+            messages.Add(new object[] { position, center, text, color, outline });
+        }
+        internal void clear() { bound_boxes.Clear(); messages.Clear(); }
+    }
+
+    // Records the loading screen it is given.
+    public partial class Splash
+    {
+        static readonly Splash instance = new Splash();
+        internal string world_text, world_file;
+        internal Image world_image;
+        internal int world_image_param, world_param;
+
+        public static Splash get() { return instance; }
+        public void setWorldText(string text) { world_text = text; }
+        public void setWorldImage(Image image, int param) { world_image = image; world_image_param = param; }
+        public void setWorld(string file, int param) { world_file = file; world_param = param; }
+    }
+}

@@ -42,6 +42,22 @@ namespace DrabeRen.Tests
         /// <summary>Makes sure the editor is up.</summary>
         public static void Up() { }
 
+        /// <summary>Opens a project as the UI does and runs frames until it has loaded
+        /// (ProjectLoadEnd); tells whether it did.</summary>
+        public static bool Open(string id)
+        {
+            bool ended = false;
+            ProjectManager.ProjectEvent end = p => ended = true;
+            ProjectManager.Instance.ProjectLoadEnd += end;
+            try
+            {
+                ProjectManager.Instance.OpenProject(id);
+                for (int i = 0; i < 5000 && !ended; i++) { Frames(); if (!ended) System.Threading.Thread.Sleep(1); }
+            }
+            finally { ProjectManager.Instance.ProjectLoadEnd -= end; }
+            return ended;
+        }
+
         public static void Frames(int count = 1)
         {
             for (int i = 0; i < count; i++) SharpApp.RunFrame();

@@ -180,6 +180,7 @@ namespace DrabeRen.Framework.Elements
                 {
                     category.AddGroup(group);
                 }
+                else group.ParentID = RootID;
             }
 
             if(nodes != null) group.addNodes(nodes);

@@ -286,8 +286,8 @@ namespace DrabeRen.Framework.Elements
             //:: add shared parameter.
             if (s_id == -1)
             {
-                //:: try to obtain the shared parameter by category and name.
-                SharedParameter param = ParametersManager.instance.getSharedParameter(Category.Name + ":" + Name);
+                //:: try to obtain the shared parameter by parent (its caption) and name.
+                SharedParameter param = ParametersManager.instance.getSharedParameter(Parent.Name + ":" + Name);
                 if (param != null) s_id = param.ID;
             }
 

@@ -115,8 +115,8 @@ namespace DrabeRen.Framework.Nodes
 
             // Throws if the node id is not cached.
             ENode mynode = m_enodes[Node.getID()];
-            m_enodes[source.Node.getID()] = this;
-            m_enodes[Node.getID()] = source;
+            m_enodes[Node.getID()] = this;
+            m_enodes[source.Node.getID()] = source;
             return true;
         }
     }

@@ -800,11 +800,8 @@ namespace DrabeRen.Framework.Optimization
             }
 
             reload_world_nodes();
-            // The handlers are added here and removed on shutdown, so a load without a shutdown in
-            // between subscribes them twice.
-            SharpApp.Update += __check_optimization;
-            SharpApp.Render += __before_render;
-
+            // The frame handlers are added by Render_RenderModeChanged: the load turns real-time
+            // rendering on and back, which adds them when it is off.
             VIS3DEditorLogic.WorldInitEvent += reload_world_nodes;
 
         }

@@ -332,9 +332,9 @@ namespace DrabeRen.Framework.ParameterSpace
 
             // Add returns the existing entry when the name is taken, so the caller gets that one
             // and created becomes false; the passed parameter's Name, Caption and Category have
-            // still been overwritten.
+            // still been overwritten. Adding an instance already there is not a creation either.
+            created = !pcol.ContainsKey(full_name);
             Parameter ret = pcol.Add(parameter);
-            created = (ret == parameter);
             return ret;
         }
 

@@ -527,9 +527,7 @@ namespace DrabeRen.Framework.ParameterSpace
         {
             if (library_sets.Count > idx)
             {
-                // The lookup uses Root, but addLibrarySet wraps Root in a new BindParameterObject,
-                // so this Remove does not find that wrapper.
-                bind_property.Remove(library_sets[idx].Root);
+                bind_property.Remove(bound(library_sets[idx]));
                 set_node_parameter(library_sets[idx], true);
                 library_sets.RemoveAt(idx);
             }
@@ -538,10 +536,20 @@ namespace DrabeRen.Framework.ParameterSpace
         {
             if (library_sets.Contains(item))
             {
-                bind_property.Remove(item.Root);
+                bind_property.Remove(bound(item));
                 library_sets.Remove(item);
                 set_node_parameter(item,true);
             }
+        }
+        // The grid entry addLibrarySet made for the set: the wrapper of its Root.
+        ParameterObject bound(ParameterSet set)
+        {
+            for (int i = 0; i < bind_property.ObjectCount; i++)
+            {
+                BindParameterObject b = bind_property.GetObject(i) as BindParameterObject;
+                if (b != null && b.obj == set.Root) return b;
+            }
+            return null;
         }
         /// <summary>
         /// Returns the index of the new set. The same set may be added more than once.

@@ -580,8 +580,10 @@ namespace DrabeRen.Framework.ParameterSpace
         #region  Library类
         public class Library
         {
-            public Dictionary<string, ParameterSet> parameter_sets = null;
-            public Dictionary<string, SerialObject> serial_objects = null;
+            // Empty, not null, for a file without them and for createLibrary (save and
+            // addLibrarySet/addLibrarySerialObject fill or read them).
+            public Dictionary<string, ParameterSet> parameter_sets = new Dictionary<string, ParameterSet>();
+            public Dictionary<string, SerialObject> serial_objects = new Dictionary<string, SerialObject>();
             internal Library(string n)
             {
                 name = n;
@@ -911,12 +913,35 @@ namespace DrabeRen.Framework.ParameterSpace
 
             if (library.parameter_sets.Count > 0)
             {
+                // The sets' library parameters (which their saveWorld skips) go once in
+                // parameter_collection, and each set names its own by index, as load_library reads.
+                List<Parameter> lib_params = new List<Parameter>();
+                foreach (ParameterSet set in library.parameter_sets.Values)
+                {
+                    set.loopParameters(p => { if (p is LibraryParameter && !lib_params.Contains(p)) lib_params.Add(p); return false; });
+                }
+                if (lib_params.Count > 0)
+                {
+                    Xml xml_params = xml.addChild("parameter_collection", "").addChild("child_parameters", "");
+                    foreach (Parameter p in lib_params)
+                    {
+                        p.saveWorld(xml_params.addChild("parameter", ""));
+                    }
+                }
+
                 Xml xml_param = xml.addChild("parameter_sets", "");
 
                 foreach (ParameterSet set in library.parameter_sets.Values)
                 {
                     Xml xml_set = xml_param.addChild("parameter_set", "");
                     set.saveWorld(xml_set);
+
+                    int[] indexes = Enumerable.Range(0, lib_params.Count).Where(i => set.Root.Contains(lib_params[i])).ToArray();
+                    if (indexes.Length > 0)
+                    {
+                        xml_set.setIntArg("size", indexes.Length);
+                        xml_set.setIntArrayArg("index", indexes, indexes.Length);
+                    }
                 }
             }
 
@@ -1115,8 +1140,9 @@ namespace DrabeRen.Framework.ParameterSpace
             ThreadLoadData param = new ThreadLoadData();
             param.name = library;
             param.thread = t;
-            t.Start(param);
+            // Listed before it starts, so a quick load still finds itself to remove.
             _library_threads.Add(t);
+            t.Start(param);
         }
         #endregion
 

@@ -407,21 +407,23 @@ namespace DrabeRen.Framework.Projects
 
             if (proj_xml.load(name as string) == 1)
             {
-                // Published before the flag, because WorldInit reads _proj_xml once it sees the
-                // flag.
-                _proj_xml = proj_xml;
-                _proj_async_loaded = true;
-
                 // Every wait also checks App isDone so the thread ends when the app closes and
                 // Shutdown can return.
                 while (!_world_shutdown_completed && App.@get().isDone() == 0)
                 {
                     Timer.usleep(100);
                 }
+                // Libraries and shared parameters are loaded before WorldInit may go on, as its
+                // ParametersManager.LoadWorld attaches them to the nodes.
                 if (proj_xml.isChild("parameters")==1)
                 {
                     ParametersManager.instance.loadLibraries(proj_xml.getChild("parameters"));
+                    ParametersManager.instance.loadSharedParameters(proj_xml.getChild("parameters"));
                 }
+                // Published before the flag, because WorldInit reads _proj_xml once it sees the
+                // flag.
+                _proj_xml = proj_xml;
+                _proj_async_loaded = true;
                 if (App.@get().isDone() == 1)
                     return;
 
@@ -448,10 +450,6 @@ namespace DrabeRen.Framework.Projects
                         EditorManager.instance.loadWorld(child, true);
                         // A frame is rendered after each elements section.
                         OSRender.RenderFrame();
-                    }
-                    else if (child.getName() == "parameters")
-                    {
-                        ParametersManager.instance.loadSharedParameters(child);
                     }
                 }
 
@@ -787,6 +785,7 @@ namespace DrabeRen.Framework.Projects
                     return false;
                 }
                 proj.deleteResource();
+                _projects.Remove(proj);
             }
 
             // Storage already ends in "/", so this path holds a double slash.

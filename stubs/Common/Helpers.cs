@@ -19,11 +19,12 @@ namespace DrabeRen.Common.Helpers
         // Directory.CreateDirectory already accepts an existing folder.
         public static void CreateDirectory(string dir) { Directory.CreateDirectory(dir); }
 
-        // "C:..." or a leading '/' or '\' is absolute.
+        // "C:..." is absolute, and so is a leading '/' or '\' whose folder exists; "/worlds/x"
+        // (no such folder) is, as on Windows, relative: a file inside the project.
         public static bool IsAbsolutePath(string path)
         {
-            return !string.IsNullOrEmpty(path) && (path[0] == '/' || path[0] == '\\' ||
-                (path.Length > 1 && path[1] == ':' && char.IsLetter(path[0])));
+            return !string.IsNullOrEmpty(path) && (path.Length > 1 && path[1] == ':' && char.IsLetter(path[0]) ||
+                (path[0] == '/' || path[0] == '\\') && Directory.Exists(Path.GetDirectoryName(path.Replace('\\', '/'))));
         }
 
         public static bool IsRelativePath(string path) { return !IsAbsolutePath(path); }

@@ -79,7 +79,7 @@ namespace DrabeRen
         }
 
         // Reads <path><name>.world: the old world is shut down and cleared, the new nodes are
-        // added (nodeAdded), then worldInit.
+        // added (no nodeAdded: the logics read the world's nodes at worldInit), then worldInit.
         public int loadWorld(string name)
         {
             string file = FileSystem.findFile(ext(path + name));
@@ -93,7 +93,7 @@ namespace DrabeRen
             clear();
             this.name = name;
             loaded = 1;
-            addNodes(root, file);
+            addNodes(root, file, false);
             logics(l => l.worldInit());
             return 1;
         }
@@ -108,7 +108,7 @@ namespace DrabeRen
             return 1;
         }
 
-        void addNodes(XmlElement root, string file)
+        void addNodes(XmlElement root, string file, bool announce = true)
         {
             string dir = Path.GetDirectoryName(Path.GetFullPath(file)).Replace('\\', '/') + "/";
             // Library names are relative to the mounted folders; the world's folder is mounted
@@ -120,7 +120,7 @@ namespace DrabeRen
                 else if (e.Name == "property_library") Properties.get().addWorldLibrary(e.InnerText);
             if (mount) FileSystem.removeDirectory(dir);
             foreach (XmlElement e in root.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "node"))
-                Editor.get().addNode(readNode(e, dir));
+                if (announce) Editor.get().addNode(readNode(e, dir)); else readNode(e, dir).getHierarchy(Editor.get().nodes);
         }
 
         // The world libraries are unloaded, the world's nodes deleted; editor logics get clear.

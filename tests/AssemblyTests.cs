@@ -1,0 +1,91 @@
+using System.IO;
+using System.Linq;
+using System.IO.Compression;
+using DrabeRen.Framework.Elements;
+using DrabeRen.Framework.ParameterSpace;
+using DrabeRen.Framework.Projects;
+using Xunit;
+
+namespace DrabeRen.Tests
+{
+    using File = System.IO.File;
+
+    public class AssemblyTests
+    {
+        static EditorAssembly Asms => EditorAssembly.Instance;
+
+        // J12: an assembly world joins the scene and is listed; the save copies its file into
+        // worlds/; after a delete the next save removes its file, package and libraries.
+        [Fact]
+        public void AnAssemblyIsListedCopiedIntoTheProjectAndRemovedAtTheSaveAfterItsDelete()
+        {
+            string dir = Boot.Root + "t3asm/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "main.world", "<world version=\"1\"><material_library>asm.mat</material_library>" +
+                "<node type=\"0\" name=\"asm\"><data>isRoot</data>" + T3Project.Box("part", 4) + "</node></world>");
+            File.WriteAllText(dir + "asm.mat", "<materials version=\"1\"/>");
+            using (var zip = ZipFile.Open(dir + "asm.vs3d", ZipArchiveMode.Create)) zip.CreateEntryFromFile(dir + "main.world", "main.world");
+            T3Project.Run("t3-asm", T3Project.Box("floor", 0), () =>
+            {
+                Node root = null;
+                var asm = Asms.LoadAssemblyWorld(dir + "main.world", "asm", dir + "asm.vs3d", ref root);
+                Assert.Equal("asm", root.getName());
+                Assert.Equal(root.getID(), T3Project.N("part").getParent().getID());
+                Assert.Same(asm, Asms.GetAssemblyByLinkNodeID(root.getID()));
+                Assert.Equal(asm.ID, Asms.GetAssemblyByFile(dir + "asm.vs3d"));
+                asm.AsmLibrary = "asm.mat";
+                asm.AsmParameters = "asm_params";
+
+                ProjectManager.Instance.Save();
+                string copy = Boot.Storage + "t3-asm/worlds/asm.vs3d";
+                Assert.True(File.Exists(copy));
+                Assert.Equal("/worlds/asm.vs3d", asm.File);
+
+                T3Project.Reopen("t3-asm");
+                asm = (EditorAssembly.ElementAssembly)Element.GetElement(Asms.GetAssemblyByFile("/worlds/asm.vs3d"));
+                Assert.Equal("asm", asm.RenderNode.getName());
+                Assert.NotEqual(-1, FileSystem.get().findPackage(copy));
+                Assert.NotEqual(-1, Materials.get().findLibrary("asm.mat"));
+                ParametersManager.instance.createLibrary("asm_params");
+
+                Assert.Equal(1, EditorManager.instance.deleteElement(asm));
+                Assert.True(File.Exists(copy));
+                ProjectManager.Instance.Save();
+                Assert.False(File.Exists(copy));
+                Assert.Equal(-1, FileSystem.get().findPackage(copy));
+                Assert.Equal(-1, Materials.get().findLibrary("asm.mat"));
+                Assert.False(ParametersManager.instance.isLibrary("asm_params"));
+                Assert.Equal(-1, Asms.GetAssemblyByFile("/worlds/asm.vs3d"));
+            });
+        }
+
+        // A file another assembly still uses stays at the save, a file outside the project is
+        // never deleted, and a world that can't be read adds nothing.
+        [Fact]
+        public void OnlyProjectFilesNoAssemblyUsesAreDeleted()
+        {
+            string dir = Boot.Root + "t3asm2/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "main.world", "<world version=\"1\"><node type=\"0\" name=\"r\"><data>isRoot</data></node></world>");
+            T3Project.Run("t3-asmkeep", T3Project.Box("floor", 0), () =>
+            {
+                Node root = null;
+                var first = Asms.LoadAssemblyWorld(dir + "main.world", "a1", dir + "main.world", ref root);
+                var second = Asms.AddAssemblyNode(root, "a2", dir.Replace('/', '\\') + "main.world");
+                Assert.Equal(first.File, second.File);
+                ProjectManager.Instance.Save();
+                string copy = Boot.Storage + "t3-asmkeep/worlds/main.world";
+                EditorManager.instance.deleteElement(first);
+                ProjectManager.Instance.Save();
+                Assert.True(File.Exists(copy));
+
+                var outside = Asms.LoadAssemblyWorld(dir + "main.world", "a3", dir + "main.world", ref root);
+                EditorManager.instance.deleteElement(outside);
+                ProjectManager.Instance.Save();
+                Assert.True(File.Exists(dir + "main.world"));
+                Assert.Null(Asms.LoadAssemblyWorld(dir + "none.world", "a4", dir + "none.world", ref root));
+                Assert.Equal(new[] { "a2" }, Asms.GetAll().Select(e => e.Name));
+            });
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Linq;
+using DrabeRen.Framework.Projects;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace DrabeRen.Tests
+{
+    using File = System.IO.File;
+
+    public class ScriptTests
+    {
+
+        static WorldLogic Script() => Engine.get().world_logics.SingleOrDefault(l => l.GetType().Name == "Main");
+
+        // J22: the template CSharp folder is copied into the project; the built script's Main is
+        // registered on project load, and its Reload runs before a reload replaces it.
+        [Fact]
+        public void TheProjectScriptIsCopiedLoadedAndReloaded()
+        {
+            Boot.Up();
+            ProjectManager pm = ProjectManager.Instance;
+            Assert.True(pm.CreateProject("scripts", "t1-scripts"));
+            string dir = pm.Current.Directory + "CSharp/";
+            Boot.Scripts.CreateCSharp();
+            Assert.True(File.Exists(dir + "scripts.sln"));
+            Assert.False(File.Exists(dir + "V3D_CSharp.sln"));
+            Assert.True(File.Exists(dir + "bin/x64/draberen.clr.engine.dll"));
+
+            using (var cs = new CSharpCodeProvider())
+            {
+                var options = new CompilerParameters(new[] { dir + "bin/x64/draberen.clr.engine.dll" }, dir + "bin/x64/Assembly-CSharp.dll");
+                var result = cs.CompileAssemblyFromFile(options, dir + "Main.cs");
+                Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<CompilerError>()));
+            }
+            pm.Save();
+            pm.Close();
+
+            var output = new StringWriter();
+            var stdout = System.Console.Out;
+            System.Console.SetOut(output);
+            try
+            {
+                Assert.True(Boot.Open("t1-scripts"));
+                WorldLogic first = Script();
+                Assert.NotNull(first);
+                Boot.Scripts.Reload();
+                WorldLogic second = Script();
+                Assert.NotNull(second);
+                Assert.NotSame(first, second);
+            }
+            finally { System.Console.SetOut(stdout); }
+            string log = output.ToString();
+            Assert.True(log.IndexOf("Main.init") < log.IndexOf("Main.Reload"), log);
+            Assert.Contains("Main.init", log.Substring(log.IndexOf("Main.Reload")));
+            pm.Close();
+        }
+    }
+}

@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DrabeRen.Framework.Elements;
+using DrabeRen.Framework.Projects;
+using Xunit;
+
+namespace DrabeRen.Tests
+{
+    using File = System.IO.File;
+
+    /// <summary>T3's projects: a new project whose world holds the given nodes, opened.</summary>
+    internal static class T3Project
+    {
+        public static string Box(string name, int x) => $"<node type=\"10\" name=\"{name}\"><bounds>{x} 0 0 {x + 1} 1 1</bounds></node>";
+
+        // Makes and opens the project (with the .proj given), runs the test, closes and deletes it.
+        public static void Run(string id, string nodes, Action test, string proj = null)
+        {
+            Boot.Up();
+            Assert.True(ProjectManager.Instance.CreateProject(id, id));
+            try
+            {
+                Boot.Frames(2);
+                File.WriteAllText(Boot.Storage + id + "/" + id + ".world", "<world version=\"1\">" + nodes + "</world>");
+                if (proj != null) File.WriteAllText(Boot.Storage + id + "/" + id + ".proj", proj);
+                Reopen(id);
+                test();
+            }
+            finally
+            {
+                ProjectManager.Instance.Close();
+                ProjectManager.Instance.DeleteProject(ProjectManager.Instance.FindProject(id));
+            }
+        }
+
+        public static void Reopen(string id)
+        {
+            ProjectManager.Instance.Close();
+            Assert.True(Boot.Open(id));
+            Assert.Equal(id, ProjectManager.Instance.CurrentID);
+        }
+
+        public static Node N(string name)
+        {
+            for (int i = 0; i < Editor.get().getNumNodes(); i++)
+                if (Editor.get().getNode(i).getName() == name) return Editor.get().getNode(i);
+            return null;
+        }
+
+        public static int Id(string name) => N(name).getID();
+    }
+
+    public class ViewTests
+    {
+        static EditorView3D Views => EditorView3D.Instance;
+
+        // J9: each view keeps its hidden nodes and render settings; switching saves the outgoing
+        // view and restores the incoming one, and views and categories come back from the .proj.
+        [Fact]
+        public void ViewsKeepHiddenNodesAndRenderSettingsThroughSwitchesAndAReopenedProject()
+        {
+            T3Project.Run("t3-views", T3Project.Box("a", 0) + T3Project.Box("b", 2), () =>
+            {
+                Node a = T3Project.N("a"), b = T3Project.N("b");
+                View3D first = Views.CurrentView;
+                Assert.Equal("默认视图", first.Name);
+                EditorManager.instance.hideNodesPicked(new[] { a.getID() });
+                Render.get().setBackgroundColor(new vec4(1, 0, 0, 1));
+
+                Views.addView(View3D.ViewType.Orthogonal, "plans", "plan");
+                int plan = Views.CurrentView.ID;
+                Assert.Equal(1, a.isEnabled());
+                EditorManager.instance.hideNodesPicked(new[] { b.getID() });
+                Console.get().setInt("render_force_no_shadows", 1);
+                Render.get().setBackgroundColor(new vec4(0, 0, 1, 1));
+
+                Views.setView(first);
+                Assert.Equal(new[] { 0, 1, 0 }, new[] { a.isEnabled(), b.isEnabled(), Console.get().getInt("render_force_no_shadows") });
+                Assert.Equal(1f, Render.get().getBackgroundColor().x);
+
+                ProjectManager.Instance.Save();
+                T3Project.Reopen("t3-views");
+                a = T3Project.N("a"); b = T3Project.N("b");
+                Assert.Equal("默认视图", Views.CurrentView.Name);
+                Assert.Equal(new[] { "plans", "三维" }, Views.GetAllCategory().Select(c => c.Name).OrderBy(n => n));
+                Assert.Equal(new[] { 0, 1 }, new[] { a.isEnabled(), b.isEnabled() });
+
+                Views.setViewByID(plan);
+                Assert.Equal("plans:plan", Views.CurrentView.Parent.Name + ":" + Views.CurrentView.Name);
+                Assert.Equal(View3D.ViewType.Orthogonal, Views.CurrentView.viewType);
+                Assert.Equal(new[] { 1, 0, 1 }, new[] { a.isEnabled(), b.isEnabled(), Console.get().getInt("render_force_no_shadows") });
+                Assert.Equal(1f, Render.get().getBackgroundColor().z);
+                Console.get().setInt("render_force_no_shadows", 0);
+            });
+        }
+
+        // The current view is not deleted, alone or with its category; a category goes with its
+        // last view.
+        [Fact]
+        public void TheCurrentViewStaysAndACategoryGoesWithItsLastView()
+        {
+            T3Project.Run("t3-viewdel", T3Project.Box("a", 0), () =>
+            {
+                var em = EditorManager.instance;
+                View3D first = Views.CurrentView;
+                Views.addView(View3D.ViewType.Perspective, "c", "v1");
+                View3D v1 = Views.CurrentView;
+                Views.addView(View3D.ViewType.Perspective, "c", "v2");
+                View3D v2 = Views.CurrentView;
+                string msg = null;
+                Assert.False(em.TryDelete(new Element[] { v1, v2 }, ref msg));
+                Assert.Equal("不能删除当前视图!", msg);
+                Assert.Equal(0, em.deleteElement(v2));
+
+                View3DCategory c = Views.GetCategoryByName("c");
+                em.deleteElements(new Element[] { c }, null);
+                Assert.Same(c, Views.GetCategoryByName("c"));
+                Assert.Equal(new Element[] { v2 }, c.Elements);
+                Assert.Null(Views.getViewByID(v1.ID));
+
+                Views.setView(first);
+                Assert.True(em.TryDelete(new Element[] { v2 }, ref msg));
+                Assert.Equal(1, em.deleteElement(v2));
+                Assert.Null(Views.GetCategoryByName("c"));
+                Views.moveView(first, 0);
+                Assert.Same(first, Views.getView(0));
+            });
+        }
+
+        // A view keeps its isolation: leaving it ends the isolation, coming back (or reopening
+        // the project) brings it back, and a copy takes it along without being switched to.
+        [Fact]
+        public void AViewKeepsItsIsolation()
+        {
+            T3Project.Run("t3-viewiso", T3Project.Box("a", 0) + T3Project.Box("b", 4), () =>
+            {
+                var em = EditorManager.instance;
+                int a = T3Project.Id("a"), resets = 0;
+                View3D first = Views.CurrentView;
+                em.isolateNodesPicked(new[] { a });
+                Action reset = () => resets++;
+                em.OnElementResetEvent += reset;
+                try { Views.addView(View3D.ViewType.Perspective, "", "plain"); }
+                finally { em.OnElementResetEvent -= reset; }
+                Assert.Equal(1, resets);
+                Assert.Equal(View3D.ViewMode.VIEW, Views.viewMode);
+                Assert.Equal(0, Views.IsolatedNodesCount);
+
+                Views.setView(first);
+                Assert.Equal(View3D.ViewMode.ISOLATE, Views.viewMode);
+                Assert.Equal(new[] { a }, Views.IsolatedNodes);
+                Views.addView(View3D.ViewType.Perspective, "", "copy", first, true);
+                Assert.Same(first, Views.CurrentView);
+
+                ProjectManager.Instance.Save();
+                T3Project.Reopen("t3-viewiso");
+                Assert.Equal("默认视图", Views.CurrentView.Name);
+                Assert.Equal(View3D.ViewMode.ISOLATE, Views.viewMode);
+                Views.setView(Views.GetAll().OfType<View3D>().First(v => v.Name == "plain"));
+                Assert.Equal(0, Views.IsolatedNodesCount);
+                Views.setView(Views.GetAll().OfType<View3D>().First(v => v.Name == "copy"));
+                Assert.Equal(new[] { a }, Views.IsolatedNodes);
+            });
+        }
+
+        // A scene with an assembly whose element the .proj links to its node.
+        const string AsmWorld = "<node type=\"0\" id=\"93001\" name=\"asm\"><node type=\"10\" name=\"p\"/></node><node type=\"10\" name=\"loose\"/>";
+        const string AsmProj = "<Project version=\"1.0\"><elements><editor name=\"assemblies\"><root id=\"93100\"/><editor>" +
+            "<assembly name=\"asm\" nid=\"93001\"><file>/worlds/asm.world</file></assembly></editor></editor></elements></Project>";
+
+        // J10: hiding disables the picked nodes and tells the tree (Update) which elements are
+        // hidden; isolating sends the isolated tree (Reset), and resetElement ends it.
+        [Fact]
+        public void HideAndIsolateSwitchNodesAndTellTheElementTree()
+        {
+            T3Project.Run("t3-hide", AsmWorld, () =>
+            {
+                var em = EditorManager.instance;
+                var asm = EditorAssembly.Instance.GetAssemblyByLinkNodeID(93001);
+                Node root = Node.getNode(93001), loose = T3Project.N("loose");
+                var state = EditorManager.State.Add;
+                var told = new Element[0];
+                Action<IList<EditorManager.GroupElements>, EditorManager.State> tell = (g, st) => { state = st; told = g.SelectMany(x => x.GElements).ToArray(); };
+                em.OnElementChanged += tell;
+                try
+                {
+                    em.hideNodesPicked(new[] { 93001 });
+                    Assert.Equal(new[] { 0, 0 }, new[] { root.isEnabled(), T3Project.N("p").isEnabled() });
+                    Assert.False(asm.CheckState);
+                    Assert.Equal(EditorManager.State.Update, state);
+                    Assert.Equal(new Element[] { asm }, told);
+                    em.resetHide();
+                    Assert.Equal(1, root.isEnabled());
+                    Assert.Empty(told);
+
+                    em.isolateNodesPicked(new[] { 93001 });
+                    Assert.Equal(View3D.ViewMode.ISOLATE, Views.viewMode);
+                    Assert.False(Views.isNodeEnabled(loose));
+                    Assert.Equal(EditorManager.State.Reset, state);
+                    Assert.Subset(new HashSet<Element>(told), new HashSet<Element> { asm, Views.CurrentView });
+                    state = EditorManager.State.Add;
+                    em.resetElement();
+                    Assert.Equal(View3D.ViewMode.VIEW, Views.viewMode);
+                    Assert.True(Views.isNodeEnabled(loose));
+                    Assert.Equal(EditorManager.State.Reset, state);
+                    Assert.Contains(EditorAssembly.Instance.Root, told);
+                }
+                finally { em.OnElementChanged -= tell; }
+            }, AsmProj);
+        }
+
+        // In isolation resetHide shows only the isolated nodes, and unchecking an element switches
+        // only its isolated nodes; nodes shown from elsewhere leave the hidden set.
+        [Fact]
+        public void IsolationLimitsWhatHideResetAndElementChecksSwitch()
+        {
+            T3Project.Run("t3-isohide", AsmWorld, () =>
+            {
+                var em = EditorManager.instance;
+                var asm = EditorAssembly.Instance.GetAssemblyByLinkNodeID(93001);
+                Node root = Node.getNode(93001), p = T3Project.N("p"), loose = T3Project.N("loose");
+                em.hideNodesPicked(new[] { p.getID(), loose.getID() });
+                em.isolateNodesPicked(new[] { p.getID() });
+                em.resetHide();
+                Assert.Equal(new[] { 1, 0 }, new[] { p.isEnabled(), loose.isEnabled() });
+                Assert.Equal(new[] { loose.getID() }, Views.HiddenNodes);
+
+                asm.CheckState = false;
+                Assert.Equal(new[] { 1, 0 }, new[] { root.isEnabled(), p.isEnabled() });
+                asm.CheckState = true;
+                Assert.Equal(1, p.isEnabled());
+
+                em.resetElement();
+                Assert.Equal(0, loose.isEnabled());
+                em.resetHide();
+                Assert.Equal(1, loose.isEnabled());
+                em.hideNodesPicked(new[] { loose.getID() });
+                loose.setEnabled(1);
+                em.ElementChanged();
+                Assert.Equal(0, Views.HiddenNodesCount);
+            }, AsmProj);
+        }
+    }
+}

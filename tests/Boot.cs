@@ -35,7 +35,6 @@ namespace DrabeRen.Tests
             Scripts = DrabeRen.Startup.Program.Start(engine);
             System.Console.SetIn(new StringReader(""));
             engine.main(SharpApp.RunFrame);
-            App.get().done = 0; // the empty input ended the loop; the tests go on with the editor
             ProjectManager.Instance.SetStoragePath(Storage, true);
         }
 

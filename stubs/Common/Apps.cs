@@ -7,14 +7,10 @@ namespace DrabeRen.Common.Apps
 {
     public class SharpApp
     {
-        static SharpApp app;
+        // No window hosts the engine in a headless run, so there is no app and no control.
+        public static SharpApp get() { return null; }
 
-        // A windowed start hands in the control the engine draws into; a headless run makes none.
-        public SharpApp(Control control) { Control = control; app = this; }
-
-        public static SharpApp get() { return app; }
-
-        public Control Control { get; private set; }
+        public Control Control { get; }
 
         public static event Action Update, Render, RenderWorldBegin, RenderWorldEnd;
 

@@ -143,12 +143,11 @@ namespace DrabeRen.Common.Helpers
     // The loading progress bar. Headless there is no bar to draw, so it keeps its state.
     public class ProgressGuiHelper
     {
-        public bool Created { get; private set; }
         public bool Visible { get; private set; }
         public double Progress { get; private set; }
 
-        public void create() { Created = true; }
-        public void destroy() { Created = Visible = false; }
+        public void create() { }
+        public void destroy() { Visible = false; }
         public void show() { Visible = true; }
         public void hide() { Visible = false; }
         public void setProgress(double percent) { Progress = percent; }

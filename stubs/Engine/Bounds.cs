@@ -8,8 +8,7 @@ namespace DrabeRen
     {
         vec3 min = vec3.INF, max = -vec3.INF;
         public BoundBox() { }
-        public BoundBox(vec3 min, vec3 max) { set(min, max); }
-        public void set(vec3 min, vec3 max) { this.min = min; this.max = max; }
+        public BoundBox(vec3 min, vec3 max) { this.min = min; this.max = max; }
         public void expand(vec3 p) { min = MathLib.min(min, p); max = MathLib.max(max, p); }
         public vec3 getMin() => min;
         public vec3 getMax() => max;
@@ -22,10 +21,9 @@ namespace DrabeRen
         dvec3 min = dvec3.INF, max = -dvec3.INF;
         public WorldBoundBox() { }
         public WorldBoundBox(dvec3 min, dvec3 max) { set(min, max); }
-        // The box around a local box's eight corners taken through the transform.
+        // The box around a (valid) local box's eight corners taken through the transform.
         public WorldBoundBox(BoundBox b, dmat4 transform)
         {
-            if (b.isValid() == 0) return;
             dvec3 lo = new dvec3(b.getMin()), hi = new dvec3(b.getMax());
             for (int i = 0; i < 8; i++)
                 expand(transform * new dvec3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z));
@@ -47,8 +45,10 @@ namespace DrabeRen
         vec3 center;
         float radius = -1;
         public BoundSphere() { }
-        public BoundSphere(BoundBox b) { if (b.isValid() == 1) set(b.getCenter(), MathLib.length(b.getMax() - b.getCenter())); }
-        public void set(vec3 center, float radius) { this.center = center; this.radius = radius; }
+        public BoundSphere(BoundBox b)
+        {
+            if (b.isValid() == 1) { center = b.getCenter(); radius = MathLib.length(b.getMax() - center); }
+        }
         // Grows to take in the point: the far side of the sphere stays, the centre moves toward it.
         public void expand(vec3 p)
         {
@@ -61,7 +61,6 @@ namespace DrabeRen
         }
         public vec3 getCenter() => center;
         public float getRadius() => radius;
-        public int isValid() => radius >= 0 ? 1 : 0;
     }
 
     public partial class WorldBoundSphere
@@ -69,15 +68,10 @@ namespace DrabeRen
         dvec3 center;
         double radius = -1;
         public WorldBoundSphere() { }
-        public WorldBoundSphere(dvec3 center, double radius) { set(center, radius); }
-        // A local sphere through the transform: the radius grows with the largest axis scale.
-        public WorldBoundSphere(BoundSphere s, dmat4 t)
-        {
-            if (s.isValid() == 0) return;
-            double scale = Math.Max(MathLib.length(t.getColumn3(0)), Math.Max(MathLib.length(t.getColumn3(1)), MathLib.length(t.getColumn3(2))));
-            set(t * new dvec3(s.getCenter()), s.getRadius() * scale);
-        }
-        public void set(dvec3 center, double radius) { this.center = center; this.radius = radius; }
+        public WorldBoundSphere(dvec3 center, double radius) { this.center = center; this.radius = radius; }
+        // A (valid) local sphere through the transform: the radius grows with the largest axis scale.
+        public WorldBoundSphere(BoundSphere s, dmat4 t) : this(t * new dvec3(s.getCenter()),
+            s.getRadius() * Math.Max(MathLib.length(t.getColumn3(0)), Math.Max(MathLib.length(t.getColumn3(1)), MathLib.length(t.getColumn3(2))))) { }
         public dvec3 getCenter() => center;
         public double getRadius() => radius;
         public int isValid() => radius >= 0 ? 1 : 0;
@@ -97,7 +91,7 @@ namespace DrabeRen
                 int row = i / 2; double sign = i % 2 == 0 ? 1 : -1;
                 var p = new dvec4(at(3, 0) + sign * at(row, 0), at(3, 1) + sign * at(row, 1), at(3, 2) + sign * at(row, 2), at(3, 3) + sign * at(row, 3));
                 double l = Math.Sqrt(p.x * p.x + p.y * p.y + p.z * p.z);
-                planes[i] = l > 0 ? new dvec4(p.x / l, p.y / l, p.z / l, p.w / l) : p;
+                planes[i] = new dvec4(p.x / l, p.y / l, p.z / l, p.w / l);
             }
         }
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("draberen.editor")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("draberen.tests")]
 
 namespace DrabeRen
@@ -15,16 +14,14 @@ namespace DrabeRen
         static Engine instance;
         readonly string[] args;
         readonly string app_path, data_path;
-        bool started;
-        Player player = new Player();
-        internal readonly List<string> plugins = new List<string>();
-        internal readonly List<SystemLogic> system_logics = new List<SystemLogic>();
+        readonly Player player = new Player();
+        readonly List<SystemLogic> system_logics = new List<SystemLogic>();
         internal readonly List<EditorLogic> editor_logics = new List<EditorLogic>();
         internal readonly List<WorldLogic> world_logics = new List<WorldLogic>();
 
         Engine(string[] args)
         {
-            this.args = args ?? new string[0];
+            this.args = args;
             Assembly entry = Assembly.GetEntryAssembly();
             string app = entry != null ? Path.GetDirectoryName(entry.Location) : AppDomain.CurrentDomain.BaseDirectory;
             app_path = folder(app);
@@ -38,7 +35,7 @@ namespace DrabeRen
             return path.EndsWith("/") ? path : path + "/";
         }
 
-        public static Engine init(string[] args) { App.get().done = 0; return instance = new Engine(args); }
+        public static Engine init(string[] args) { return instance = new Engine(args); }
         public static Engine get() { return instance; }
         public static bool isInitialized() { return instance != null; }
 
@@ -46,81 +43,53 @@ namespace DrabeRen
         public string getArg(int num) { return args[num]; }
         public string getAppPath() { return app_path; }
         public string getDataPath() { return data_path; }
-        public int addPlugin(string name) { plugins.Add(name); return 1; }
+        // The stand-in has no plugins to load.
+        public void addPlugin(string name) { }
         public Player getPlayer() { return player; }
-        public void setPlayer(Player player) { this.player = player; }
 
-        public int addSystemLogic(SystemLogic logic) { system_logics.Add(logic); if (started) logic.init(); return 1; }
-        public int addEditorLogic(EditorLogic logic) { editor_logics.Add(logic); if (started) logic.init(); return 1; }
-        public int addWorldLogic(WorldLogic logic)
-        {
-            if (logic == null || world_logics.Contains(logic)) return 0;
-            world_logics.Add(logic);
-            if (started) logic.init();
-            return 1;
-        }
-        public int removeWorldLogic(WorldLogic logic)
-        {
-            if (!world_logics.Remove(logic)) return 0;
-            if (started) logic.shutdown();
-            return 1;
-        }
+        // The system and editor logics are added before main, which inits them; a world logic
+        // (the project's script) comes and goes while frames run.
+        public void addSystemLogic(SystemLogic logic) { system_logics.Add(logic); }
+        public void addEditorLogic(EditorLogic logic) { editor_logics.Add(logic); }
+        public int addWorldLogic(WorldLogic logic) { world_logics.Add(logic); logic.init(); return 1; }
+        public void removeWorldLogic(WorldLogic logic) { world_logics.Remove(logic); }
 
-        public int update()
+        // Only the editor logics have per-frame callbacks that anything overrides.
+        public void update()
         {
             Console.get().flush();
             App.get().frame();
-            Visualizer.get().clear();
-            foreach (var l in system_logics.ToArray()) l.update();
-            foreach (var l in world_logics.ToArray()) l.update();
             foreach (var l in editor_logics.ToArray()) l.update();
-            return 1;
         }
 
-        public int render()
+        public void render()
         {
-            foreach (var l in system_logics.ToArray()) l.render();
-            foreach (var l in world_logics.ToArray()) l.render();
             foreach (var l in editor_logics.ToArray()) l.render();
             Render.get().first_frame = 0;
-            return 1;
         }
 
         // Inits the logics, then runs frames, reading one console command per line from standard
         // input between frames, until quit or the end of input.
-        public int main(Action frame = null)
+        public void main(Action frame)
         {
-            if (!started)
-            {
-                started = true;
-                foreach (var l in system_logics.ToArray()) l.init();
-                foreach (var l in editor_logics.ToArray()) l.init();
-                foreach (var l in world_logics.ToArray()) l.init();
-            }
+            foreach (var l in system_logics) l.init();
+            foreach (var l in editor_logics) l.init();
             while (App.get().isDone() == 0)
             {
-                if (frame != null) frame(); else { update(); render(); }
-                if (App.get().isDone() == 1) break;
+                frame();
                 string line = System.Console.In.ReadLine();
                 if (line == null) break;
                 Console.get().run(line);
                 Console.get().flush();
             }
-            App.get().done = 1;
-            return 1;
         }
 
         public void shutdown()
         {
             App.get().done = 1;
-            foreach (var l in world_logics.ToArray()) l.shutdown();
-            foreach (var l in editor_logics.ToArray()) l.shutdown();
-            foreach (var l in system_logics.ToArray()) l.shutdown();
-            foreach (var l in world_logics.ToArray()) l.destroy();
-            foreach (var l in editor_logics.ToArray()) l.destroy();
-            foreach (var l in system_logics.ToArray()) l.destroy();
-            started = false;
-            instance = null;
+            foreach (var l in editor_logics) l.shutdown();
+            foreach (var l in system_logics) l.shutdown();
+            foreach (var l in editor_logics) l.destroy();
         }
     }
 
@@ -128,18 +97,11 @@ namespace DrabeRen
     {
         public virtual int init() { return 1; }
         public virtual int shutdown() { return 1; }
-        public virtual int destroy() { return 1; }
-        public virtual int update() { return 1; }
-        public virtual int render() { return 1; }
     }
 
     public partial class WorldLogic
     {
         public virtual int init() { return 1; }
-        public virtual int shutdown() { return 1; }
-        public virtual int destroy() { return 1; }
-        public virtual int update() { return 1; }
-        public virtual int render() { return 1; }
     }
 
     public partial class EditorLogic
@@ -230,7 +192,6 @@ namespace DrabeRen
             switch (cmd)
             {
                 case "quit": App.get().done = 1; break;
-                case "world_load": World.get().loadWorld(arg); break;
                 case "world_save": World.get().saveWorld(arg != "" ? arg : World.get().getName()); break;
                 case "world_quit": World.get().quitWorld(); break;
                 case "path_save": FileSystem.setSaveDir(arg); break;
@@ -250,7 +211,7 @@ namespace DrabeRen
     public partial class Player
     {
         dmat4 transform = dmat4.IDENTITY;
-        mat4 projection = perspective(60, 4f / 3f, 0.1f, 10000);
+        readonly mat4 projection = perspective(60, 4f / 3f, 0.1f, 10000);
 
         static mat4 perspective(float fov, float aspect, float znear, float zfar)
         {
@@ -267,7 +228,6 @@ namespace DrabeRen
         public dvec3 getWorldPosition() { return new dvec3(transform.m03, transform.m13, transform.m23); }
         public dmat4 getIModelview() { return transform; }
         public mat4 getProjection() { return projection; }
-        public void setProjection(mat4 projection) { this.projection = projection; }
 
         // Inverse of the (rigid) world transform: transposed rotation, rotated negative position.
         public dmat4 getModelview()

@@ -25,7 +25,7 @@ namespace DrabeRen
         static string norm(string path) { return path.Replace('\\', '/'); }
         static string dir(string path) { path = norm(path); return path.EndsWith("/") ? path : path + "/"; }
         static string full(string path) { return norm(Path.GetFullPath(norm(path))); }
-        internal static bool isAbsolute(string path)
+        static bool isAbsolute(string path)
         {
             path = norm(path);
             return path.StartsWith("/") || (path.Length > 1 && path[1] == ':');
@@ -99,11 +99,12 @@ namespace DrabeRen
             lock (packages) foreach (Package p in packages) if (System.IO.File.Exists(p.full)) readEntries(p);
         }
 
+        // Callers ask findPackage first. A file that is no zip (a .world in worlds/) is not loaded.
         public int loadPackage(string file, string ext)
         {
             if (ext.ToLower() != "zip") return 0;
             string path = findFile(file);
-            if (path == null || findPackage(file) != -1) return 0;
+            if (path == null) return 0;
             var p = new Package { name = file, full = full(path) };
             p.temp = norm(Path.Combine(Path.GetTempPath(), "draberen_packages", System.Guid.NewGuid().ToString("N"))) + "/";
             try { readEntries(p); }
@@ -119,15 +120,13 @@ namespace DrabeRen
                 return packages.FindIndex(p => p.name == file || p.full == path);
         }
 
-        public int removePackage(string file)
+        public void removePackage(string file)
         {
             lock (packages)
             {
-                int id = findPackage(file);
-                if (id == -1) return 0;
-                if (Directory.Exists(packages[id].temp)) Directory.Delete(packages[id].temp, true);
-                packages.RemoveAt(id);
-                return 1;
+                Package p = packages[findPackage(file)];
+                if (Directory.Exists(p.temp)) Directory.Delete(p.temp, true);
+                packages.Remove(p);
             }
         }
 

@@ -216,16 +216,14 @@ namespace DrabeRen
         {
             if (findLibrary(name) != -1) return 0;
             libs.Add(new Lib { name = name });
-            return save(name);
+            save(libs.Count - 1);
+            return 1;
         }
 
-        internal int save(string name)
+        void save(int i)
         {
-            int i = findLibrary(name);
-            if (i == -1) return 0;
             XmlDocument doc = new XmlDocument();
             XmlElement root = doc.CreateElement(RootTag);
-            root.SetAttribute("version", "1");
             root.SetAttribute("editable", libs[i].editable.ToString());
             doc.AppendChild(root);
             foreach (T m in libs[i].items)
@@ -237,7 +235,6 @@ namespace DrabeRen
             string path = target(libs[i].name);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             doc.Save(path);
-            return 1;
         }
 
         // Writes every editable world library (called when the world is saved).
@@ -246,7 +243,7 @@ namespace DrabeRen
             foreach (string w in world)
             {
                 int i = findLibrary(w);
-                if (i != -1 && libs[i].editable == 1) save(w);
+                if (i != -1 && libs[i].editable == 1) save(i);
             }
         }
 
@@ -320,7 +317,7 @@ namespace DrabeRen
     public partial class Material : ResourceEntry<Material>
     {
         public const int MATERIAL_TEXTURE_IMAGE = 0;
-        public enum TextureType { Texture_Image = MATERIAL_TEXTURE_IMAGE, Texture_Procedural }
+        public enum TextureType { Texture_Image = MATERIAL_TEXTURE_IMAGE }
 
         internal class Tex { internal string name, image; internal int type; }
         internal List<Tex> textures = new List<Tex>();

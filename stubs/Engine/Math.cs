@@ -16,9 +16,7 @@ namespace DrabeRen
     public partial struct dvec2
     {
         public double x, y;
-        public dvec2(double x, double y) { this.x = x; this.y = y; }
-        public dvec2(dvec3 v) : this(v.x, v.y) { }
-        public override string ToString() => Fmt.J(x, y);
+        public dvec2(dvec3 v) { x = v.x; y = v.y; }
     }
 
     public partial struct vec3
@@ -43,7 +41,6 @@ namespace DrabeRen
         public static readonly dvec3 ZERO = new dvec3(0.0), INF = new dvec3(double.PositiveInfinity);
         public dvec3(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
         public dvec3(double v) : this(v, v, v) { }
-        public dvec3(dvec3 v) : this(v.x, v.y, v.z) { }
         public dvec3(vec3 v) : this(v.x, v.y, v.z) { }
         public static dvec3 operator +(dvec3 a, dvec3 b) => new dvec3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static dvec3 operator -(dvec3 a, dvec3 b) => new dvec3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -57,9 +54,8 @@ namespace DrabeRen
     public partial struct vec4
     {
         public float x, y, z, w;
-        public static readonly vec4 ZERO = new vec4(0f), RED = new vec4(1, 0, 0, 1), GREEN = new vec4(0, 1, 0, 1), BLUE = new vec4(0, 0, 1, 1);
+        public static readonly vec4 ZERO = new vec4(), RED = new vec4(1, 0, 0, 1), GREEN = new vec4(0, 1, 0, 1), BLUE = new vec4(0, 0, 1, 1);
         public vec4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public vec4(float v) : this(v, v, v, v) { }
         public vec4(vec3 v, float w) : this(v.x, v.y, v.z, w) { }
         public override string ToString() => Fmt.J(x, y, z, w);
     }
@@ -74,7 +70,6 @@ namespace DrabeRen
     public partial struct quat
     {
         public float x, y, z, w;
-        public static readonly quat IDENTITY = new quat(0, 0, 0, 1);
         public quat(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public override string ToString() => Fmt.J(x, y, z, w);
     }
@@ -83,7 +78,6 @@ namespace DrabeRen
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
         public static readonly mat4 IDENTITY = new mat4(dmat4.IDENTITY);
-        public mat4(mat4 m) { this = m; }
         public mat4(dmat4 m) : this() { set(Array.ConvertAll(m.get(), v => (float)v)); }
         // Column-major values: index = column * 4 + row.
         internal float[] get() => new[] { m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33 };
@@ -92,7 +86,6 @@ namespace DrabeRen
             m00 = a[0]; m10 = a[1]; m20 = a[2]; m30 = a[3]; m01 = a[4]; m11 = a[5]; m21 = a[6]; m31 = a[7];
             m02 = a[8]; m12 = a[9]; m22 = a[10]; m32 = a[11]; m03 = a[12]; m13 = a[13]; m23 = a[14]; m33 = a[15];
         }
-        public void setIdentity() { this = IDENTITY; }
         public vec3 getColumn3(int c) { var a = get(); return new vec3(a[c * 4], a[c * 4 + 1], a[c * 4 + 2]); }
         public static mat4 operator *(mat4 a, mat4 b) => new mat4(new dmat4(a) * new dmat4(b));
         public override string ToString() => Fmt.J(get());
@@ -102,7 +95,6 @@ namespace DrabeRen
     {
         public double m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
         public static readonly dmat4 IDENTITY = new dmat4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public dmat4(dmat4 m) { this = m; }
         public dmat4(mat4 m) : this() { set(Array.ConvertAll(m.get(), v => (double)v)); }
         internal double[] get() => new[] { m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33 };
         internal void set(double[] a)
@@ -130,11 +122,11 @@ namespace DrabeRen
     {
         const double EPS = 1e-6;
         static bool eq(double a, double b, double e) => a == b || Math.Abs(a - b) <= e;
-        public static bool compare(vec3 a, vec3 b, double epsilon = EPS) => eq(a.x, b.x, epsilon) && eq(a.y, b.y, epsilon) && eq(a.z, b.z, epsilon);
+        public static bool compare(vec3 a, vec3 b) => eq(a.x, b.x, EPS) && eq(a.y, b.y, EPS) && eq(a.z, b.z, EPS);
         public static bool compare(dvec3 a, dvec3 b, double epsilon = EPS) => eq(a.x, b.x, epsilon) && eq(a.y, b.y, epsilon) && eq(a.z, b.z, epsilon);
         public static bool compare(vec4 a, vec4 b, double epsilon = EPS) => eq(a.x, b.x, epsilon) && eq(a.y, b.y, epsilon) && eq(a.z, b.z, epsilon) && eq(a.w, b.w, epsilon);
-        public static bool compare(mat4 a, mat4 b, double epsilon = EPS) => compare(new dmat4(a), new dmat4(b), epsilon);
-        public static bool compare(dmat4 a, dmat4 b, double epsilon = EPS)
+        public static bool compare(mat4 a, mat4 b, double epsilon) => compare(new dmat4(a), new dmat4(b), epsilon);
+        public static bool compare(dmat4 a, dmat4 b, double epsilon)
         {
             double[] x = a.get(), y = b.get();
             for (int i = 0; i < 16; i++) if (!eq(x[i], y[i], epsilon)) return false;

@@ -32,7 +32,6 @@ namespace DrabeRen
     {
         static readonly Gui instance = new Gui();
         readonly Dictionary<string, string> words = new Dictionary<string, string>();
-        internal readonly List<string> languages = new List<string>();
 
         public static Gui get() { return instance; }
 
@@ -45,18 +44,17 @@ namespace DrabeRen
                 int eq = line.IndexOf('=');
                 if (eq > 0 && !line.StartsWith("#")) words[line.Substring(0, eq)] = line.Substring(eq + 1);
             }
-            languages.Add(language);
             return 1;
         }
 
         public int hasTranslation(string source) { return source != null && words.ContainsKey(source) ? 1 : 0; }
-        public string translate(string source) { return source != null && words.TryGetValue(source, out string s) ? s : source; }
+        public string translate(string source) { return words[source]; }
     }
 
-    // An image held as a System.Drawing bitmap. Formats: 2 RGB8, 3 RGBA8.
+    // An image held as a System.Drawing bitmap. Format 2 is RGB8, the one the callers convert to.
     public partial class Image
     {
-        const int FORMAT_RGB8 = 2, FORMAT_RGBA8 = 3;
+        const int FORMAT_RGB8 = 2;
         Bitmap bitmap;
 
         public Image() { }
@@ -73,18 +71,16 @@ namespace DrabeRen
 
         public int convertToFormat(int format)
         {
-            if (bitmap == null || (format != FORMAT_RGB8 && format != FORMAT_RGBA8)) return 0;
-            Bitmap b = bitmap.Clone(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
-                format == FORMAT_RGB8 ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb);
+            if (format != FORMAT_RGB8) return 0;
+            Bitmap b = bitmap.Clone(new Rectangle(0, 0, bitmap.Width, bitmap.Height), PixelFormat.Format24bppRgb);
             bitmap.Dispose();
             bitmap = b;
             return 1;
         }
 
-        // JPEG files get the quality (0..1); other extensions pick PNG, BMP or GIF.
-        public int save(string file, float quality = 1)
+        // JPEG files get the quality (0..1); others are PNG.
+        public int save(string file, float quality)
         {
-            if (bitmap == null) return 0;
             string path = FileSystem.savePath(file);
             string ext = Path.GetExtension(path).ToLower();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
@@ -95,7 +91,7 @@ namespace DrabeRen
                 param.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)(quality * 100));
                 bitmap.Save(path, codec, param);
             }
-            else bitmap.Save(path, ext == ".bmp" ? ImageFormat.Bmp : ext == ".gif" ? ImageFormat.Gif : ImageFormat.Png);
+            else bitmap.Save(path, ImageFormat.Png);
             return 1;
         }
     }
@@ -121,33 +117,23 @@ namespace DrabeRen
         }
     }
 
-    // Records what it is asked to draw during the current frame (cleared by each update).
+    // Nothing is drawn: the debug shapes and the loading screen show nowhere.
     public partial class Visualizer
     {
         static readonly Visualizer instance = new Visualizer();
-        internal readonly List<object[]> bound_boxes = new List<object[]>();
-        internal readonly List<object[]> messages = new List<object[]>();
 
         public static Visualizer get() { return instance; }
-        public void renderBoundBox(BoundBox bb, dmat4 transform, vec4 color) { bound_boxes.Add(new object[] { bb, transform, color }); }
-        public void renderMessage3D(dvec3 position, vec3 center, string text, vec4 color, int outline)
-        {
-            messages.Add(new object[] { position, center, text, color, outline });
-        }
-        internal void clear() { bound_boxes.Clear(); messages.Clear(); }
+        public void renderBoundBox(BoundBox bb, dmat4 transform, vec4 color) { }
+        public void renderMessage3D(dvec3 position, vec3 center, string text, vec4 color, int outline) { }
     }
 
-    // Records the loading screen it is given.
     public partial class Splash
     {
         static readonly Splash instance = new Splash();
-        internal string world_text, world_file;
-        internal Image world_image;
-        internal int world_image_param, world_param;
 
         public static Splash get() { return instance; }
-        public void setWorldText(string text) { world_text = text; }
-        public void setWorldImage(Image image, int param) { world_image = image; world_image_param = param; }
-        public void setWorld(string file, int param) { world_file = file; world_param = param; }
+        public void setWorldText(string text) { }
+        public void setWorldImage(Image image, int param) { }
+        public void setWorld(string file, int param) { }
     }
 }

@@ -19,7 +19,7 @@ namespace DrabeRen
 
     public enum ENUM_NODE_TYPE
     {
-        NODE_TYPE_DUMMY = NodeType.DUMMY_NODE, NODE_TYPE_OBJECT = NodeType.OBJECT_NODE,
+        NODE_TYPE_OBJECT = NodeType.OBJECT_NODE,
         NODE_TYPE_OBJECT_PARTICLES = NodeType.PARTICLE_NODE, NODE_TYPE_OBJECT_DISPLAYED_PHYSX = NodeType.DISPLAYED_PHYSX_NODE,
         NODE_TYPE_WORLD_FOLDER = NodeType.WORLD_FOLDER_NODE, NODE_TYPE_WORLD_PROP_FOLDER = NodeType.WORLD_PROP_FOLDER_NODE,
         NODE_TYPE_BLANK_NODE = NodeType.BLANK_NODE,
@@ -48,7 +48,7 @@ namespace DrabeRen
         internal dmat4 transform = dmat4.IDENTITY;
         internal BoundBox bounds = new BoundBox(); // stored local bounds (valid only when set)
 
-        public Node(int type = DUMMY) { this.type = type; setID(0); }
+        public Node(int type) { this.type = type; setID(0); }
 
         // Takes the wanted id when it is free, else the next unused one.
         internal void setID(int want)
@@ -226,10 +226,6 @@ namespace DrabeRen
         public float getMaxFadeDistance(int surface) => surfaces[surface].floats[3];
         public void setMaxFadeDistance(float distance, int surface) => surfaces[surface].floats[3] = distance;
 
-        // Surfaces named by "*" (all), or by a comma-separated list of surface names.
-        IEnumerable<Surface> named(string names) =>
-            names == "*" ? surfaces : surfaces.Where(s => names.Split(',').Contains(s.name));
-
         public string getMaterialName(int surface) => surfaces[surface].material;
         public int setMaterial(string name, int surface)
         {
@@ -237,9 +233,11 @@ namespace DrabeRen
             surfaces[surface].material_inherit = null;
             return 1;
         }
+        // By surface names: "*" (all surfaces) is the one selection the callers make.
         public int setMaterial(string name, string surfaces)
         {
-            foreach (Surface s in named(surfaces)) setMaterial(name, this.surfaces.IndexOf(s));
+            if (surfaces != "*") return 0;
+            for (int i = 0; i < this.surfaces.Count; i++) setMaterial(name, i);
             return 1;
         }
         public Material getMaterial(int surface) =>
@@ -261,7 +259,8 @@ namespace DrabeRen
         }
         public int setProperty(string name, string surfaces)
         {
-            foreach (Surface s in named(surfaces)) setProperty(name, this.surfaces.IndexOf(s));
+            if (surfaces != "*") return 0;
+            for (int i = 0; i < this.surfaces.Count; i++) setProperty(name, i);
             return 1;
         }
         Property getProperty(int surface) =>
@@ -315,8 +314,8 @@ namespace DrabeRen
             return mesh.save(name);
         }
 
-        public vec3 getVertex(int num, int surface, int target = 0) => surfaces[surface].vertices[num];
-        public void setVertex(int num, vec3 vertex, int surface, int target = 0) => surfaces[surface].vertices[num] = vertex;
+        public vec3 getVertex(int num, int surface, int target) => surfaces[surface].vertices[num];
+        public void setVertex(int num, vec3 vertex, int surface, int target) => surfaces[surface].vertices[num] = vertex;
         public int flushMesh() { updateSurfaceBounds(-1); return 1; }
 
         // Recomputes the bound box of one surface (-1: of every surface) from its vertices.
@@ -346,11 +345,9 @@ namespace DrabeRen
         string node_name = "";
         Node reference;
 
-        public NodeReference(string name) : this(name, dmat4.IDENTITY, null) { }
-        internal NodeReference(string name, dmat4 transform, string dir) : base(REFERENCE)
+        internal NodeReference(string name, string dir) : base(REFERENCE)
         {
-            this.transform = transform;
-            node_name = name ?? "";
+            node_name = name;
             reference = World.loadNodeFile(node_name, dir);
             if (reference != null) reference.owner = this;
             else Log.error("NodeReference::NodeReference(): can't load \"{0}\" node\n", node_name);
@@ -388,7 +385,7 @@ namespace DrabeRen
             surfaces.Add(new Surface { name = name ?? "" });
             return surfaces.Count - 1;
         }
-        public int addVertex(vec3 vertex, int surface, int target = 0)
+        public int addVertex(vec3 vertex, int surface, int target)
         {
             surfaces[surface].vertices.Add(vertex);
             return surfaces[surface].vertices.Count - 1;
@@ -396,8 +393,8 @@ namespace DrabeRen
         public int addTIndex(int index, int surface) { surfaces[surface].tindices.Add(index); return 1; }
         public int addCIndex(int index, int surface) { surfaces[surface].cindices.Add(index); return 1; }
         // Nothing is drawn, so there are no tangents; bounds are computed by the object that takes the mesh.
-        public int createTangents(int surface = -1, int target = -1) => 1;
-        public int createBounds(int surface = -1) => 1;
+        public int createTangents(int surface, int target) => 1;
+        public int createBounds(int surface) => 1;
 
         static string join<T>(IEnumerable<T> a) => string.Join(" ", a.Select(x => string.Format(CultureInfo.InvariantCulture, "{0}", x)));
         static IEnumerable<string> split(XmlElement e, string tag) =>

@@ -9,27 +9,14 @@ namespace DrabeRen
     {
         FileStream stream;
 
-        // Mode as in C: "r"/"rb" read, "w"/"wb" write (truncate), "a"/"ab" append. 1 when it opens.
+        // Opens for reading, the one mode ("rb") the callers use; 1 when it opens.
         public int open(string name, string mode)
         {
-            close();
-            try
-            {
-                FileMode fm = mode.StartsWith("w") ? FileMode.Create : mode.StartsWith("a") ? FileMode.Append : FileMode.Open;
-                FileAccess fa = mode.StartsWith("r") && !mode.Contains("+") ? FileAccess.Read : mode.StartsWith("a") ? FileAccess.Write : FileAccess.ReadWrite;
-                stream = new FileStream(name, fm, fa);
-                return 1;
-            }
+            try { stream = new FileStream(name, FileMode.Open, FileAccess.Read); return 1; }
             catch (Exception) { return 0; }
         }
 
-        public int close()
-        {
-            if (stream == null) return 0;
-            stream.Dispose();
-            stream = null;
-            return 1;
-        }
+        public void close() { stream.Dispose(); }
     }
 
     public static partial class Log

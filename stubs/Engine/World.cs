@@ -55,12 +55,13 @@ namespace DrabeRen
     public partial class World
     {
         static readonly World instance = new World();
-        string path = "", script_name = "", name = "";
+        string path = "", name = "";
         int loaded;
 
         public static World get() => instance;
         public void setPath(string path) => this.path = path ?? "";
-        public void setScriptName(string name) => script_name = name ?? "";
+        // The stand-in runs no world scripts.
+        public void setScriptName(string name) { }
         public string getName() => name;
         public int isLoaded() => loaded;
 
@@ -68,8 +69,6 @@ namespace DrabeRen
         {
             if (Engine.get() != null) foreach (EditorLogic l in Engine.get().editor_logics.ToArray()) call(l);
         }
-
-        static string ext(string name) => name.EndsWith(".world") ? name : name + ".world";
 
         static XmlElement read(string file, string name)
         {
@@ -82,11 +81,11 @@ namespace DrabeRen
         // added (no nodeAdded: the logics read the world's nodes at worldInit), then worldInit.
         public int loadWorld(string name)
         {
-            string file = FileSystem.findFile(ext(path + name));
+            string file = FileSystem.findFile(path + name + ".world");
             XmlElement root = file == null ? null : read(file, name);
             if (root == null)
             {
-                if (file == null) Log.error("World::loadWorld(): can't find \"{0}\" world\n", ext(path + name));
+                if (file == null) Log.error("World::loadWorld(): can't find \"{0}\" world\n", path + name + ".world");
                 return 0;
             }
             if (loaded == 1) logics(l => l.worldShutdown());
@@ -143,7 +142,6 @@ namespace DrabeRen
             logics(l => l.worldSave());
             var doc = new XmlDocument();
             XmlElement root = doc.CreateElement("world");
-            root.SetAttribute("version", "1");
             doc.AppendChild(root);
             for (int i = 0; i < Materials.get().getNumWorldLibraries(); i++)
                 root.AppendChild(doc.CreateElement("material_library")).InnerText = Materials.get().getWorldLibraryName(i);
@@ -151,7 +149,7 @@ namespace DrabeRen
                 root.AppendChild(doc.CreateElement("property_library")).InnerText = Properties.get().getWorldLibraryName(i);
             foreach (Node n in Editor.get().nodes.Where(n => !Editor.get().nodes.Contains(n.getParent())))
                 root.AppendChild(writeNode(doc, n));
-            if (save(doc, ext(name)) == 0) return;
+            if (save(doc, name + ".world") == 0) return;
             this.name = name;
             Materials.get().saveWorldLibraries();
             Properties.get().saveWorldLibraries();
@@ -198,7 +196,7 @@ namespace DrabeRen
 
         // A file name looked up in the file system, else next to the file that names it.
         static string find(string name, string dir) =>
-            FileSystem.findFile(name) ?? (dir != null && System.IO.File.Exists(dir + name) ? dir + name : null);
+            FileSystem.findFile(name) ?? (System.IO.File.Exists(dir + name) ? dir + name : null);
 
         static string str(IEnumerable<double> a) => string.Join(" ", a.Select(x => x.ToString("R", CultureInfo.InvariantCulture)));
         static double[] nums(string s) =>
@@ -211,7 +209,7 @@ namespace DrabeRen
             dmat4 t = dmat4.IDENTITY;
             if (e["transform"] != null) t.set(nums(e["transform"].InnerText));
             Node n = type == Node.OBJECT ? new ObjectMeshStatic() : type == Node.PARTICLES ? new ObjectParticles()
-                : type == Node.REFERENCE ? new NodeReference(e.GetAttribute("reference"), t, dir) : new Node(type);
+                : type == Node.REFERENCE ? new NodeReference(e.GetAttribute("reference"), dir) : new Node(type);
             n.setID(attr(e, "id", 0));
             n.setName(e.GetAttribute("name"));
             n.setEnabled(attr(e, "enabled", 1));

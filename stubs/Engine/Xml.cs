@@ -19,12 +19,12 @@ namespace DrabeRen
 
         public Xml() { }
         // args as in a tag: a="b" c=d
-        public Xml(string name, string args = "") { this.name = name ?? ""; foreach (var a in parseArgs(args)) setArg(a.Key, a.Value); }
+        public Xml(string name, string args) { this.name = name; foreach (var a in parseArgs(args)) setArg(a.Key, a.Value); }
 
         static List<KeyValuePair<string, string>> parseArgs(string s)
         {
             var res = new List<KeyValuePair<string, string>>();
-            int i = 0, n = (s ?? "").Length;
+            int i = 0, n = s.Length;
             while (i < n)
             {
                 while (i < n && char.IsWhiteSpace(s[i])) i++;
@@ -32,11 +32,9 @@ namespace DrabeRen
                 while (i < n && s[i] != '=' && !char.IsWhiteSpace(s[i])) i++;
                 if (i == k) { i++; continue; }
                 string key = s.Substring(k, i - k), val = "";
-                while (i < n && char.IsWhiteSpace(s[i])) i++;
                 if (i < n && s[i] == '=')
                 {
                     i++;
-                    while (i < n && char.IsWhiteSpace(s[i])) i++;
                     if (i < n && (s[i] == '"' || s[i] == '\''))
                     {
                         char q = s[i++]; int v = i;
@@ -65,7 +63,6 @@ namespace DrabeRen
         // "item name=\"x\"": the first node below this one with that name and those args, or null.
         public Xml find(string path)
         {
-            path = (path ?? "").Trim();
             int sp = path.IndexOfAny(new[] { ' ', '\t' });
             string tag = sp < 0 ? path : path.Substring(0, sp);
             var want = parseArgs(sp < 0 ? "" : path.Substring(sp));
@@ -205,29 +202,29 @@ namespace DrabeRen
             foreach (var c in children) c.write(w);
         }
 
-        int parseDocument(Func<XmlDocument, bool> loader)
+        int parseDocument(Action<XmlDocument> loader)
         {
             try
             {
                 var doc = new XmlDocument();
-                if (!loader(doc) || doc.DocumentElement == null) return 0;
+                loader(doc);
                 read(doc.DocumentElement);
                 return 1;
             }
             catch (Exception) { return 0; }
         }
 
-        public int parse(string text) => parseDocument(d => { d.LoadXml(text ?? ""); return true; });
+        public int parse(string text) => parseDocument(d => d.LoadXml(text));
 
         // A relative name is looked up in the data path, the mounted folders and the packages.
         public int load(string name)
         {
             string file = FileSystem.findFile(name);
-            return file == null ? 0 : parseDocument(d => { d.Load(file); return true; });
+            return file == null ? 0 : parseDocument(d => d.Load(file));
         }
 
         // A relative name goes to the save folder (path_save), else the data path.
-        public int save(string name, int flag = 0)
+        public int save(string name, int flag)
         {
             try
             {
@@ -243,12 +240,12 @@ namespace DrabeRen
 
         // This node and everything below it as indented text, each line starting with indent; a node
         // without a name gives only its content (data and children).
-        public string getFormattedSubTree(string indent = "")
+        public string getFormattedSubTree(string indent)
         {
             var b = new StringBuilder();
             var set = new XmlWriterSettings { Indent = true, IndentChars = "\t", OmitXmlDeclaration = true, ConformanceLevel = ConformanceLevel.Fragment };
             using (var w = XmlWriter.Create(b, set)) write(w);
-            return string.Join("\n", b.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(l => (indent ?? "") + l));
+            return string.Join("\n", b.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(l => indent + l));
         }
     }
 }

@@ -24,6 +24,10 @@ namespace DrabeRen.Tests
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Boot.Root + "config-start";
             using (var p = Process.Start(info))
             {
+                Directory.CreateDirectory(Boot.Root + "typed");
+                p.StandardInput.WriteLine("path_save \"" + Boot.Root + "typed/\"");
+                p.StandardInput.WriteLine("world_load ../x64/resources/template/template");
+                p.StandardInput.WriteLine("world_save \"typed\"");
                 p.StandardInput.WriteLine("render_force_no_shadows 7");
                 p.StandardInput.WriteLine("render_force_no_shadows");
                 p.StandardInput.WriteLine("quit");
@@ -41,6 +45,7 @@ namespace DrabeRen.Tests
                 }
                 Assert.Contains("7", output.Substring(output.IndexOf("model.render")));
             }
+            Assert.True(File.Exists(Boot.Root + "typed/typed.world"));
             Assert.True(File.Exists(Path.Combine(bin, cfg)));
             File.Delete(Path.Combine(bin, cfg));
         }

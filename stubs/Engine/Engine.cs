@@ -192,6 +192,7 @@ namespace DrabeRen
             switch (cmd)
             {
                 case "quit": App.get().done = 1; break;
+                case "world_load": World.get().loadWorld(arg); break;
                 case "world_save": World.get().saveWorld(arg != "" ? arg : World.get().getName()); break;
                 case "world_quit": World.get().quitWorld(); break;
                 case "path_save": FileSystem.setSaveDir(arg); break;

@@ -20,16 +20,19 @@ namespace DrabeRen.Startup
             return 0;
         }
 
-        /// <summary>Everything but the frame loop; the tests start the editor through it. Returns the
-        /// script loader the start keeps for the UI.</summary>
-        public static DrabeRen.Framework.CSharp.Reflection Start(Engine engine)
+        /// <summary>The project's script loader, kept for the UI modules (CreateCSharp, Reload,
+        /// OpenCSharp).</summary>
+        public static DrabeRen.Framework.CSharp.Reflection Scripts { get; private set; }
+
+        /// <summary>Everything but the frame loop; the tests start the editor through it.</summary>
+        public static void Start(Engine engine)
         {
             ModuleManager.instance.load_modules();
             ModuleManager.instance.initPlugins();
             ModuleManager.instance.init();
             engine.addSystemLogic(new VIS3DSystemLogic());
             engine.addEditorLogic(new VIS3DEditorLogic());
-            return new DrabeRen.Framework.CSharp.Reflection();
+            Scripts = new DrabeRen.Framework.CSharp.Reflection();
         }
     }
 }

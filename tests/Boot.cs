@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using DrabeRen.Common.Apps;
-using DrabeRen.Framework.CSharp;
 using DrabeRen.Framework.Projects;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -19,7 +18,6 @@ namespace DrabeRen.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "draberen-tests-" + Guid.NewGuid().ToString("N")).Replace('\\', '/') + "/";
         public static readonly string Storage = Root + "storage/";
-        public static readonly Reflection Scripts;
 
         static Boot()
         {
@@ -32,7 +30,7 @@ namespace DrabeRen.Tests
                 "<models><model assembly_name=\"draberen.tests\" type_name=\"DrabeRen.Tests.TestModel\">" +
                 "<model assembly_name=\"draberen.tests\" type_name=\"DrabeRen.Tests.TestChildModel\"/></model></models></modules>");
             Engine engine = Engine.init(new[] { "-mod_cfg", Root + "test.mods", "-editor_config", "tests_editor.cfg" });
-            Scripts = DrabeRen.Startup.Program.Start(engine);
+            DrabeRen.Startup.Program.Start(engine);
             System.Console.SetIn(new StringReader(""));
             engine.main(SharpApp.RunFrame);
             ProjectManager.Instance.SetStoragePath(Storage, true);

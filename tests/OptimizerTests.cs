@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -19,19 +20,29 @@ namespace DrabeRen.Tests
 
         static FPSOptimizer Opt => FPSOptimizer.Instance;
 
-        // The camera moves a little, then a frame comes late (a low frame rate).
-        static void MoveSlowly(float z)
+        // The camera moves a little each frame; the test's own render handler makes each frame take
+        // at least `ms` milliseconds (a low frame rate when long, whatever the machine's speed).
+        static void Move(float z, int frames, int ms)
         {
-            PlayerHelper.getPlayer().setWorldTransform(new dmat4(MathLib.translate(0, 0, z)));
-            Thread.Sleep(200);
-            Boot.Frames();
+            Action slow = () => Thread.Sleep(ms);
+            SharpApp.Render += slow;
+            try
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    PlayerHelper.getPlayer().setWorldTransform(new dmat4(MathLib.translate(0, 0, z + i * 0.01f)));
+                    Boot.Frames();
+                }
+            }
+            finally { SharpApp.Render -= slow; }
         }
 
         static string Shown() =>
             string.Join(",", All.Split(',').Where(n => Object.cast(T4Project.N(n)).isEnabled(0) == 1));
 
-        // J24: keywords go through the .proj; at a low frame rate while the camera moves, tracked
-        // objects out of view or far off hide (not keyworded or large ones), back once it rests.
+        // J24, default settings (the frame time): keywords go through the .proj; fast frames hide
+        // nothing; at a low frame rate while the camera moves, tracked objects out of view or far
+        // off hide (not keyworded or large ones), and come back once it rests.
         [Fact]
         public void OutOfViewObjectsHideWhileTheCameraMovesSlowlyAndComeBack()
         {
@@ -45,27 +56,27 @@ namespace DrabeRen.Tests
                 T4Project.Reopen("t4-fps");
                 Assert.Equal(new[] { "skip" }, Opt.ProjectKeywords);
 
-                Opt.UseAppFps = true;
-                MoveSlowly(0.5f);
+                Boot.Frames(2);
+                Move(0.5f, 4, 0);
+                Assert.Equal(All, Shown());
+                Move(0.6f, 5, 150);
                 Assert.Equal("near,skip_back,big", Shown());
                 Assert.True(FPSOptimizer.IsFrameOptimized);
 
-                Boot.Frames();
-                Thread.Sleep(600);
-                Boot.Frames();
+                for (int i = 0; i < 300 && Shown() != All; i++) { Boot.Frames(); Thread.Sleep(10); }
                 Assert.Equal(All, Shown());
                 Assert.False(FPSOptimizer.IsFrameOptimized);
             }
             finally
             {
-                Opt.UseAppFps = false;
                 PlayerHelper.getPlayer().setWorldTransform(dmat4.IDENTITY);
                 T4Project.Done("t4-fps");
             }
         }
 
-        // J24: a removed node is not hidden, nor one added while only keyworded nodes count; Clear
-        // shows all; real-time rendering shows all and stops the optimizer until it is off.
+        // J24, the app's frame rate: keywords added at run time count after UpdateOptimzation; a
+        // removed node is not hidden, nor one added while only keyworded nodes count; Clear shows
+        // all; real-time rendering shows all and stops the optimizer until it is off.
         [Fact]
         public void RemovedNodesRealTimeRenderingAndClearStopTheHiding()
         {
@@ -75,23 +86,25 @@ namespace DrabeRen.Tests
             {
                 Opt.UseAppFps = true;
                 Opt.UpdateOptimzation();
-                Opt.RemoveNode(T4Project.N("back"));
                 Opt.AddKeywords("project", "skip");
+                Opt.UpdateOptimzation();
+                Opt.RemoveNode(T4Project.N("back"));
                 Opt.ExcludeOrUseOnlyNodesWithKeywords = false;
                 Opt.AddNode(T4Project.N("back"));
-                MoveSlowly(0.5f);
-                Assert.Equal("near,back,big", Shown());
+                Move(0.5f, 3, 150);
+                Assert.Equal("near,back,skip_back,big", Shown());
                 Opt.Clear();
                 Assert.Equal(All, Shown());
 
-                MoveSlowly(1);
+                Move(1, 3, 150);
+                Assert.Equal("near,back,skip_back,big", Shown());
                 OSRender.RTR = true;
                 Assert.Equal(All, Shown());
-                MoveSlowly(0.5f);
+                Move(1.5f, 3, 150);
                 Assert.Equal(All, Shown());
                 OSRender.RTR = false;
-                MoveSlowly(1.5f);
-                Assert.Equal("near,back,big", Shown());
+                Move(2, 3, 150);
+                Assert.Equal("near,back,skip_back,big", Shown());
             }
             finally
             {
@@ -106,41 +119,27 @@ namespace DrabeRen.Tests
         static ProgressGuiHelper Progress =>
             (ProgressGuiHelper)typeof(AsyncLoader).GetField("_progress", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AsyncLoader.instance);
 
-        // J25: while meshes wait in the queue the progress follows it; once it is empty the next
-        // frame tells the project the world is rendered.
+        // J25: the world's meshes are created through the queue over several frames; the progress
+        // follows it, and once it is empty the project is told the world is rendered.
         [Fact]
         public void LoadingProgressFollowsTheMeshQueueUntilTheWorldIsRendered()
         {
-            T4Project.Open("t4-async", World);
-            AsyncQueue queue = AsyncQueue.get();
+            Boot.Frames();
+            string meshes = string.Concat(Enumerable.Range(1, 5).Select(i => "<node type=\"10\" name=\"m" + i + "\" mesh=\"m.mesh\"/>"));
+            T4Project.Open("t4-async", meshes, "m.mesh", "<mesh><surface name=\"s\"><vertices>0 0 0</vertices></surface></mesh>");
             try
             {
                 Assert.False(ProjectManager.Instance.IsWorldAllRendered);
-                queue.loaded_meshes = 1;
-                queue.queued_meshes = 4;
-                queue.meshLoaded("a.mesh", 1);
-                Assert.Equal(25, Progress.Progress);
+                Boot.Frames();
+                Assert.InRange(Progress.Progress, 1, 99);
                 Assert.True(Progress.Visible);
-                Boot.Frames();
                 Assert.False(ProjectManager.Instance.IsWorldAllRendered);
-
-                queue.loaded_meshes = 4;
-                queue.queued_meshes = 1;
-                queue.meshLoaded("b.mesh", 2);
-                Assert.Equal(75, Progress.Progress);
-                queue.queued_meshes = 0;
-                queue.meshLoaded("c.mesh", 3);
-                Assert.False(Progress.Visible);
-                queue.loaded_meshes = 0;
-                Boot.Frames();
+                for (int i = 0; i < 20 && !ProjectManager.Instance.IsWorldAllRendered; i++) Boot.Frames();
                 Assert.True(ProjectManager.Instance.IsWorldAllRendered);
                 Assert.Equal(100, Progress.Progress);
+                Assert.False(Progress.Visible);
             }
-            finally
-            {
-                queue.loaded_meshes = queue.queued_meshes = 0;
-                T4Project.Done("t4-async");
-            }
+            finally { T4Project.Done("t4-async"); }
         }
 
         // J25: when meshes are made at once the world counts as rendered as soon as it is loaded.

@@ -170,7 +170,8 @@ namespace DrabeRen.Tests
 
         // J6: saving writes the world under the project name, keeps the old .proj as .proj_, lets
         // editors, modules and ProjectSave subscribers write their parts, writes the thumbnail and
-        // moves outside materials and textures and unsaved meshes into the project.
+        // moves outside materials, textures, meshes and node references and unsaved meshes into the
+        // project, where a reopen finds them.
         [Fact]
         public void SaveWritesTheProjectAndMovesResourcesIn()
         {
@@ -178,10 +179,13 @@ namespace DrabeRen.Tests
             string ext = Boot.Root + "t2-outside/";
             Directory.CreateDirectory(ext);
             File.WriteAllText(ext + "wall.png", "picture");
+            File.WriteAllText(ext + "rock.mesh", "<mesh><surface name=\"s\"><vertices>1 2 3</vertices></surface></mesh>");
+            File.WriteAllText(ext + "part.node", "<node name=\"inner\"/>");
             File.WriteAllText(ext + "outside.mat", "<materials version=\"1\"><material name=\"t2_wall\">" +
                 "<texture name=\"diffuse\" type=\"image\">" + ext + "wall.png</texture></material></materials>");
             string dir = MakeProject("t2-save", "Depot", "<material_library>" + ext + "outside.mat</material_library>" +
-                "<node type=\"10\" id=\"72101\" name=\"box\"><surface name=\"s\" material=\"t2_wall\" property=\"\"/></node>");
+                "<node type=\"10\" id=\"72101\" name=\"box\"><surface name=\"s\" material=\"t2_wall\" property=\"\"/></node>" +
+                "<node type=\"10\" id=\"72102\" name=\"rock\" mesh=\"" + ext + "rock.mesh\"/><node type=\"4\" id=\"72103\" name=\"part\" reference=\"" + ext + "part.node\"/>");
             File.WriteAllText(dir + "Depot.proj", "<Project version=\"old\"/>");
             ProjectManager.ProjectSaveEvent part = (p, x) => x.addChild("t2_part", "").setData(p.UniqueId);
             try
@@ -203,6 +207,14 @@ namespace DrabeRen.Tests
                 string mat = File.ReadAllText(dir + "materials/outside.mat");
                 Assert.Contains("t2_wall", mat);
                 Assert.Contains(">textures/wall.png<", mat);
+
+                Assert.Contains("mesh=\"meshes/rock_[72102].mesh\"", world);
+                Assert.Contains("reference=\"nodes/part.node\"", world);
+                PM.Close();
+                Directory.Move(ext, Boot.Root + "t2-moved");
+                Open("t2-save");
+                Assert.Equal(new vec3(1, 2, 3), ObjectMeshStatic.cast(Node.getNode(72102)).getVertex(0, 0, 0));
+                Assert.Equal("inner", NodeReference.cast(Node.getNode(72103)).getNodeReference().getName());
             }
             finally
             {

@@ -2,6 +2,7 @@ using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
 using DrabeRen.Framework.Projects;
+using DrabeRen.Startup;
 using Microsoft.CSharp;
 using Xunit;
 
@@ -15,7 +16,8 @@ namespace DrabeRen.Tests
         static WorldLogic Script() => Engine.get().world_logics.SingleOrDefault(l => l.GetType().Name == "Main");
 
         // J22: the template CSharp folder is copied into the project; the built script's Main is
-        // registered on project load, and its Reload runs before a reload replaces it.
+        // registered on project load, and its Reload runs before a reload replaces it, once: a
+        // project without scripts removes it for good.
         [Fact]
         public void TheProjectScriptIsCopiedLoadedAndReloaded()
         {
@@ -23,7 +25,7 @@ namespace DrabeRen.Tests
             ProjectManager pm = ProjectManager.Instance;
             Assert.True(pm.CreateProject("scripts", "t1-scripts"));
             string dir = pm.Current.Directory + "CSharp/";
-            Boot.Scripts.CreateCSharp();
+            Program.Scripts.CreateCSharp();
             Assert.True(File.Exists(dir + "scripts.sln"));
             Assert.False(File.Exists(dir + "V3D_CSharp.sln"));
             Assert.True(File.Exists(dir + "bin/x64/draberen.clr.engine.dll"));
@@ -45,15 +47,19 @@ namespace DrabeRen.Tests
                 Assert.True(Boot.Open("t1-scripts"));
                 WorldLogic first = Script();
                 Assert.NotNull(first);
-                Boot.Scripts.Reload();
+                Program.Scripts.Reload();
                 WorldLogic second = Script();
                 Assert.NotNull(second);
                 Assert.NotSame(first, second);
+                Assert.True(pm.CreateProject("no scripts", "t1-no-scripts"));
+                Assert.Null(Script());
+                Program.Scripts.Reload();
             }
             finally { System.Console.SetOut(stdout); }
             string log = output.ToString();
             Assert.True(log.IndexOf("Main.init") < log.IndexOf("Main.Reload"), log);
             Assert.Contains("Main.init", log.Substring(log.IndexOf("Main.Reload")));
+            Assert.Equal(2, log.Split('\n').Count(l => l == "Main.Reload"));
             pm.Close();
         }
     }

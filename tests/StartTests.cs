@@ -35,7 +35,7 @@ namespace DrabeRen.Tests
                 Assert.True(p.WaitForExit(60000));
                 string[] order = { "child.initPlugins", "model.initPlugins", "view.pluginInit", "child.init", "model.init",
                                    "child.initScripts", "model.initScripts", "view.init", "model.update", "model.render",
-                                   "model.shutdown", "view.shutdown" };
+                                   "child.shutdown", "model.shutdown", "view.shutdown" };
                 int at = -1;
                 foreach (string call in order)
                 {

@@ -55,6 +55,7 @@ namespace DrabeRen.Framework.CSharp
                 }
 
                 Engine.get().removeWorldLogic(world_logic);
+                world_logic = null;
             }
         }
 

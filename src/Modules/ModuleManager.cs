@@ -59,9 +59,7 @@ namespace DrabeRen.Framework.Modules
 		{
 			foreach (Module module in models)
 			{
-				// This calls shutdown directly, so child modules do not receive it, unlike the
-				// other lifecycle calls that go through the recursive wrappers.
-				module.shutdown();
+				module._shutdown();
 			}
 			foreach (ViewBase view in views)
 			{

@@ -725,6 +725,8 @@ namespace DrabeRen.Framework.Optimization
 
         public void UpdateOptimzation()
         {
+            Clear();
+            nodes_clear();
             reload_world_nodes();
         }
 
@@ -838,8 +840,7 @@ namespace DrabeRen.Framework.Optimization
         private void Instance_ViewChanged(View3D pre_view, View3D view)
         {
             init_camera_data(view);
-            // Tracked nodes are re-evaluated only when the new view has its own keywords. Existing
-            // entries are not cleared first.
+            // Tracked nodes are re-evaluated only when the new view has its own keywords.
             if (_view_keywords.ContainsKey(view.ID)) {
                 this.UpdateOptimzation();
             }

@@ -10,9 +10,10 @@ namespace DrabeRen.Framework.Projects
     {
         private static bool need_copy(string file, string folder)
         {
-            // Returns true only for drive-letter paths ("C:...") outside the project folder. UNC
-            // and relative paths are never copied.
-            if (file.IndexOf(':') == 1 && !file.Contains(folder)) return true;
+            // Returns true only for rooted paths, a drive letter ("C:...") or a leading slash
+            // ("/..."), outside the project folder. UNC ("//...") and relative paths are never
+            // copied.
+            if ((file.IndexOf(':') == 1 || file.StartsWith("/") && !file.StartsWith("//")) && !file.Contains(folder)) return true;
             return false;
         }
 
@@ -42,7 +43,7 @@ namespace DrabeRen.Framework.Projects
                             }
                             // The name is rewritten even when the file was not copied, for example
                             // when the source no longer exists.
-                            refer.setNodeName("/nodes/" + target_path);
+                            refer.setNodeName("nodes/" + nodepath);
                         }
                     }
                     break;

@@ -59,6 +59,7 @@ namespace DrabeRen
         {
             Console.get().flush();
             App.get().frame();
+            AsyncQueue.get().update();
             foreach (var l in editor_logics.ToArray()) l.update();
         }
 

@@ -96,15 +96,46 @@ namespace DrabeRen
         }
     }
 
-    // Meshes load synchronously, so nothing waits in the queue; whoever loads a mesh reports it
-    // through meshLoaded, which runs the mesh callbacks.
+    // Mesh data is read with the world; objects asked to render before their mesh is created wait
+    // in the queue, and each frame's update creates a few of them, counting them and running the
+    // mesh callbacks. The counts start over once the queue is empty.
     public partial class AsyncQueue
     {
         public delegate void AsyncQueueCallback(string name, int id);
         public const int ASYNC_QUEUE_CALLBACK_MESH = 3;
+        const int MESHES_PER_FRAME = 2;
         static readonly AsyncQueue instance = new AsyncQueue();
         readonly List<KeyValuePair<int, AsyncQueueCallback>> callbacks = new List<KeyValuePair<int, AsyncQueueCallback>>();
-        internal int loaded_meshes, queued_meshes;
+        readonly Queue<Object> queue = new Queue<Object>();
+        int loaded_meshes, queued_meshes;
+
+        internal void enqueue(Object obj)
+        {
+            if (queue.Contains(obj)) return;
+            queue.Enqueue(obj);
+            queued_meshes++;
+        }
+
+        internal void update()
+        {
+            for (int i = 0; i < MESHES_PER_FRAME && queue.Count > 0; i++)
+            {
+                Object obj = queue.Dequeue();
+                string name = obj.pending_mesh;
+                obj.pending_mesh = null;
+                queued_meshes--;
+                loaded_meshes++;
+                meshLoaded(name, obj.getID());
+            }
+            if (queue.Count == 0) clear();
+        }
+
+        // The world's nodes are gone: nothing waits any more.
+        internal void clear()
+        {
+            queue.Clear();
+            loaded_meshes = queued_meshes = 0;
+        }
 
         public static AsyncQueue get() { return instance; }
         public int getNumLoadedMeshes() { return loaded_meshes; }

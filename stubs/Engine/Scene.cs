@@ -182,7 +182,14 @@ namespace DrabeRen
         }
 
         public int getNumSurfaces() => surfaces.Count;
-        public int hasRender() => 1;
+        // The mesh file not yet created for rendering (null once it is): asking to render queues it.
+        internal string pending_mesh;
+        public int hasRender()
+        {
+            if (pending_mesh == null) return 1;
+            AsyncQueue.get().enqueue(this);
+            return 0;
+        }
         public int isVisible() => isEnabled() == 1 && surfaces.Any(s => s.ints[0] == 1) ? 1 : 0;
 
         int geti(int surface, int k) => surfaces[surface].ints[k];

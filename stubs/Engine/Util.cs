@@ -30,8 +30,10 @@ namespace DrabeRen
     public static partial class Timer
     {
         static readonly Stopwatch clock = Stopwatch.StartNew();
-        // Microseconds since the program started.
-        public static long getTime() => clock.Elapsed.Ticks / 10;
+        static readonly object gate = new object();
+        static long last = -1;
+        // Microseconds since the program started, never the same twice: no frame takes no time.
+        public static long getTime() { lock (gate) return last = Math.Max(last + 1, clock.Elapsed.Ticks / 10); }
         public static void usleep(int microseconds) => System.Threading.Thread.Sleep(Math.Max(1, microseconds / 1000));
     }
 }

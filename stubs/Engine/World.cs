@@ -131,6 +131,7 @@ namespace DrabeRen
                 Properties.get().removeWorldLibrary(lib);
             foreach (Node n in Editor.get().nodes) n.destroy();
             Editor.get().nodes.Clear();
+            AsyncQueue.get().clear();
             logics(l => l.clear());
         }
 
@@ -227,6 +228,8 @@ namespace DrabeRen
                 string file = find(e.GetAttribute("mesh"), dir);
                 if (file != null && mesh.load(file) == 1) m.setMesh(mesh);
                 m.setMeshName(e.GetAttribute("mesh"));
+                // Unless meshes are made at once, the mesh is created through the async queue.
+                if (file != null && Console.get().getInt("render_manager_create_meshes") == 0) m.pending_mesh = m.getMeshName();
             }
             if (n is Object o)
             {

@@ -70,7 +70,7 @@ namespace DrabeRen.Common.Helpers
         // mode is the callers' render mode argument; one mode only here.
         public static void RenderViewport(DrabeRen.Image image, int width, int height, int mode)
         {
-            string tmp = Path.GetTempFileName() + ".png";
+            string tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
             using (var bmp = new Bitmap(width, height))
             {
                 using (var g = Graphics.FromImage(bmp))
@@ -83,7 +83,7 @@ namespace DrabeRen.Common.Helpers
 
         public static System.Drawing.Image GetDrawingImage(DrabeRen.Image image)
         {
-            string tmp = Path.GetTempFileName() + ".png";
+            string tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
             image.save(tmp, 1.0f);
             System.Drawing.Image copy;
             using (var bmp = new Bitmap(tmp)) copy = new Bitmap(bmp);

@@ -126,7 +126,7 @@ namespace DrabeRen.Framework.Materials
                     // the clone call still receives it.
                     materials.cloneMaterial(material_name, library_path, material_name + "_" + time.GetHashCode());
                 }
-                // 拷贝纹理: the clones' textures, now that the library holds them
+                // The clones' textures are copied into the project now that the library holds them.
                 if (library_path != null) AddNewWorldLibrary(library_name, library_path);
 
                 // 卸载材质模板

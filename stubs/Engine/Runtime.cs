@@ -142,7 +142,7 @@ namespace DrabeRen
         public int getNumQueuedMeshes() { return queued_meshes; }
         public void addCallback(int type, AsyncQueueCallback callback) { callbacks.Add(new KeyValuePair<int, AsyncQueueCallback>(type, callback)); }
 
-        internal void meshLoaded(string name, int id)
+        void meshLoaded(string name, int id)
         {
             foreach (var c in callbacks.ToArray()) if (c.Key == ASYNC_QUEUE_CALLBACK_MESH) c.Value(name, id);
         }

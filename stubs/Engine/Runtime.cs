@@ -107,13 +107,12 @@ namespace DrabeRen
         static readonly AsyncQueue instance = new AsyncQueue();
         readonly List<KeyValuePair<int, AsyncQueueCallback>> callbacks = new List<KeyValuePair<int, AsyncQueueCallback>>();
         readonly Queue<Object> queue = new Queue<Object>();
-        int loaded_meshes, queued_meshes;
+        int loaded_meshes;
 
         internal void enqueue(Object obj)
         {
             if (queue.Contains(obj)) return;
             queue.Enqueue(obj);
-            queued_meshes++;
         }
 
         internal void update()
@@ -123,7 +122,6 @@ namespace DrabeRen
                 Object obj = queue.Dequeue();
                 string name = obj.pending_mesh;
                 obj.pending_mesh = null;
-                queued_meshes--;
                 loaded_meshes++;
                 meshLoaded(name, obj.getID());
             }
@@ -134,12 +132,12 @@ namespace DrabeRen
         internal void clear()
         {
             queue.Clear();
-            loaded_meshes = queued_meshes = 0;
+            loaded_meshes = 0;
         }
 
         public static AsyncQueue get() { return instance; }
         public int getNumLoadedMeshes() { return loaded_meshes; }
-        public int getNumQueuedMeshes() { return queued_meshes; }
+        public int getNumQueuedMeshes() { return queue.Count; }
         public void addCallback(int type, AsyncQueueCallback callback) { callbacks.Add(new KeyValuePair<int, AsyncQueueCallback>(type, callback)); }
 
         void meshLoaded(string name, int id)

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using DrabeRen.Common.Apps;
 using DrabeRen.Common.Helpers;
+using DrabeRen.Framework.Logics;
 using DrabeRen.Framework.Optimization;
 using DrabeRen.Framework.Projects;
 using Xunit;
@@ -113,6 +114,45 @@ namespace DrabeRen.Tests
                 Opt.ExcludeOrUseOnlyNodesWithKeywords = true;
                 PlayerHelper.getPlayer().setWorldTransform(dmat4.IDENTITY);
                 T4Project.Done("t4-fps-rules");
+            }
+        }
+
+        // J24: a node added as the world starts (as a module adds its own) is tracked once, so Clear
+        // shows it again; a hidden node taken out of the optimizer shows again, and the rest come
+        // back once the camera rests.
+        [Fact]
+        public void NodesAddedAtLoadAreTrackedOnceAndRemovingAHiddenNodeKeepsTheRestore()
+        {
+            string extra = Boot.Root + "t4-extra.world";
+            System.IO.File.WriteAllText(extra, "<world version=\"1\">" + T4Project.Box("extra", "-0.5 -0.5 6.5 0.5 0.5 7.5") + "</world>");
+            Action add = () => DrabeRen.World.get().addWorld(extra);
+            OSRender.RTR = false;
+            T4Project.Open("t4-fps-once", World);
+            try
+            {
+                ProjectManager.Instance.Save();
+                ProjectManager.Instance.Close();
+                VIS3DEditorLogic.WorldInitEvent += add;
+                try { T4Project.Reopen("t4-fps-once"); }
+                finally { VIS3DEditorLogic.WorldInitEvent -= add; }
+                Boot.Frames(2);
+                Move(0.5f, 5, 150);
+                Assert.Equal(0, Object.cast(T4Project.N("extra")).isEnabled(0));
+                Opt.Clear();
+                Assert.Equal(1, Object.cast(T4Project.N("extra")).isEnabled(0));
+
+                Move(0.6f, 5, 150);
+                Assert.Equal("near,big", Shown());
+                Opt.RemoveNode(T4Project.N("back"));
+                Assert.Equal("near,back,big", Shown());
+                for (int i = 0; i < 300 && Shown() != All; i++) { Boot.Frames(); Thread.Sleep(10); }
+                Assert.Equal(All, Shown());
+                Assert.False(FPSOptimizer.IsFrameOptimized);
+            }
+            finally
+            {
+                PlayerHelper.getPlayer().setWorldTransform(dmat4.IDENTITY);
+                T4Project.Done("t4-fps-once");
             }
         }
 

@@ -542,6 +542,8 @@ namespace DrabeRen.Framework.Optimization
 
         private void reload_world_nodes()
         {
+            Clear();
+            nodes_clear();
             var world = Editor.get();
             for (int i = 0; i < world.getNumNodes(); i++) {
                 node_added(world.getNode(i));
@@ -594,15 +596,20 @@ namespace DrabeRen.Framework.Optimization
         {
             var pos = node.getWorldBoundSphere();
             var r = pos.getRadius();
+            int flat = 0;
             foreach (var grp in _opt_groups) {
                 if (r < grp.radius) {
                     foreach (var opt in grp.Nodes) {
                         if (opt.Obj == node) {
+                            if (opt.IsOptimized) opt.SetOptimize(false);
+                            // Later entries move down one place, so _idx keeps its next entry.
+                            if (flat + grp.Nodes.IndexOf(opt) < _idx) _idx--;
                             grp.Nodes.Remove(opt);
                             return;
                         }
                     }
                 }
+                flat += grp.Nodes.Count;
             }
         }
 
@@ -725,8 +732,6 @@ namespace DrabeRen.Framework.Optimization
 
         public void UpdateOptimzation()
         {
-            Clear();
-            nodes_clear();
             reload_world_nodes();
         }
 

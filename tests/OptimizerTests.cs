@@ -16,7 +16,7 @@ namespace DrabeRen.Tests
         // Camera at the origin looking down -z: "near" is in view and close, "back" behind it,
         // "far" in view but far off, "big" is too large to be tracked.
         const string All = "near,back,skip_back,far,big";
-        static readonly string World = T4Project.Box("near", "-0.5 -0.5 -5.5 0.5 0.5 -4.5") + T4Project.Box("back", "-0.5 -0.5 4.5 0.5 0.5 5.5") +
+        static readonly string World = T4Project.Box("near", "-0.5 -0.5 -1 0.5 0.5 0") + T4Project.Box("back", "-0.5 -0.5 4.5 0.5 0.5 5.5") +
             T4Project.Box("skip_back", "-0.5 -0.5 4.5 0.5 0.5 5.5") + T4Project.Box("far", "-0.5 -0.5 -100.5 0.5 0.5 -99.5") + T4Project.Box("big", "-5 -5 5 5 5 15");
 
         static FPSOptimizer Opt => FPSOptimizer.Instance;

@@ -271,9 +271,9 @@ namespace DrabeRen.Framework.Optimization
             _previous_idx = _idx;
             if (_check_optimization) { //checking fps socre
 
-                // A full hide pass only starts when nothing is hidden yet (_idx == 0). Each pass
-                // is limited to _hide_span ms and then continues on later frames.
-                if (__fps_need_optimize() && _idx == 0) {
+                // A hide pass runs until every object has been scanned (_idx reaches the total).
+                // Each pass is limited to _hide_span ms and then continues on later frames.
+                if (__fps_need_optimize() && _idx < __get_total_opts()) {
                     __hide_objects();
                 }
                 __show_close_objects();
@@ -453,14 +453,14 @@ namespace DrabeRen.Framework.Optimization
             if (__fps_need_optimize()) {
                 // When the scan reaches _idx it wraps around, so the range that was already hidden
                 // is scanned again.
-                if (_hide_far_idx == _idx) _hide_far_idx = 0;
+                if (_hide_far_idx >= _idx) _hide_far_idx = 0;
                 while (_hide_far_idx < _idx) {
                     var group = __get_opt_group(_hide_far_idx);
                     var opt = __get_opt(_hide_far_idx++);
                     if (group == null || opt == null) continue;
-                    // This targets objects that are disabled but not marked optimized. Objects
+                    // This targets objects that are still shown and not marked optimized. Objects
                     // near the camera are left out.
-                    if (!opt.IsOptimized && !opt.IsEnabled &&
+                    if (!opt.IsOptimized && opt.IsEnabled &&
                         opt.IsVisible && !opt.IsCloseNode(cam_pos, _show_xy_threshold, _show_z_threshold))
                         opt.SetOptimize(true);
 
@@ -474,9 +474,7 @@ namespace DrabeRen.Framework.Optimization
                 // downward.
                 if (_show_close_idx == 0) _show_close_idx = _idx;
                 while (_show_close_idx > 0) {
-                    // The group is looked up at the index before the decrement, so at
-                    // _show_close_idx == _idx it can be null; that step is then skipped.
-                    var grp = __get_opt_group(_show_close_idx);
+                    var grp = __get_opt_group(_show_close_idx - 1);
                     var opt = __get_opt(--_show_close_idx);
                     if (grp == null || opt == null) continue;
                     if (opt.IsOptimized && opt.IsCloseNode(cam_pos, _show_xy_threshold, _show_z_threshold)) {

@@ -40,11 +40,12 @@ namespace DrabeRen.Tests
                     using (var w = new StreamWriter(zip.CreateEntry(entries[i]).Open())) w.Write(entries[i + 1]);
         }
 
-        // The library thread attaches the sets: waits for them on body, then checks body, lid and bolt.
+        // The library thread attaches the sets: waits for them on lid (the last one), then checks
+        // body, lid and bolt.
         static void CheckSets(Node root)
         {
             Func<int, int> sets = i => ParametersManager.instance.getParameters(root.getChild(i))?.getNumLibrarySets() ?? 0;
-            for (int i = 0; i < 200 && sets(0) == 0; i++) System.Threading.Thread.Sleep(25);
+            for (int i = 0; i < 200 && sets(1) == 0; i++) System.Threading.Thread.Sleep(25);
             Assert.Equal("1 1 0", sets(0) + " " + sets(1) + " " + sets(2));
             Assert.Equal("", root.getChild(0).getData());
         }

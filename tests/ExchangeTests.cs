@@ -51,7 +51,7 @@ namespace DrabeRen.Tests
         }
 
         // J17: a .vs3d package is imported as an assembly; its nodes get the library's sets named by
-        // their "Hash:" data.
+        // their "Hash:" data, also when it is imported again and its library is already loaded.
         [Fact]
         public void ImportingAVs3dPackageAddsItsWorldAsAnAssemblyWithItsParameterSets()
         {
@@ -61,13 +61,19 @@ namespace DrabeRen.Tests
                 Zip(file, "vs3d.dgproj", "<dgproj><parameters>pump.params</parameters></dgproj>", "pump.params", Params, "main.world", World);
                 var events = new List<string>();
                 Action<Node, bool, bool, string> seen = (n, add, focus, ext) => events.Add(n.getName() + add + focus + ext);
+                System.Threading.Thread loader = null;
+                Action<ParametersManager.Library> loaded = l => loader = System.Threading.Thread.CurrentThread;
                 Importers.Instance.ImportEvent += seen;
+                ParametersManager.instance.LoadCompleted += loaded;
                 Node root = Importers.Instance.import(file, null);
                 Importers.Instance.ImportEvent -= seen;
 
                 Assert.Equal(new[] { "pumpFalseTrue.vs3d" }, events);
                 Assert.NotEqual(-1, EditorAssembly.Instance.GetAssemblyByFile(file));
                 CheckSets(root);
+                ParametersManager.instance.LoadCompleted -= loaded;
+                Assert.True(loader.Join(5000));
+                CheckSets(Importers.Instance.loadVs3d(file));
             });
         }
 
@@ -90,7 +96,8 @@ namespace DrabeRen.Tests
         }
 
         // J17: a package without vs3d.dgproj still adds its world; each loader reads only its own
-        // extension.
+        // extension; a .dgproj whose world is missing gives no node, and one without a world lets
+        // its library's thread end.
         [Fact]
         public void APackageWithoutItsDgprojAndLoadersOfOtherExtensions()
         {
@@ -101,12 +108,26 @@ namespace DrabeRen.Tests
                 Assert.Null(Importers.Instance.loadDgproj(noProj));
                 Assert.Null(Importers.Instance.loadVs3d(dir + "pump.dgproj"));
                 Assert.Equal("valve", Importers.Instance.import(noProj, null).getName());
+
+                File.WriteAllText(dir + "gone.dgproj", "<dgproj><world>" + dir + "gone.world</world></dgproj>");
+                Assert.Null(Importers.Instance.loadDgproj(dir + "gone.dgproj"));
+                File.WriteAllText(dir + "lib.params", Params);
+                File.WriteAllText(dir + "noworld.dgproj", "<dgproj><parameters>" + dir + "lib.params</parameters></dgproj>");
+                System.Threading.Thread loader = null;
+                var loaded = new System.Threading.ManualResetEventSlim();
+                Action<ParametersManager.Library> done = l => { loader = System.Threading.Thread.CurrentThread; loaded.Set(); };
+                ParametersManager.instance.LoadCompleted += done;
+                Assert.Null(Importers.Instance.loadDgproj(dir + "noworld.dgproj"));
+                Assert.True(loaded.Wait(10000));
+                ParametersManager.instance.LoadCompleted -= done;
+                Assert.True(loader.Join(5000));
             });
         }
 
         // J17: .mesh/.node files (any case) go through the caller's function and then into the
-        // editor; an unknown extension returns null without calling it. The dialog filter lists every
-        // format in "all files" (excluded ones left out) and each on its own.
+        // editor; an unknown extension returns null without calling it, and so does a .mesh without
+        // a function. The dialog filter lists every format in "all files" (excluded ones left out)
+        // and each on its own.
         [Fact]
         public void MeshFilesGoThroughTheCallersFunctionUnknownOnesDoNothing()
         {
@@ -122,6 +143,7 @@ namespace DrabeRen.Tests
                 Func<Node> load = () => { events.Add("load"); return new ObjectMeshStatic(dir + "part.mesh"); };
                 Node node = Importers.Instance.import(dir + "Part.MESH", null, load);
                 Assert.Null(Importers.Instance.import(dir + "part.obj", null, load));
+                Assert.Null(Importers.Instance.import(dir + "part.mesh", null));
                 Importers.Instance.ImportAddEditorBeforeEvent -= before;
                 Importers.Instance.ImportEvent -= seen;
                 Assert.Same(node, Editor.get().getNode(count));

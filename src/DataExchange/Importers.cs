@@ -128,7 +128,9 @@ namespace DrabeRen.Framework.DataExchange
                     // waiting LoadCompleted handler.
                     load_state = LoadState.LoadWorld;
                         load_state = LoadState.LoadAll;
-                    if (assembly.RenderNode != null)
+                    // A library loaded before raises no LoadCompleted, so its sets are attached here.
+                    if (parametersLibrary != null) Manager_AsyncLoadCompleted(parametersLibrary);
+                    if (assembly != null && assembly.RenderNode != null)
                     {
                         // Prefers the assembly's render node and falls back to the node returned
                         // through workNode.
@@ -139,6 +141,9 @@ namespace DrabeRen.Framework.DataExchange
                         return workNode;
                     }
                 }
+                // Without a world there are no nodes to wait for, so the LoadCompleted handler is
+                // released.
+                load_state = LoadState.LoadAll;
             }
             return null;
         }
@@ -200,7 +205,8 @@ namespace DrabeRen.Framework.DataExchange
             }
             load_state = LoadState.LoadWorld;
             load_state = LoadState.LoadAll;
-            if (assembly.RenderNode != null)
+            if (parametersLibrary != null) Manager_AsyncLoadCompleted(parametersLibrary);
+            if (assembly != null && assembly.RenderNode != null)
             {
                 return assembly.RenderNode;
             }
@@ -296,7 +302,8 @@ namespace DrabeRen.Framework.DataExchange
         {
             add_editor = true;
             focus = true;
-            return do_import();
+            // Without the caller's import function nothing is imported.
+            return do_import?.Invoke();
         }
 
         /// <summary>

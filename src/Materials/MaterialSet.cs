@@ -501,9 +501,12 @@ namespace DrabeRen.Framework.Materials
                 if (id == -1) id = node.getID();
                 Node ref_node = NodeReference.cast(node).getNodeReference();
                 LoopNodeAction(ref_node, arg1, arg2, id);
-                for (int i = 0; i < ref_node.getNumChildren(); i++)
+                // The target's nodes at every depth, after the target itself.
+                List<Node> ref_nodes = new List<Node>();
+                ref_node.getHierarchy(ref_nodes);
+                for (int i = 1; i < ref_nodes.Count; i++)
                 {
-                    Node child = ref_node.getChild(i);
+                    Node child = ref_nodes[i];
                     LoopNodeAction(child, arg1, arg2, id);
                 }
             }

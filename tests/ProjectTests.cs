@@ -170,8 +170,8 @@ namespace DrabeRen.Tests
 
         // J6: saving writes the world under the project name, keeps the old .proj as .proj_, lets
         // editors, modules and ProjectSave subscribers write their parts, writes the thumbnail and
-        // moves outside materials, textures, meshes and node references and unsaved meshes into the
-        // project, where a reopen finds them.
+        // moves outside materials, textures, meshes and node references (with the meshes inside
+        // them) and unsaved meshes into the project, where a reopen finds them.
         [Fact]
         public void SaveWritesTheProjectAndMovesResourcesIn()
         {
@@ -180,7 +180,7 @@ namespace DrabeRen.Tests
             Directory.CreateDirectory(ext);
             File.WriteAllText(ext + "wall.png", "picture");
             File.WriteAllText(ext + "rock.mesh", "<mesh><surface name=\"s\"><vertices>1 2 3</vertices></surface></mesh>");
-            File.WriteAllText(ext + "part.node", "<node name=\"inner\"/>");
+            File.WriteAllText(ext + "part.node", "<node name=\"inner\"><node><node type=\"10\" id=\"72104\" mesh=\"" + ext + "rock.mesh\"/></node></node>");
             File.WriteAllText(ext + "outside.mat", "<materials version=\"1\"><material name=\"t2_wall\">" +
                 "<texture name=\"diffuse\" type=\"image\">" + ext + "wall.png</texture></material></materials>");
             string dir = MakeProject("t2-save", "Depot", "<material_library>" + ext + "outside.mat</material_library>" +
@@ -214,7 +214,9 @@ namespace DrabeRen.Tests
                 Directory.Move(ext, Boot.Root + "t2-moved");
                 Open("t2-save");
                 Assert.Equal(new vec3(1, 2, 3), ObjectMeshStatic.cast(Node.getNode(72102)).getVertex(0, 0, 0));
-                Assert.Equal("inner", NodeReference.cast(Node.getNode(72103)).getNodeReference().getName());
+                Node inner = NodeReference.cast(Node.getNode(72103)).getNodeReference();
+                Assert.Equal("inner", inner.getName());
+                Assert.Equal(new vec3(1, 2, 3), ObjectMeshStatic.cast(inner.getChild(0).getChild(0)).getVertex(0, 0, 0));
             }
             finally
             {

@@ -34,10 +34,13 @@ namespace DrabeRen.Framework.Projects
                         if (target_path != reffile) {
                             if (need_copy(reffile, dir) && File.Exists(reffile)) {
                                 var node_refe = refer.getNodeReference();
-                                // Meshes and references inside the referenced node are moved into
-                                // the project first, and then the node is saved with an identity
-                                // transform.
-                                save_node_to_world(node_refe);
+                                // Meshes and references inside the referenced node, at every depth,
+                                // are moved into the project first, and then the node is saved with
+                                // an identity transform.
+                                var refe_nodes = new List<Node>();
+                                node_refe.getHierarchy(refe_nodes);
+                                foreach (var refe_node in refe_nodes)
+                                    save_node_to_world(refe_node);
                                 node_refe.setWorldTransform(dmat4.IDENTITY);
                                 World.get().saveNode(target_path, node_refe);
                             }

@@ -164,10 +164,9 @@ namespace DrabeRen.Framework.Projects
 
                             if (File.Exists(tex_path_world)) {
                                 try {
-                                    // Copy failures are ignored. The texture name is still changed
-                                    // to the project path.
+                                    // A failed copy leaves the texture name as it is.
                                     File.Copy(tex_path_world, target_path, true);
-                                } catch (Exception) { }
+                                } catch (Exception) { continue; }
                             }
 
                             mtl.setImageTextureName(tex_idx, "textures/" + filename_only);
@@ -196,9 +195,8 @@ namespace DrabeRen.Framework.Projects
                     foreach (var mtl in mtl_saves) {
                         if (materials.moveMaterial(mtl.getName(), lib_name, mtl.getName()) == 0) {
                             Log.error("ProjectManager.save_editor_to_world() cannot move material to project library {0}\n", lib_name);
-                            // One failed move stops the rest of this library, but the library is
-                            // still removed below.
-                            break;
+                            // A failed move does not stop the rest of this library, which is
+                            // removed below.
                         }
                     }
                 }

@@ -12,7 +12,8 @@ namespace DrabeRen.Tests
         // Boot starts the editor with -editor_config tests_editor.cfg.
         static string CfgFile => Engine.get().getAppPath() + "tests_editor.cfg";
 
-        // J2: values of every listed type written at shutdown come back at the next init.
+        // J2: values of every listed type written at shutdown come back at the next init, a bool
+        // as a bool.
         [Fact]
         public void SettingsOfEveryTypeComeBackAfterARestart()
         {
@@ -38,7 +39,7 @@ namespace DrabeRen.Tests
 
             Configs.init();
             Assert.Equal(7, Configs.Get("int", 0));
-            Assert.Equal(1, Configs.Get("bool", false)); // bools come back as ints
+            Assert.True((bool)Configs.Get("bool", false));
             Assert.Equal(1.25f, Configs.Get("float", 0f));
             Assert.Equal(0.1, Configs.Get("double", 0.0));
             Assert.Equal(new vec3(1, 2, 3), Configs.Get("vec3", new vec3()));
@@ -81,6 +82,7 @@ namespace DrabeRen.Tests
             Assert.Equal(2, Configs.Get("kept", 0));
         }
 
+        // J2: an editor hidden at shutdown starts hidden; shown again later, it starts shown.
         [Fact]
         public void AnEditorHiddenAtShutdownStartsHidden()
         {
@@ -95,8 +97,13 @@ namespace DrabeRen.Tests
             Assert.False(EditorView3D.Instance.Visible);
             Assert.True(EditorGroups.instance.Visible);
 
+            // Shown again, it starts shown at the next init.
             EditorView3D.Instance.Visible = true;
-            Configs.Set("draberen_editor_" + EditorView3D.Instance.Name, 1);
+            EditorManager.instance.shutdown();
+            Configs.shutdown();
+            Configs.init();
+            EditorManager.instance.init();
+            Assert.True(EditorView3D.Instance.Visible);
         }
     }
 }

@@ -104,7 +104,7 @@ namespace DrabeRen.Framework.Common
             if (value is int)
                 return xml_item.getIntData();
             else if (value is bool)
-                return xml_item.getIntData();
+                return xml_item.getIntData() != 0;
             else if (value is float)
                 return xml_item.getFloatData();
             else if (value is double)

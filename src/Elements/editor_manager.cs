@@ -404,17 +404,14 @@ namespace DrabeRen.Framework.Elements
         }
 
         /// <summary>
-        /// Only hidden editors write their setting, always 0; a visible editor leaves an earlier 0
-        /// in place, and that still hides it at the next init.
+        /// Every editor writes its setting, 1 when visible and 0 when hidden, so the next init
+        /// starts it the same way.
         /// </summary>
         public void shutdown()
         {
             foreach(EditorBase editor in editors)
             {
-                if(!editor.Visible)
-                {
-                    Configs.Set(String.Format("draberen_editor_{0}", editor.Name), editor.Visible ? 1 : 0);
-                }
+                Configs.Set(String.Format("draberen_editor_{0}", editor.Name), editor.Visible ? 1 : 0);
                 editor.shutdown();
             }
         }

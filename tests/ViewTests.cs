@@ -56,7 +56,8 @@ namespace DrabeRen.Tests
         static EditorView3D Views => EditorView3D.Instance;
 
         // J9: each view keeps its hidden nodes and render settings; switching saves the outgoing
-        // view and restores the incoming one, and views and categories come back from the .proj.
+        // view and restores the incoming one (the end event names both), and views and categories
+        // come back from the .proj.
         [Fact]
         public void ViewsKeepHiddenNodesAndRenderSettingsThroughSwitchesAndAReopenedProject()
         {
@@ -75,7 +76,12 @@ namespace DrabeRen.Tests
                 Console.get().setInt("render_force_no_shadows", 1);
                 Render.get().setBackgroundColor(new vec4(0, 0, 1, 1));
 
-                Views.setView(first);
+                View3D from = null, to = null;
+                EditorView3D.ViewChangedEvent ended = (f, t) => { from = f; to = t; };
+                Views.ViewChangedEnd += ended;
+                try { Views.setView(first); }
+                finally { Views.ViewChangedEnd -= ended; }
+                Assert.Equal(new[] { plan, first.ID }, new[] { from.ID, to.ID });
                 Assert.Equal(new[] { 0, 1, 0 }, new[] { a.isEnabled(), b.isEnabled(), Console.get().getInt("render_force_no_shadows") });
                 Assert.Equal(1f, Render.get().getBackgroundColor().x);
 
@@ -96,13 +102,16 @@ namespace DrabeRen.Tests
         }
 
         // The current view is not deleted, alone or with its category; a category goes with its
-        // last view.
+        // last view; the delete event tells of a deleted view only.
         [Fact]
         public void TheCurrentViewStaysAndACategoryGoesWithItsLastView()
         {
             T3Project.Run("t3-viewdel", T3Project.Box("a", 0), () =>
             {
                 var em = EditorManager.instance;
+                int deleted = 0;
+                Action told = () => deleted++;
+                em.OnElementDeleteEvent += told;
                 View3D first = Views.CurrentView;
                 Views.addView(View3D.ViewType.Perspective, "c", "v1");
                 View3D v1 = Views.CurrentView;
@@ -121,7 +130,10 @@ namespace DrabeRen.Tests
 
                 Views.setView(first);
                 Assert.True(em.TryDelete(new Element[] { v2 }, ref msg));
+                Assert.Equal(0, deleted);
                 Assert.Equal(1, em.deleteElement(v2));
+                em.OnElementDeleteEvent -= told;
+                Assert.Equal(1, deleted);
                 Assert.Null(Views.GetCategoryByName("c"));
                 Views.moveView(first, 0);
                 Assert.Same(first, Views.getView(0));

@@ -161,23 +161,25 @@ namespace DrabeRen.Framework.Elements
         }
 
         /// <summary>
-        /// Only the first editor that claims the element deletes it, and its result is returned
-        /// straight away, so the delete event fires only when no editor claims it.
+        /// Only the first editor that claims the element deletes it, and the delete event fires
+        /// only when it did delete it.
         /// </summary>
         public int deleteElement(Element element)
         {
+            int result = 0;
             foreach(EditorBase editor in editors)
             {
                 if (editor.IsElement(element))
                 {
-                    return editor.DeleteElement(element);
+                    result = editor.DeleteElement(element);
+                    break;
                 }
             }
-            if(OnElementDeleteEvent != null)
+            if(result != 0 && OnElementDeleteEvent != null)
             {
                 OnElementDeleteEvent();
             }
-            return 0;
+            return result;
         }
 
         /// <summary>
@@ -910,11 +912,12 @@ namespace DrabeRen.Framework.Elements
                 restore_state(view);
             }
             
+            View3D prev = current;
             set_view(view);
                         
             if (ViewChangedEnd != null)
             {
-                ViewChangedEnd(current, view);
+                ViewChangedEnd(prev, view);
             }
 
             OSRender.RenderFrame();

@@ -62,7 +62,8 @@ namespace DrabeRen.Tests
         }
 
         // J13: the view's section box, turned on, fits the world bounds, puts its six face planes into
-        // every material with a clipping state and turns the state on; data nodes hide meanwhile.
+        // every material with a clipping state and turns the state on; data nodes hide meanwhile;
+        // switching to a view without the box turns it off.
         [Fact]
         public void TheViewsSectionBoxClipsMaterialsWithItsFaces()
         {
@@ -76,6 +77,12 @@ namespace DrabeRen.Tests
                 Planes(0, 0, 0, -1, 4.1f, 0, 0, 1, 0.1f, 0, -1, 0, 4.1f, 0, 1, 0, 0.1f, -1, 0, 0, 10.1f, 1, 0, 0, 0.1f);
                 Assert.Equal(0, T4Project.N("d").isEnabled());
 
+                // A view without the box turns clipping off; coming back brings the box back.
+                EditorView3D.Instance.addView(View3D.ViewType.Perspective, "", "plain");
+                Assert.Equal(new[] { 0, 1 }, new[] { Cut.getState(Cut.findState("clipping")), T4Project.N("d").isEnabled() });
+                EditorView3D.Instance.setView(view);
+                Planes(0, 0, 0, -1, 4.1f, 0, 0, 1, 0.1f, 0, -1, 0, 4.1f, 0, 1, 0, 0.1f, -1, 0, 0, 10.1f, 1, 0, 0, 0.1f);
+
                 view.Clip = false;
                 Assert.Equal(0, Cut.getState(Cut.findState("clipping")));
                 Assert.Equal(1, T4Project.N("d").isEnabled());
@@ -87,10 +94,11 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J13: a moved face moves its plane; Excute hides nodes wholly outside (getExcludeNodes also
-        // lists those partly inside), a later move shows them again; a percent places a face along
-        // the fitted box (max faces from the other end, less 0.01), out of range is ignored; clip
-        // properties move planes; the mask goes to the box's surfaces.
+        // J13: a moved face moves its plane (a face set onto the opposite one stays); Excute hides
+        // nodes wholly outside (getExcludeNodes also lists those partly inside), a later move shows
+        // them again; a percent places a face along the fitted box (max faces from the other end,
+        // less 0.01), out of range is ignored; clip properties move planes; the mask goes to the
+        // box's surfaces.
         [Fact]
         public void FacesPercentsAndPropertiesMoveThePlanesAndHideWhatIsOutside()
         {
@@ -102,6 +110,8 @@ namespace DrabeRen.Tests
             {
                 BoundData.updateWorldBoundData();
                 view.Clip = true;
+                Clip.instance.set(4, Clip.instance.getMin().x);
+                Assert.Equal(10.1f, Clip.instance.getMax().x, 4);
                 Clip.instance.set(4, 5f);
                 Planes(4, -1, 0, 0, 5);
                 Assert.Equal(new[] { "b", "c" }, Clip.instance.getExcludeNodes().Select(n => n.getName()).OrderBy(s => s));

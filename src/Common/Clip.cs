@@ -133,12 +133,12 @@ namespace DrabeRen.Framework.Common
 
                     for (int i = 0; i < SURFACE_NUM; ++i)
                     {
-                        // Each label is placed at the center of its face in mesh-local space,
-                        // because getSurfaceCenter does not apply the world transform.
+                        // Each label is placed at the center of its face, taken into world space
+                        // by the box's transform.
                         string axis = i == 0 || i == 1 ? "Z" : (i == 2 || i == 3 ? "Y" : "X");
                         vec4 color = i == 0 || i == 1 ? vec4.BLUE : (i == 2 || i == 3 ? vec4.GREEN : vec4.RED);
 
-                        dvec3 pos = getSurfaceCenter(i).getColumn3(3);
+                        dvec3 pos = (node.getWorldTransform() * getSurfaceCenter(i)).getColumn3(3);
 
                         Visualizer.get().renderMessage3D(pos, vec3.ZERO, axis, color, 1);
                     }
@@ -848,8 +848,9 @@ namespace DrabeRen.Framework.Common
                 }
 
                 // Stops at the first vertex that has not moved, so flushMesh is skipped when
-                // nothing changed.
-                if (MathLib.compare(origin, vMax)) return;
+                // nothing changed; also when it would land on a corner of the opposite face,
+                // since the corner map keeps one corner per position.
+                if (MathLib.compare(origin, vMax) || get_relevent(vMax) != null) return;
 
                 static_mesh.setVertex(i, vMax, surface, 0);
 
@@ -1091,8 +1092,8 @@ namespace DrabeRen.Framework.Common
         {
             foreach (Node node in skip_nodes)
             {
-                // Turns on every node that was hidden, without checking whether it still exists.
-                node.setEnabled(1);
+                // checkPtr is tested so that nodes deleted while they were hidden are skipped.
+                if (node.checkPtr()) node.setEnabled(1);
             }
 
             skip_nodes.Clear();

@@ -83,6 +83,8 @@ namespace DrabeRen.Framework.Elements
 			m_view_data.right = 60;
 			m_view_data.bottom = -60;
 			m_view_data.top = 60;
+			m_view_data.orpho_width = 60;
+			m_view_data.orpho_height = 60;
 			m_view_data.fov = 60;
 			m_type        = type;
 			m_clip        = false;
@@ -339,14 +341,14 @@ namespace DrabeRen.Framework.Elements
 
 		/// <summary>
 		/// Hands back fresh copies so the caller cannot change the stored sets. Setting Clip
-		/// reapplies the saved box.
+		/// reapplies the saved box, or turns clipping off for a view without it.
 		/// </summary>
 		public void restoreState(ref HashSet<int> hidden_nodes, ref HashSet<int> isolated_nodes, ref HashSet<int> hidden_els)
 		{
 			hidden_nodes = new HashSet<int>(m_hidden_nodes);
 			isolated_nodes = new HashSet<int>(m_isolated_nodes);
 			hidden_els   = new HashSet<int>(m_hidden_elements);
-			if (m_clip) Clip = m_clip;
+			Clip = m_clip;
 			restore_view();
 		}
 

@@ -87,5 +87,33 @@ namespace DrabeRen.Tests
                 Assert.Equal(new[] { "a2" }, Asms.GetAll().Select(e => e.Name));
             });
         }
+
+        // Each assembly world binds to its own root; an assembly whose node is gone (saved in long
+        // form, editable) loads editable and a lookup by node passes over it; a file that can't be
+        // copied into the project is kept where it is.
+        [Fact]
+        public void EachAssemblyKeepsItsOwnNodeAndFile()
+        {
+            string dir = Boot.Root + "t3asm3/";
+            Directory.CreateDirectory(dir + "worlds/sub");
+            foreach (string r in new[] { "r1", "r2" })
+                File.WriteAllText(dir + r + ".world", "<world version=\"1\"><node type=\"0\" name=\"" + r + "\"><data>isRoot</data></node></world>");
+            File.WriteAllText(dir + "worlds/sub/x.dgproj", "<dgproj/>");
+            const string proj = "<Project version=\"1.0\"><elements><editor name=\"assemblies\"><root id=\"93200\"/><editor>" +
+                "<assembly name=\"gone\" node_id=\"93299\" read_only=\"0\"><file>/worlds/gone.world</file></assembly></editor></editor></elements></Project>";
+            T3Project.Run("t3-asmown", T3Project.Box("floor", 0), () =>
+            {
+                Assert.False(Asms.GetAll().Single().ReadOnly);
+                Node r1 = null, r2 = null;
+                Asms.LoadAssemblyWorld(dir + "r1.world", "a1", dir + "r1.world", ref r1);
+                var a2 = Asms.LoadAssemblyWorld(dir + "r2.world", "a2", dir + "r2.world", ref r2);
+                Assert.Equal("r2", r2.getName());
+                Assert.Same(a2, Asms.GetAssemblyByLinkNodeID(r2.getID()));
+
+                var dg = Asms.AddAssemblyNode(r1, "dg", dir + "worlds/sub/x.dgproj");
+                ProjectManager.Instance.Save();
+                Assert.Equal(dir + "worlds/sub/x.dgproj", dg.File);
+            }, proj);
+        }
     }
 }

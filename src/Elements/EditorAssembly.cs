@@ -43,11 +43,14 @@ namespace DrabeRen.Framework.Elements
         }
 
         /// <summary>
-        /// After the world is added, root_node becomes the first parentless node whose data begins
-        /// with "isRoot". When no such node exists, root_node stays as the caller passed it in.
+        /// After the world is added, root_node becomes the first parentless node of that world whose
+        /// data begins with "isRoot". When no such node exists, root_node stays as the caller passed
+        /// it in.
         /// </summary>
         public ElementAssembly LoadAssemblyWorld(string world, string assemblyName, string zipFile, ref Node root_node)
         {
+            // The world's nodes are added after those already in the scene.
+            int first = Editor.get().getNumNodes();
             //:: load the zipFile.
             if (World.get().addWorld(world) == 0)
             {
@@ -58,7 +61,7 @@ namespace DrabeRen.Framework.Elements
             //:: find the root of the assembly.
             var editor = Editor.get();
 
-            for (int i = 0; i < editor.getNumNodes(); i++)
+            for (int i = first; i < editor.getNumNodes(); i++)
             {
                 var node = editor.getNode(i);
                 var pnode = node.getParent();
@@ -100,7 +103,7 @@ namespace DrabeRen.Framework.Elements
             foreach (Element element in elements)
             {
                 var asm = element as ElementAssembly;
-                if (asm.RenderNode.getID() == id)
+                if (asm.RenderNode != null && asm.RenderNode.getID() == id)
                 {
                     return asm;
                 }
@@ -191,7 +194,7 @@ namespace DrabeRen.Framework.Elements
 
                     // The file is copied into the project's worlds folder only while File still
                     // points outside it. After the first save File becomes "/worlds/x", so later
-                    // saves write only the XML.
+                    // saves write only the XML; a failed copy keeps File where it was.
                     if (File != abs_file && System.IO.File.Exists(File))
                     {
                         try
@@ -199,8 +202,10 @@ namespace DrabeRen.Framework.Elements
                             System.IO.File.Copy(File, abs_file, true);
 
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            Log.error("ElementAssembly.saveWorld: can't copy {0}\n {1}\n", File, e.Message);
+                            w_file = File;
                         }
                     }
 
@@ -218,8 +223,8 @@ namespace DrabeRen.Framework.Elements
                         xml.addChild("file_parameters", "").setData(AsmParameters);
                     }
 
-                    // From here on, File is the relative path inside the project, which
-                    // assembly_dispose and the delete check in saveWorld rely on.
+                    // From here on, File is the relative path inside the project (unless the copy
+                    // failed), which assembly_dispose and the delete check in saveWorld rely on.
                     File = w_file;
                 }
                 else

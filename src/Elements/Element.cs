@@ -82,10 +82,10 @@ namespace DrabeRen.Framework.Elements
 		{
 			lock (obj_lock)
 			{
+				if (ids.ContainsKey(m_id)) {
+					ids.Remove(m_id);
+				}
 				if (id > 0 && !ids.ContainsKey(id)) {
-					if (ids.ContainsKey(m_id)) {
-						ids.Remove(m_id);
-					}
 					m_id = id;
 				}
 				else {
@@ -141,13 +141,16 @@ namespace DrabeRen.Framework.Elements
 
 			if (Engine.isInitialized() && App.get() != null && !(App.get().isDone() == 1)) {
 				if (m_id != -1) {
-					if (ids.ContainsKey(m_id)) {
-						ids.Remove(m_id);
+					lock (obj_lock)
+					{
+						if (ids.ContainsKey(m_id)) {
+							ids.Remove(m_id);
 
-						if (Parent != null) {
-							Parent.children.Remove(this);
+							if (Parent != null) {
+								Parent.children.Remove(this);
+							}
+
 						}
-
 					}
 				}
 				m_disposed = true;
@@ -320,7 +323,8 @@ namespace DrabeRen.Framework.Elements
 
 		/// <summary>
 		/// Writes short keys and leaves out default values. "ro" is written as 0 only for editable
-		/// items. loadWorld treats a missing "ro" as read-only, so the two must stay paired.
+		/// items. loadWorld treats a missing "ro" (with no long-form "read_only") as read-only, so the
+		/// two must stay paired.
 		/// </summary>
 		public virtual void saveWorld(Xml xml)
 		{
@@ -378,7 +382,7 @@ namespace DrabeRen.Framework.Elements
 				m_checked = xml.getBoolArg("check") == 1;
 			if (xml.isArg("ro") == 1)
 				m_readonly = xml.getBoolArg("ro") == 1;
-			else
+			else if (xml.isArg("read_only") == 0)
 				m_readonly = true;
 		}
 

@@ -9,11 +9,12 @@ namespace DrabeRen.Tests
     public class SmallPartsTests
     {
         // J26: one wrapper per node id, gone when the world shuts down; Dispose drops the node's
-        // children too; Copy swaps nodes, links and cache entries between two wrappers.
+        // children too (those with a wrapper); Copy swaps nodes, links and cache entries between
+        // two wrappers.
         [Fact]
         public void NodeWrappersAreCachedPerIdAndDroppedWithTheWorld()
         {
-            T4Project.Open("t4-enode", "<node name=\"p\"><node name=\"c\"/></node><node name=\"q\"/>");
+            T4Project.Open("t4-enode", "<node name=\"p\"><node name=\"c\"/><node name=\"bare\"/></node><node name=\"q\"/>");
             Node p = T4Project.N("p"), c = T4Project.N("c"), q = T4Project.N("q");
             int qid = q.getID();
             try

@@ -59,13 +59,13 @@ namespace DrabeRen.Framework.Nodes
         /// </summary>
         public void Dispose()
         {
-            // Removes this node and, recursively, its children from the cache; every child must
-            // have a wrapper or GetENode returns null.
+            // Removes this node and, recursively, its children from the cache; a child without a
+            // wrapper is skipped.
             m_enodes.Remove(Node.getID());
             for (int i = 0; i < Node.getNumChildren(); ++i)
             {
                 ENode node = GetENode(Node.getChild(i).getID());
-                node.Dispose();
+                if (node != null) node.Dispose();
             }
         }
 

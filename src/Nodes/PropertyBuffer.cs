@@ -35,7 +35,7 @@ namespace DrabeRen.Framework.Nodes
                 string name = property.getParameterName(i);
                 // The CLR type stored for each parameter records its kind, and Restore dispatches
                 // on that type. This is why a switch is stored as a List<int> and a mask as a
-                // short: both stay distinct from a plain int.
+                // uint: both stay distinct from a plain int.
                 if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_INT)
                     parameters.Add(name, property.getParameterInt(i));
                 else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_FLOAT)
@@ -53,7 +53,7 @@ namespace DrabeRen.Framework.Nodes
                 else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_VECTOR4)
                     parameters.Add(name, property.getParameterVec4(i));
                 else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_MASK)
-                    parameters.Add(name, (short)property.getParameterMask(i));
+                    parameters.Add(name, (uint)property.getParameterMask(i));
             }
         }
 
@@ -113,9 +113,9 @@ namespace DrabeRen.Framework.Nodes
                     {
                         property.setParameterVec4(idx, (vec4)kvp.Value);
                     }
-                    else if (kvp.Value is short) //actually, mask
+                    else if (kvp.Value is uint) //actually, mask
                     {
-                        property.setParameterMask(idx, (int)(short)kvp.Value);
+                        property.setParameterMask(idx, (int)(uint)kvp.Value);
                     }
                 }
             }

@@ -106,7 +106,8 @@ namespace DrabeRen.Tests
 
         // J15: "category:group:name" (or ##) builds the tree; one part goes to the default
         // category; separators alone or a leaf on a group's path give nothing; a name is made
-        // once; found by name or caption, exact or fuzzy; an emptied group goes with its leaf.
+        // once; found by name or caption, exact or fuzzy; removing a leaf tells so, and an
+        // emptied group goes with its leaf.
         [Fact]
         public void NamesBuildTheCategoryGroupTree()
         {
@@ -134,6 +135,9 @@ namespace DrabeRen.Tests
             set.findParameter(out found, "x:sp", true);
             Assert.Same(speed, found);
 
+            set.createParameter("layer:x:slow", 1.0);
+            Assert.True(set.removeByName("layer:x:slow"));
+            Assert.True(set.containsName("layer:x:speed"));
             Assert.True(set.removeByName("layer:x:speed"));
             Assert.False(set.containsName("layer:x"));
             Assert.Equal(2, set.Total);
@@ -167,6 +171,19 @@ namespace DrabeRen.Tests
                 Assert.Null(PM.getSharedParameter(grade.ID));
             }
             finally { Close(); }
+        }
+
+        // J15: the grid's descriptor of a parameter gives the parameter's attributes and its own,
+        // the same however often the grid asks.
+        [Fact]
+        public void AParameterDescriptorGivesTheSameAttributesEachTime()
+        {
+            Parameter speed = new ParameterSet("t5").createParameter("speed", 2.0);
+            speed.Attibutes.Add(new CategoryAttribute("c"));
+            var d = new ParameterDescriptor(speed, new Attribute[] { new DescriptionAttribute("d") });
+            Assert.Equal(2, d.Attributes.Count);
+            Assert.Equal(2, d.Attributes.Count);
+            Assert.Single(speed.Attibutes);
         }
 
         public struct Pair { public float a; public int b; }

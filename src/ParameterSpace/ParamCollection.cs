@@ -162,12 +162,10 @@ namespace DrabeRen.Framework.ParameterSpace
                 else if(p is ParameterCollection)
                 {
                     ParameterCollection child = p as ParameterCollection;
-                    // A child that still has entries after the removal does not stop the loop, so
-                    // the search goes on with later siblings even though something was already
-                    // removed.
-                    if(remove_parameters(obj,child)&&child.parameters.Count==0)
+                    if(remove_parameters(obj,child))
                     {
-                        col.parameters.Remove(p);
+                        if(child.parameters.Count==0)
+                            col.parameters.Remove(p);
                         return true;
                     }
                 }
@@ -698,7 +696,7 @@ namespace DrabeRen.Framework.ParameterSpace
       }
       public override Type ComponentType
       {
-          get { return this.GetType(); }
+          get { return typeof(ParameterCollection); }
       }
       // Allow editors access to component properties
       public override object GetEditor(Type editorBaseType)
@@ -721,18 +719,19 @@ namespace DrabeRen.Framework.ParameterSpace
       }
 
       /// <summary>
-      /// Every read appends the base attributes to theProp.Attibutes, so that list grows each time
-      /// the grid asks for attributes.
+      /// The parameter's attributes followed by the descriptor's own; the parameter's list is
+      /// left as it is.
       /// </summary>
       public override AttributeCollection Attributes
       {
           get
           {
+              List<Attribute> attributes = new List<Attribute>(theProp.Attibutes);
               for(int i=0;i<base.Attributes.Count;i++)
               {
-                  theProp.Attibutes.Add(base.Attributes[i]);
+                  attributes.Add(base.Attributes[i]);
               }
-              return new AttributeCollection(theProp.Attibutes.ToArray());
+              return new AttributeCollection(attributes.ToArray());
           }
       }
       public override bool IsReadOnly

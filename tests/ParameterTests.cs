@@ -231,7 +231,8 @@ namespace DrabeRen.Tests
         // J16: a library file loads on its own thread and raises LoadCompleted; its set put on a
         // node shows in the grid and makes the node found by its parameters, with a table of
         // them; the parameters of a library that is not editable can't be removed; taking the
-        // set off the node takes it out of the grid and the queries.
+        // set off the node (by reference or by index) takes it out of the grid and the queries.
+        // A set's library is found by the set's key; a made library takes sets.
         [Fact]
         public void ALibraryLoadsOnItsThreadAndItsSetMakesNodesFound()
         {
@@ -264,6 +265,14 @@ namespace DrabeRen.Tests
                 p.removeLibrarySet(set);
                 Assert.Null(TypeDescriptor.GetProperties(p.BindObject).Find("材质", false));
                 Assert.Empty(PM.findNodes(steel));
+                p.removeLibrarySet(p.addLibrarySet(set));
+                Assert.Null(TypeDescriptor.GetProperties(p.BindObject).Find("材质", false));
+
+                Assert.Equal("beams.xml", PM.getLibraryName("beam"));
+                Assert.Null(PM.getLibraryName("column"));
+                PM.createLibrary("made.xml");
+                PM.addLibrarySet("made.xml", new ParameterSet("made"));
+                Assert.Equal("made", PM.getLibrarySet("made.xml", "made").Name);
             }
             finally { Close(); }
         }
@@ -328,7 +337,7 @@ namespace DrabeRen.Tests
         // J16: each query operator picks the nodes whose value passes it (quotes trimmed).
         [Theory]
         [InlineData("Like", "'STEEL'", "76001 76002")]
-        [InlineData("Not Like", "steel", "76002 76003")]
+        [InlineData("Not Like", "steel", "76003")]
         [InlineData("Contains", "steel", "76001")]
         [InlineData("Not Contains", "-A", "76002 76003")]
         [InlineData("In", "steel-A;iron", "76001 76003")]
@@ -356,7 +365,7 @@ namespace DrabeRen.Tests
 
         // J16: doQuery joins conditions with And or Or and gives nothing without parameters;
         // findNodes matches by caption or by name and can skip hidden nodes; findParameters
-        // matches by name.
+        // matches by name; a parameter without a value is compared as empty.
         [Fact]
         public void QueriesJoinConditionsAndMatchByCaptionOrName()
         {
@@ -378,6 +387,10 @@ namespace DrabeRen.Tests
                 var byName = new[] { Tuple.Create("属性:等级", "Equal", "1") };
                 Assert.Equal(new[] { 76001, 76003 }, PM.findNodes(byName).Select(n => n.getID()).OrderBy(i => i));
                 Assert.Equal("1", PM.findParameters(byName).Single().Value);
+
+                Shared("备注", null, 76002);
+                Assert.Equal(new[] { 76002 }, PM.findNodes(new[] { Tuple.Create("备注", "Not Like", "x") }, false, true).Select(n => n.getID()));
+                Assert.Null(PM.getSharedParameter("备注:x"));
             }
             finally { Close(); }
         }

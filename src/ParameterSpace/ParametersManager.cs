@@ -90,7 +90,7 @@ namespace DrabeRen.Framework.ParameterSpace
             }
             #endregion
             #region  判断value
-            string parameterValue = parameter.Value == null ? null : parameter.Value.ToString();
+            string parameterValue = parameter.Value == null ? "" : parameter.Value.ToString();
             string sqlvalue = condition.Item3;
 
             //过滤掉单引号
@@ -102,7 +102,7 @@ namespace DrabeRen.Framework.ParameterSpace
             if (condition.Item2 == "Like")
                 return parameterValue.ToLower().Contains(sqlvalue.ToLower());
             else if (condition.Item2 == "Not Like")
-                return !parameterValue.Contains(sqlvalue);
+                return !parameterValue.ToLower().Contains(sqlvalue.ToLower());
             else if (condition.Item2 == "Contains")
                 return parameterValue.Contains(sqlvalue);
             else if (condition.Item2 == "Not Contains")
@@ -239,7 +239,7 @@ namespace DrabeRen.Framework.ParameterSpace
         {
             foreach (var shared in shared_parameters)
             {
-                string k = shared.Value.Caption +":"+shared.Value.Value.ToString();
+                string k = shared.Value.Caption +":"+(shared.Value.Value == null ? "" : shared.Value.Value.ToString());
                 if (shared.Value.Nodes.Any(id => k == key))
                     return shared.Value;
             }
@@ -515,7 +515,8 @@ namespace DrabeRen.Framework.ParameterSpace
         /// <returns></returns>
         public string getLibraryName(string id)
         {
-            return libraries.Find( l => l.parameter_sets.ContainsKey(id)).name;
+            Library library = libraries.Find( l => l.parameter_sets.ContainsKey(id));
+            return library == null ? null : library.name;
         }
 
 

@@ -277,6 +277,29 @@ namespace DrabeRen.Tests
             finally { Close(); }
         }
 
+        // A library entry that holds its load on the loading thread until the test lets it go.
+        public class Slow : SetObject
+        {
+            public static readonly ManualResetEventSlim In = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+            public override void loadWorld(Xml xml) { In.Set(); Go.Wait(10000); base.loadWorld(xml); }
+        }
+
+        // J16: clearing while a library still loads ends the load and leaves nothing for
+        // getParameterSet to wait for.
+        [Fact]
+        public void ClearingWhileALibraryLoadsLeavesNothingToWaitFor()
+        {
+            Boot.Up();
+            string file = Boot.Root + "t5-slow.xml";
+            File.WriteAllText(file, "<parameters version=\"1.2\"><parameter_objects><parameter_object type=\"serial_object\" key=\"k\">" +
+                "<object_type_info type=\"" + typeof(Slow).FullName + "\" assembly=\"draberen.tests\"/></parameter_object></parameter_objects></parameters>");
+            Assert.Null(PM.addLibrary(file));
+            Assert.True(Slow.In.Wait(10000));
+            PM.clear();
+            Assert.True(PM.ParameterIsAsyncLoaded);
+            Assert.False(PM.isLibrary(file));
+        }
+
         // J16: a library file of another version is not added (LoadCompleted still comes).
         [Fact]
         public void ALibraryOfABadVersionIsNotAdded()

@@ -145,7 +145,10 @@ namespace DrabeRen.Framework.ParameterSpace
         {
             ArrayList parameters = new ArrayList();
             parameters.AddRange(shared_parameters.Values);
-            parameters.AddRange(library_parameters);
+            lock (_lock_library)
+            {
+                parameters.AddRange(library_parameters);
+            }
 
             return parameters;
         }
@@ -163,9 +166,12 @@ namespace DrabeRen.Framework.ParameterSpace
             get
             {
                 DataTable dt = new DataTable();
-                foreach (var col in parameter_col_captions)
+                lock (_lock_library)
                 {
-                    dt.Columns.Add(col);
+                    foreach (var col in parameter_col_captions)
+                    {
+                        dt.Columns.Add(col);
+                    }
                 }
                 return dt;
             }
@@ -287,7 +293,12 @@ namespace DrabeRen.Framework.ParameterSpace
         /// </summary>
         public void clear()
         {
-            foreach(var thread in _library_threads)
+            Thread[] threads;
+            lock (_lock_library)
+            {
+                threads = _library_threads.ToArray();
+            }
+            foreach(var thread in threads)
             {
                 if(thread.IsAlive)
                 {
@@ -298,6 +309,9 @@ namespace DrabeRen.Framework.ParameterSpace
 
             lock (_lock_library)
             {
+                // An aborted loader never takes itself off the list.
+                _library_threads.Clear();
+                ParameterIsAsyncLoaded = true;
                 ParameterLoadedCount = 0;
                 _parameter_loading_count = 0;
 
@@ -515,8 +529,11 @@ namespace DrabeRen.Framework.ParameterSpace
         /// <returns></returns>
         public string getLibraryName(string id)
         {
-            Library library = libraries.Find( l => l.parameter_sets.ContainsKey(id));
-            return library == null ? null : library.name;
+            lock (_lock_library)
+            {
+                Library library = libraries.Find( l => l.parameter_sets.ContainsKey(id));
+                return library == null ? null : library.name;
+            }
         }
 
 
@@ -527,7 +544,10 @@ namespace DrabeRen.Framework.ParameterSpace
 
         public bool isLibrary(string name)
         {
-            return libraries.Find(l => l.name == name) != null;
+            lock (_lock_library)
+            {
+                return libraries.Find(l => l.name == name) != null;
+            }
         }
 
         /// <summary>
@@ -537,7 +557,10 @@ namespace DrabeRen.Framework.ParameterSpace
         /// <returns></returns>
         public int findLibrary(string name)
         {
-            return libraries.FindIndex(l => l.name == name);
+            lock (_lock_library)
+            {
+                return libraries.FindIndex(l => l.name == name);
+            }
         }
 
         public Library getLibrary(string name)
@@ -571,10 +594,13 @@ namespace DrabeRen.Framework.ParameterSpace
 
         public void removeLibrary(string name)
         {
-            int i = findLibrary(name);
-            if (i > -1)
+            lock (_lock_library)
             {
-                libraries.RemoveAt(i);
+                int i = findLibrary(name);
+                if (i > -1)
+                {
+                    libraries.RemoveAt(i);
+                }
             }
         }
 
@@ -619,14 +645,17 @@ namespace DrabeRen.Framework.ParameterSpace
 
         public int createLibrary(string name)
         {
-            int index = findLibrary(name);
-            if (index == -1)
+            lock (_lock_library)
             {
-                Library l = new Library(name);
-                libraries.Add(l);
-                return libraries.Count - 1;
+                int index = findLibrary(name);
+                if (index == -1)
+                {
+                    Library l = new Library(name);
+                    libraries.Add(l);
+                    return libraries.Count - 1;
+                }
+                return index;
             }
-            return index;
         }
 
         public void addLibrarySet(string name, ParameterSet set)
@@ -654,11 +683,14 @@ namespace DrabeRen.Framework.ParameterSpace
             while (!ParameterIsAsyncLoaded)
                 Thread.Sleep(200);
 
-            foreach (Library l in libraries)
+            lock (_lock_library)
             {
-                if (l.parameter_sets == null) continue;
-                if (l.parameter_sets.ContainsKey(key))
-                    return l.parameter_sets[key];
+                foreach (Library l in libraries)
+                {
+                    if (l.parameter_sets == null) continue;
+                    if (l.parameter_sets.ContainsKey(key))
+                        return l.parameter_sets[key];
+                }
             }
             return null;
         }
@@ -680,12 +712,15 @@ namespace DrabeRen.Framework.ParameterSpace
 
         public SerialObject getSerialObject(string key)
         {
-            foreach (Library l in libraries)
+            lock (_lock_library)
             {
-                if (l.serial_objects == null) continue;
+                foreach (Library l in libraries)
+                {
+                    if (l.serial_objects == null) continue;
 
-                if (l.serial_objects.ContainsKey(key))
-                    return l.serial_objects[key];
+                    if (l.serial_objects.ContainsKey(key))
+                        return l.serial_objects[key];
+                }
             }
             return null;
         }
@@ -705,18 +740,21 @@ namespace DrabeRen.Framework.ParameterSpace
         }
         public void updateParameterNames()
         {
-            parameter_col_names.Clear();
-            parameter_col_captions.Clear();
-
-            var parameters = get_all_parameters();
-
-            for (int i = 0; i < parameters.Count; i++)
+            lock (_lock_library)
             {
-                NodesParameter para = parameters[i] as NodesParameter;
-                if (para == null || para.isCollection) continue;
+                parameter_col_names.Clear();
+                parameter_col_captions.Clear();
 
-                if (!parameter_col_captions.Contains(para.Caption)) parameter_col_captions.Add(para.Caption);
-                if (!parameter_col_names.Contains(para.Name)) parameter_col_names.Add(para.Name);
+                var parameters = get_all_parameters();
+
+                for (int i = 0; i < parameters.Count; i++)
+                {
+                    NodesParameter para = parameters[i] as NodesParameter;
+                    if (para == null || para.isCollection) continue;
+
+                    if (!parameter_col_captions.Contains(para.Caption)) parameter_col_captions.Add(para.Caption);
+                    if (!parameter_col_names.Contains(para.Name)) parameter_col_names.Add(para.Name);
+                }
             }
         }
         #endregion
@@ -1134,16 +1172,19 @@ namespace DrabeRen.Framework.ParameterSpace
         }
         private void async_load_library(string library)
         {
-            ParameterIsAsyncLoaded = false;
-            _parameter_loading_count = 0;
-            ParameterLoadedCount = 0;
-            Thread t = new Thread(process_library);
-            ThreadLoadData param = new ThreadLoadData();
-            param.name = library;
-            param.thread = t;
-            // Listed before it starts, so a quick load still finds itself to remove.
-            _library_threads.Add(t);
-            t.Start(param);
+            lock (_lock_library)
+            {
+                ParameterIsAsyncLoaded = false;
+                _parameter_loading_count = 0;
+                ParameterLoadedCount = 0;
+                Thread t = new Thread(process_library);
+                ThreadLoadData param = new ThreadLoadData();
+                param.name = library;
+                param.thread = t;
+                // Listed before it starts, so a quick load still finds itself to remove.
+                _library_threads.Add(t);
+                t.Start(param);
+            }
         }
         #endregion
 

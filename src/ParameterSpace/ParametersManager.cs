@@ -1004,6 +1004,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 if (xml.getArg("version") != VERSION)
                 {
                     Log.error("Loading \"{0}\" bad version.\n", Path.GetFileName(name));
+                    xml.destroyPtr();
                     return false;
                 }
 
@@ -1080,7 +1081,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 {
                     library.parameter_sets = new Dictionary<string, ParameterSet>();
                     Xml xml_sets = xml.getChild("parameter_sets");
-                    _parameter_loading_count += xml.getNumChildren();
+                    _parameter_loading_count += xml_sets.getNumChildren();
 
                     for (int i = 0; i < xml_sets.getNumChildren(); i++)
                     {

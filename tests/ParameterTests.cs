@@ -106,7 +106,8 @@ namespace DrabeRen.Tests
 
         // J15: "category:group:name" (or ##) builds the tree; one part goes to the default
         // category; separators alone or a leaf on a group's path give nothing; a name is made
-        // once; found by name or caption, exact or fuzzy; an emptied group goes with its leaf.
+        // once; found by name or caption, exact or fuzzy; removing a leaf tells so, and an
+        // emptied group goes with its leaf.
         [Fact]
         public void NamesBuildTheCategoryGroupTree()
         {
@@ -134,6 +135,9 @@ namespace DrabeRen.Tests
             set.findParameter(out found, "x:sp", true);
             Assert.Same(speed, found);
 
+            set.createParameter("layer:x:slow", 1.0);
+            Assert.True(set.removeByName("layer:x:slow"));
+            Assert.True(set.containsName("layer:x:speed"));
             Assert.True(set.removeByName("layer:x:speed"));
             Assert.False(set.containsName("layer:x"));
             Assert.Equal(2, set.Total);
@@ -167,6 +171,19 @@ namespace DrabeRen.Tests
                 Assert.Null(PM.getSharedParameter(grade.ID));
             }
             finally { Close(); }
+        }
+
+        // J15: the grid's descriptor of a parameter gives the parameter's attributes and its own,
+        // the same however often the grid asks.
+        [Fact]
+        public void AParameterDescriptorGivesTheSameAttributesEachTime()
+        {
+            Parameter speed = new ParameterSet("t5").createParameter("speed", 2.0);
+            speed.Attibutes.Add(new CategoryAttribute("c"));
+            var d = new ParameterDescriptor(speed, new Attribute[] { new DescriptionAttribute("d") });
+            Assert.Equal(2, d.Attributes.Count);
+            Assert.Equal(2, d.Attributes.Count);
+            Assert.Single(speed.Attibutes);
         }
 
         public struct Pair { public float a; public int b; }
@@ -214,7 +231,8 @@ namespace DrabeRen.Tests
         // J16: a library file loads on its own thread and raises LoadCompleted; its set put on a
         // node shows in the grid and makes the node found by its parameters, with a table of
         // them; the parameters of a library that is not editable can't be removed; taking the
-        // set off the node takes it out of the grid and the queries.
+        // set off the node (by reference or by index) takes it out of the grid and the queries.
+        // A set's library is found by the set's key; a made library takes sets.
         [Fact]
         public void ALibraryLoadsOnItsThreadAndItsSetMakesNodesFound()
         {
@@ -247,8 +265,39 @@ namespace DrabeRen.Tests
                 p.removeLibrarySet(set);
                 Assert.Null(TypeDescriptor.GetProperties(p.BindObject).Find("材质", false));
                 Assert.Empty(PM.findNodes(steel));
+                p.removeLibrarySet(p.addLibrarySet(set));
+                Assert.Null(TypeDescriptor.GetProperties(p.BindObject).Find("材质", false));
+
+                Assert.Equal("beams.xml", PM.getLibraryName("beam"));
+                Assert.Null(PM.getLibraryName("column"));
+                PM.createLibrary("made.xml");
+                PM.addLibrarySet("made.xml", new ParameterSet("made"));
+                Assert.Equal("made", PM.getLibrarySet("made.xml", "made").Name);
             }
             finally { Close(); }
+        }
+
+        // A library entry that holds its load on the loading thread until the test lets it go.
+        public class Slow : SetObject
+        {
+            public static readonly ManualResetEventSlim In = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+            public override void loadWorld(Xml xml) { In.Set(); Go.Wait(10000); base.loadWorld(xml); }
+        }
+
+        // J16: clearing while a library still loads ends the load and leaves nothing for
+        // getParameterSet to wait for.
+        [Fact]
+        public void ClearingWhileALibraryLoadsLeavesNothingToWaitFor()
+        {
+            Boot.Up();
+            string file = Boot.Root + "t5-slow.xml";
+            File.WriteAllText(file, "<parameters version=\"1.2\"><parameter_objects><parameter_object type=\"serial_object\" key=\"k\">" +
+                "<object_type_info type=\"" + typeof(Slow).FullName + "\" assembly=\"draberen.tests\"/></parameter_object></parameter_objects></parameters>");
+            Assert.Null(PM.addLibrary(file));
+            Assert.True(Slow.In.Wait(10000));
+            PM.clear();
+            Assert.True(PM.ParameterIsAsyncLoaded);
+            Assert.False(PM.isLibrary(file));
         }
 
         // J16: a library file of another version is not added (LoadCompleted still comes).
@@ -311,7 +360,7 @@ namespace DrabeRen.Tests
         // J16: each query operator picks the nodes whose value passes it (quotes trimmed).
         [Theory]
         [InlineData("Like", "'STEEL'", "76001 76002")]
-        [InlineData("Not Like", "steel", "76002 76003")]
+        [InlineData("Not Like", "steel", "76003")]
         [InlineData("Contains", "steel", "76001")]
         [InlineData("Not Contains", "-A", "76002 76003")]
         [InlineData("In", "steel-A;iron", "76001 76003")]
@@ -339,7 +388,7 @@ namespace DrabeRen.Tests
 
         // J16: doQuery joins conditions with And or Or and gives nothing without parameters;
         // findNodes matches by caption or by name and can skip hidden nodes; findParameters
-        // matches by name.
+        // matches by name; a parameter without a value is compared as empty.
         [Fact]
         public void QueriesJoinConditionsAndMatchByCaptionOrName()
         {
@@ -361,6 +410,10 @@ namespace DrabeRen.Tests
                 var byName = new[] { Tuple.Create("属性:等级", "Equal", "1") };
                 Assert.Equal(new[] { 76001, 76003 }, PM.findNodes(byName).Select(n => n.getID()).OrderBy(i => i));
                 Assert.Equal("1", PM.findParameters(byName).Single().Value);
+
+                Shared("备注", null, 76002);
+                Assert.Equal(new[] { 76002 }, PM.findNodes(new[] { Tuple.Create("备注", "Not Like", "x") }, false, true).Select(n => n.getID()));
+                Assert.Null(PM.getSharedParameter("备注:x"));
             }
             finally { Close(); }
         }

@@ -241,6 +241,12 @@ namespace DrabeRen.Tests
                 Assert.False(Directory.Exists(gone));
                 Assert.Null(PM.FindProject("t2-gone"));
 
+                // A world typed in the console replaces the project's: none is current after it.
+                DrabeRen.Console.get().run("world_load Keep");
+                DrabeRen.Console.get().flush();
+                Assert.Null(PM.Current);
+                Open("t2-keep");
+
                 PM.Close();
                 Boot.Frames(2);
                 Assert.Null(PM.Current);

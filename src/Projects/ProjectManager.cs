@@ -388,9 +388,10 @@ namespace DrabeRen.Framework.Projects
             _current = proj;
             _loading_proj = null;
 
-            if (_world_shutdown_called)
+            if (_world_shutdown_called && proj != null)
             {
-                // WorldShutdown removed this directory, so it is mounted again here.
+                // WorldShutdown removed this directory, so it is mounted again here; a world
+                // loaded without a project has none to mount.
                 __set_engine_directory(proj.Directory);
 
                 _world_shutdown_called = false;

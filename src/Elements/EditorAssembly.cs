@@ -36,10 +36,10 @@ namespace DrabeRen.Framework.Elements
         {
             // Backslashes become forward slashes so later path comparisons and the "/worlds/"
             // split work on Windows paths.
-            var olib = new ElementAssembly(node) { File = folder.Replace('\\', '/'), ParentID = RootID, Name = assemblyName };
-            elements.Add(olib);
-            olib.NeedSaveFiles = true;
-            return olib;
+            var asm = new ElementAssembly(node) { File = folder.Replace('\\', '/'), ParentID = RootID, Name = assemblyName };
+            elements.Add(asm);
+            asm.NeedSaveFiles = true;
+            return asm;
         }
 
         /// <summary>
@@ -293,32 +293,32 @@ namespace DrabeRen.Framework.Elements
                 {
                     try
                     {
-                        bool bUpdated = false;
+                        bool in_use = false;
                         //こちらで確認して、使われていないのがデリートできるファイル
                         foreach (ElementAssembly elem in elements)
                         {
                             string rFullPath = ProjectManager.Instance.Current.Directory + elem.File;
                             if (rFullPath == f.asm_file)
                             {
-                                bUpdated = true;
+                                in_use = true;
                             }
                         }
-                        if(bUpdated) continue; // このファイルはコードを使っている
+                        if(in_use) continue; // このファイルはコードを使っている
                         //配置されているコードだけ消す
                         {
                             FileSystem r_filesys = FileSystem.get();
                             for (int i = 0; i < r_filesys.getNumPackages(); ++i)
                             {
-                                string tmp = r_filesys.getPackageName(i);
+                                string package = r_filesys.getPackageName(i);
 
                                 // Both sides are normalised to single forward slashes, so that the
                                 // mounted package matching the file is unloaded before the file is
                                 // deleted.
-                                string tmp2 = tmp.Replace('\\', '/').Replace("//", "/");
-                                string tmp3 = f.asm_file.Replace('\\', '/').Replace("//", "/");
-                                if(tmp2 == tmp3)
+                                string package_path = package.Replace('\\', '/').Replace("//", "/");
+                                string file_path = f.asm_file.Replace('\\', '/').Replace("//", "/");
+                                if(package_path == file_path)
                                 {
-                                    r_filesys.removePackage(tmp);
+                                    r_filesys.removePackage(package);
                                     break;
                                 }
                             }

@@ -29,16 +29,16 @@ namespace DrabeRen.Framework.Elements
         /// </summary>
         public int GetNumElements()
         {
-            int num = 0;
+            int count = 0;
             foreach (Element element in elements)
             {
                 if (element.ParentID != RootID) continue;
-                num++;
+                count++;
 
-                if (element is GroupCategory) num += (element as GroupCategory).GroupCount;
+                if (element is GroupCategory) count += (element as GroupCategory).GroupCount;
             }
 
-            return num;
+            return count;
         }
 
         public List<string> GetCategories()
@@ -424,7 +424,7 @@ namespace DrabeRen.Framework.Elements
                         group.saveWorld(child.addChild("group"));
                     }
                 }
-                else if (element is Group && ((element as Group)).ParentID == RootID)
+                else if (element is Group && element.ParentID == RootID)
                 {
                     (element as Group).saveWorld(xml.addChild("group"));
                 }

@@ -314,9 +314,9 @@ namespace DrabeRen.Framework.Elements
 
             if (xml.isArg("num_nodes") == 1)
             {
-                int num = xml.getIntArg("num_nodes");
-                int[] node_ids = new int[num];
-                xml.getIntArrayArg("group_nodes", node_ids, num);
+                int num_nodes = xml.getIntArg("num_nodes");
+                int[] node_ids = new int[num_nodes];
+                xml.getIntArrayArg("group_nodes", node_ids, num_nodes);
 
                 // Replaces the set outright, and duplicate IDs in the file collapse. Each live
                 // node gets an editor node that points back to this group, and the bound is

@@ -369,12 +369,9 @@ namespace DrabeRen.Framework.Elements
 			xml.setVec4Arg("bg_color", m_environment.m_bg_color);
 			xml.setVec4Arg("ambient_color", m_environment.m_ambient_color);
 
-			var dmat4xml = xml.addChild("transform", "");
-			dmat4xml.setDMat4Data(m_view_data.imodelview);
-			var perprojection = xml.addChild("pers_projection", "");
-			perprojection.setMat4Data(m_view_data.projection);
-			var targetpostion = xml.addChild("target_position", "");
-			targetpostion.setDVec3Data(m_view_data.rotation_pivot);
+			xml.addChild("transform", "").setDMat4Data(m_view_data.imodelview);
+			xml.addChild("pers_projection", "").setMat4Data(m_view_data.projection);
+			xml.addChild("target_position", "").setDVec3Data(m_view_data.rotation_pivot);
 
 			// Always written. "enabled" is written only when clipping is on, so a missing flag
 			// loads as off.
@@ -388,30 +385,29 @@ namespace DrabeRen.Framework.Elements
 			clip_xml.setDMat4Data(_sectionbox.transform);
 
 			if (!string.IsNullOrEmpty(m_post_material)) {
-				var post_material = xml.addChild("post_material", "");
-				post_material.setData(m_post_material);
+				xml.addChild("post_material", "").setData(m_post_material);
 			}
 			if (m_hidden_nodes.Count > 0) {
 				var hidden_nodes = xml.addChild("hidden_nodes", "");
 				// "size" is written before the data because loadWorld sizes its buffer from it.
 				hidden_nodes.setIntArg("size", m_hidden_nodes.Count);
-				int[] arr = new int[m_hidden_nodes.Count];
-				m_hidden_nodes.CopyTo(arr);
-				hidden_nodes.setIntArrayData(arr, m_hidden_nodes.Count);
+				int[] node_ids = new int[m_hidden_nodes.Count];
+				m_hidden_nodes.CopyTo(node_ids);
+				hidden_nodes.setIntArrayData(node_ids, m_hidden_nodes.Count);
 			}
 			if (m_hidden_elements.Count > 0) {
 				var hidden_els = xml.addChild("hidden_elements", "");
 				hidden_els.setIntArg("size", m_hidden_elements.Count);
-				int[] arr = new int[m_hidden_elements.Count];
-				m_hidden_elements.CopyTo(arr);
-				hidden_els.setIntArrayData(arr, m_hidden_elements.Count);
+				int[] element_ids = new int[m_hidden_elements.Count];
+				m_hidden_elements.CopyTo(element_ids);
+				hidden_els.setIntArrayData(element_ids, m_hidden_elements.Count);
 			}
 			if (viewMode == ViewMode.ISOLATE && m_isolated_nodes.Count > 0) {
 				var isolated_nodes = xml.addChild("isolated_nodes", "");
 				isolated_nodes.setIntArg("size", m_isolated_nodes.Count);
-				int[] arr = new int[m_isolated_nodes.Count];
-				m_isolated_nodes.CopyTo(arr);
-				isolated_nodes.setIntArrayData(arr, m_isolated_nodes.Count);
+				int[] node_ids = new int[m_isolated_nodes.Count];
+				m_isolated_nodes.CopyTo(node_ids);
+				isolated_nodes.setIntArrayData(node_ids, m_isolated_nodes.Count);
 			}
 			base.saveWorld(xml);
 		}
@@ -469,26 +465,26 @@ namespace DrabeRen.Framework.Elements
 					m_post_material = xe.getData();
 					break;
 				case "hidden_nodes": {
-					int self_size = xe.getIntArg("size");
-					int[] arr   = new int[self_size];
-					xe.getIntArrayData(arr, self_size);
-					m_hidden_nodes = new HashSet<int>(arr);
+					int size = xe.getIntArg("size");
+					int[] node_ids = new int[size];
+					xe.getIntArrayData(node_ids, size);
+					m_hidden_nodes = new HashSet<int>(node_ids);
 				}
 					break;
 				case "hidden_elements": {
-					int self_size = xe.getIntArg("size");
-					int[] arr   = new int[self_size];
-					xe.getIntArrayData(arr, self_size);
-					m_hidden_elements = new HashSet<int>(arr);
+					int size = xe.getIntArg("size");
+					int[] element_ids = new int[size];
+					xe.getIntArrayData(element_ids, size);
+					m_hidden_elements = new HashSet<int>(element_ids);
 				}
 					break;
 				case "isolated_nodes":{
 					if (viewMode != ViewMode.ISOLATE)
 						break;
-					int self_size = xe.getIntArg("size");
-					int[] arr   = new int[self_size];
-					xe.getIntArrayData(arr, self_size);
-					m_isolated_nodes = new HashSet<int>(arr);
+					int size = xe.getIntArg("size");
+					int[] node_ids = new int[size];
+					xe.getIntArrayData(node_ids, size);
+					m_isolated_nodes = new HashSet<int>(node_ids);
 				}
 					break;
 

@@ -71,12 +71,12 @@ namespace DrabeRen.Framework.Elements
         void element_reset()
         {
             EditorNode.Instance.reload();
-            IEnumerable<Element> e = getAllElements();
+            IEnumerable<Element> elements = getAllElements();
 
             if(OnElementChanged != null)
             {
-                List<GroupElements> group = new List<GroupElements>() { new GroupElements(-1, e) };
-                OnElementChanged(group, State.Reset);
+                List<GroupElements> groups = new List<GroupElements>() { new GroupElements(-1, elements) };
+                OnElementChanged(groups, State.Reset);
             }
         }
 
@@ -244,18 +244,18 @@ namespace DrabeRen.Framework.Elements
         {
             foreach (EditorBase editor in editors)
             {
-                List<Element> Els = null;
+                List<Element> editor_elements = null;
                 foreach (Element element in elements)
                 {
                     if (editor.IsElement(element))
                     {
-                        if (Els == null) Els = new List<Element>();
-                        Els.Add(element);
+                        if (editor_elements == null) editor_elements = new List<Element>();
+                        editor_elements.Add(element);
                     }
                 }
-                if (Els != null && Els.Count != 0)
+                if (editor_elements != null && editor_elements.Count != 0)
                 {
-                    editor.DeleteElements(Els, refresh);
+                    editor.DeleteElements(editor_elements, refresh);
                 }         
             }
             return 1;
@@ -695,7 +695,7 @@ namespace DrabeRen.Framework.Elements
             // hidden_elements is copied before restoreState, because restoreState replaces it by
             // reference; if the restored view carries no hidden elements, this copy is merged back
             // so the previous hidden elements stay unchecked.
-            HashSet<int> set = new HashSet<int>(hidden_elements);
+            HashSet<int> prev_hidden_elements = new HashSet<int>(hidden_elements);
             // The outgoing hidden elements and nodes are turned back on first, so after the view's
             // sets are restored only the new ones get disabled.
             set_elements_enabled(true);
@@ -706,7 +706,7 @@ namespace DrabeRen.Framework.Elements
 
             // Hidden elements are kept from the previous view only when the restored view has
             // none; a view that lists its own replaces them instead of adding to them.
-            if (hidden_elements.Count == 0 && set.Count > 0) hidden_elements.UnionWith(set);
+            if (hidden_elements.Count == 0 && prev_hidden_elements.Count > 0) hidden_elements.UnionWith(prev_hidden_elements);
 
             set_elements_enabled(false);
             set_nodes_enabled(0);
@@ -1233,10 +1233,8 @@ namespace DrabeRen.Framework.Elements
                 }
             }
             hidden_nodes.ExceptWith(list);
-            // What is passed on is the set of nodes still hidden after the reset, whatever the
-            // local name says.
-            HashSet<int> visible_nodes = new HashSet<int>(hidden_nodes);
-            EditorManager.instance.SetCheckedTreeNodes(visible_nodes);
+            // What is passed on is the set of nodes still hidden after the reset.
+            EditorManager.instance.SetCheckedTreeNodes(new HashSet<int>(hidden_nodes));
         }
 
         public void updateHiddenNodes()
@@ -1290,7 +1288,7 @@ namespace DrabeRen.Framework.Elements
 
         public override int DeleteElements(IEnumerable<Element> elements, bool refresh=true, Action<Node[]> delete_func=null)
         {
-            Action<View3DCategory, Element, List<Element>> func = delegate(View3DCategory category, Element view, List<Element> list)
+            Action<View3DCategory, Element, List<Element>> remove_view = delegate(View3DCategory category, Element view, List<Element> list)
             {
                 // The current view is never removed, so a category holding it stays unless it ends
                 // up empty.
@@ -1318,22 +1316,22 @@ namespace DrabeRen.Framework.Elements
 
                     if (category.ElementCount == 0)
                     {
-                        // An empty category is passed with current as its view, so func adds no
-                        // view and only removes the category itself.
-                        func(category, current, list);
+                        // An empty category is passed with current as its view, so remove_view adds
+                        // no view and only removes the category itself.
+                        remove_view(category, current, list);
                         continue;
                     }
 
-                    List<Element> es = new List<Element>(category.Elements);
-                    foreach (Element view in es)
+                    List<Element> views = new List<Element>(category.Elements);
+                    foreach (Element view in views)
                     {
-                        func(category, view, list);
+                        remove_view(category, view, list);
                     }
                 }
                 else if (element is View3D)
                 {
                     View3DCategory category = element.Parent as View3DCategory;
-                    func(category, element, list);
+                    remove_view(category, element, list);
                 }
             }
             

@@ -159,8 +159,8 @@ namespace DrabeRen.Framework.Elements
             // read it.
             if (refresh)
             {
-                var es = new List<EditorManager.GroupElements>() { new EditorManager.GroupElements(RootID, new List<Element>() { element }) };
-                onElementChanged(es, EditorManager.State.Remove);
+                var groups = new List<EditorManager.GroupElements>() { new EditorManager.GroupElements(RootID, new List<Element>() { element }) };
+                onElementChanged(groups, EditorManager.State.Remove);
             }
 
             elements.Remove(element);
@@ -179,8 +179,8 @@ namespace DrabeRen.Framework.Elements
         {
             if (refresh)
             {
-                var es = new List<EditorManager.GroupElements>() { new EditorManager.GroupElements(RootID, elements) };
-                onElementChanged(es, EditorManager.State.Remove);
+                var groups = new List<EditorManager.GroupElements>() { new EditorManager.GroupElements(RootID, elements) };
+                onElementChanged(groups, EditorManager.State.Remove);
             }
 
             foreach (var e in elements)
@@ -197,8 +197,8 @@ namespace DrabeRen.Framework.Elements
             element.ParentID = RootID;
             elements.Add(element);
 
-            var es = new List<EditorManager.GroupElements>() { new EditorManager.GroupElements(RootID, new List<Element>() { element }) };
-            onElementChanged(es, EditorManager.State.Add);
+            var groups = new List<EditorManager.GroupElements>() { new EditorManager.GroupElements(RootID, new List<Element>() { element }) };
+            onElementChanged(groups, EditorManager.State.Add);
         }
 
         private class EditorRootElement : Element

@@ -217,14 +217,14 @@ namespace DrabeRen.Framework.Elements
 			// registered, or only the id is stored.
 			set {
 				if (m_parent_id != -1) {
-					Element e = GetElement(m_parent_id);
-					if (e != null)
-						e.children.Remove(this);
+					Element old_parent = GetElement(m_parent_id);
+					if (old_parent != null)
+						old_parent.children.Remove(this);
 				}
 				this.m_parent_id = value;
-				Element n = GetElement(value);
-				if (n != null)
-					n.children.Add(this);
+				Element new_parent = GetElement(value);
+				if (new_parent != null)
+					new_parent.children.Add(this);
 			}
 		}
 		[Category( "\t主要" ), DisplayName( "名称" )]
@@ -398,13 +398,13 @@ namespace DrabeRen.Framework.Elements
 				switch (type) {
 				case ECopyType.ALL:
 				case ECopyType.ID: {
-					int id1 = source.ID;
-					int id2 = ID;
+					int source_id = source.ID;
+					int own_id = ID;
 					source.m_id = -1;
-					m_id        = id1;
-					source.m_id = id2;
-					ids[id1]    = this;
-					ids[id2]    = source;
+					m_id        = source_id;
+					source.m_id = own_id;
+					ids[source_id] = this;
+					ids[own_id]    = source;
 				}
 					break;
 				default:

@@ -26,7 +26,7 @@ namespace DrabeRen.Framework.ParameterSpace
 
         public System.Object bindObject
         {
-            get { return (System.Object)root; }
+            get { return root; }
         }
 
         #endregion property
@@ -192,12 +192,11 @@ namespace DrabeRen.Framework.ParameterSpace
         /// <param name="obj">Object.</param>
         public bool remove(Parameter obj)
         {
-            Parameter p = obj;
             // A parameter not marked Removable is left in place and false is returned, even if it
             // is in the tree.
-            if (p.Removable)
+            if (obj.Removable)
             {
-                return this.root.Remove(p);
+                return this.root.Remove(obj);
             }
             return false;
         }
@@ -334,8 +333,7 @@ namespace DrabeRen.Framework.ParameterSpace
             // and created becomes false; the passed parameter's Name, Caption and Category have
             // still been overwritten. Adding an instance already there is not a creation either.
             created = !pcol.ContainsKey(full_name);
-            Parameter ret = pcol.Add(parameter);
-            return ret;
+            return pcol.Add(parameter);
         }
 
         /// <summary>

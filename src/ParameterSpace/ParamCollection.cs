@@ -15,10 +15,10 @@ namespace DrabeRen.Framework.ParameterSpace
     [Editor(typeof(CustomUITypeEditor), typeof(UITypeEditor)),]
     public class ParameterCollection : Parameter,ICollection,IEnumerable,ICustomTypeDescriptor
     {
-        int find_index(ParameterCollection col,Predicate<Parameter> predict)
+        int find_index(ParameterCollection col,Predicate<Parameter> predicate)
         {
             ParameterCollection dummy;
-            return find_index(col, predict, out dummy);
+            return find_index(col, predicate, out dummy);
         }
 
         /// <summary>
@@ -26,12 +26,12 @@ namespace DrabeRen.Framework.ParameterSpace
         /// one nested inside it. The index returned is relative to the collection passed back in
         /// sel, not to the root.
         /// </summary>
-        int find_index(ParameterCollection col, Predicate<Parameter> predict, out ParameterCollection sel)
+        int find_index(ParameterCollection col, Predicate<Parameter> predicate, out ParameterCollection sel)
         {
             for (int i = 0; i < col.parameters.Count; i++)
             {
                 Parameter p = col.parameters[i];
-                if(predict(p))
+                if(predicate(p))
                 {
                     sel = col;
                     return i;
@@ -40,7 +40,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 {
                     // A match anywhere in this child subtree ends the search; sel has already been
                     // set by the recursive call.
-                    int idx = find_index(p as ParameterCollection, predict,out sel);
+                    int idx = find_index(p as ParameterCollection, predicate,out sel);
                     if (idx != -1) return idx;
                 }
             }
@@ -87,7 +87,7 @@ namespace DrabeRen.Framework.ParameterSpace
         /// </summary>
         bool get_parameter(string key, ParameterCollection col, bool fuzzy, bool matchCaption, out Parameter param)
         {
-            ParameterCollection dummy;
+            ParameterCollection owner;
             int i = find_index(col,
                 (Parameter p) =>
                 {
@@ -106,10 +106,10 @@ namespace DrabeRen.Framework.ParameterSpace
                         }
                     }
                     return false;
-                },out dummy);
+                },out owner);
                 if(i!=-1)
                 {
-                    param = dummy[i];
+                    param = owner[i];
                     return true;
                 }
 
@@ -435,8 +435,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 Xml oXml=xml.addChild("objects","");
                 foreach(ParameterObject obj in objects)
                 {
-                    bool needWorld=obj.needWorld();
-                    if(needWorld)
+                    if(obj.needWorld())
                     {
                         Xml objXml=oXml.addChild("object","");
                         if(obj is ParameterSetObject)
@@ -499,8 +498,7 @@ namespace DrabeRen.Framework.ParameterSpace
                         }
                         else if(type=="serial_object")
                         {
-                            Xml typeInfo=objXml.getChild("type_info");
-                            obj=DrabeRen.Common.Helpers.Serializer.RestoreObjectClass(typeInfo) as ParameterObject;
+                            obj=DrabeRen.Common.Helpers.Serializer.RestoreObjectClass(objXml.getChild("type_info")) as ParameterObject;
                         }
                         if (obj != null)
                         {
@@ -590,13 +588,13 @@ namespace DrabeRen.Framework.ParameterSpace
         /// </summary>
         private PropertyDescriptorCollection get_properties(Attribute[] attributes)
         {
-            ArrayList al = new ArrayList();
+            ArrayList descriptors = new ArrayList();
             foreach (ParameterObject obj in objects)
             {
                 object bindObj = obj.getBindObject();
                 if (bindObj != null)
                 {
-                    al.AddRange(TypeDescriptor.GetProperties(bindObj, attributes));
+                    descriptors.AddRange(TypeDescriptor.GetProperties(bindObj, attributes));
                 }
             }
             foreach (Parameter param in parameters)
@@ -604,16 +602,15 @@ namespace DrabeRen.Framework.ParameterSpace
                 if (param.Browsable)
                 {
                     ParameterDescriptor p = new ParameterDescriptor(param, null);
-                    int idx = al.IndexOf(p);
+                    int idx = descriptors.IndexOf(p);
                     if (idx != -1)
                     {
-                        al.RemoveAt(idx);
+                        descriptors.RemoveAt(idx);
                     }
-                    al.Add(p);
+                    descriptors.Add(p);
                 }
             }
-            PropertyDescriptor[] pdArray = (PropertyDescriptor[])al.ToArray(typeof(PropertyDescriptor)) ;
-            return new PropertyDescriptorCollection(pdArray);
+            return new PropertyDescriptorCollection((PropertyDescriptor[])descriptors.ToArray(typeof(PropertyDescriptor)));
         }
 
         public PropertyDescriptorCollection GetProperties(Attribute[] attributes)

@@ -72,7 +72,7 @@ namespace DrabeRen.Framework.ParameterSpace
 
         void ParameterObject.saveState(Stream stream)
         {
-            stream.writeInt(Convert.ToInt32(id));
+            stream.writeInt(id);
         }
 
         void ParameterObject.restoreState(Stream stream)
@@ -240,18 +240,18 @@ namespace DrabeRen.Framework.ParameterSpace
                             {
                                 if (p is NodesParameter)
                                 {
-                                    NodesParameter nNp = p as NodesParameter;
+                                    NodesParameter np = p as NodesParameter;
 
                                     if (removeOrAdd)
                                     {
-                                        nNp.Nodes.Remove(id);
+                                        np.Nodes.Remove(id);
                                     }
                                     else
                                     {
-                                       nNp. Nodes.Add(id);
+                                       np. Nodes.Add(id);
                                     }
 
-                                    if ((p is SharedParameter) && nNp.Nodes.Count == 0)
+                                    if ((p is SharedParameter) && np.Nodes.Count == 0)
                                     {
                                         //remove the shared parameter when node empty
                                         ParametersManager.instance.removeSharedParameter((p as SharedParameter).ID);

@@ -431,12 +431,12 @@ namespace DrabeRen.Framework.ParameterSpace
             bool isAnd = type == "And";
             ArrayList parameters = get_all_parameters();
             List<int> outNodes = null;
-            foreach(var mcondition in conditions)
+            foreach(var condition in conditions)
             {
                 HashSet<int> tempNode = new HashSet<int>();
                 foreach (NodesParameter para in parameters)
                 {
-                    if (check_parameter(para, mcondition, true))
+                    if (check_parameter(para, condition, true))
                     {
                         foreach (int id in para.Nodes)
                         {
@@ -838,11 +838,11 @@ namespace DrabeRen.Framework.ParameterSpace
                 Xml xml = new Xml();
                 xml.parse(xml_data);
                 int id = node.getID();
-                Parameters obj = new Parameters(id, null);
-                obj.loadWorld(xml);
+                Parameters parameters = new Parameters(id, null);
+                parameters.loadWorld(xml);
 
                 //添加
-                node_parameters.Add(id, obj);
+                node_parameters.Add(id, parameters);
             }
 
             //开始做Nodes的关联
@@ -968,11 +968,11 @@ namespace DrabeRen.Framework.ParameterSpace
                     }
                 }
 
-                Xml xml_param = xml.addChild("parameter_sets", "");
+                Xml xml_sets = xml.addChild("parameter_sets", "");
 
                 foreach (ParameterSet set in library.parameter_sets.Values)
                 {
-                    Xml xml_set = xml_param.addChild("parameter_set", "");
+                    Xml xml_set = xml_sets.addChild("parameter_set", "");
                     set.saveWorld(xml_set);
 
                     int[] indexes = Enumerable.Range(0, lib_params.Count).Where(i => set.Root.Contains(lib_params[i])).ToArray();
@@ -993,13 +993,13 @@ namespace DrabeRen.Framework.ParameterSpace
         private bool load_library(string name, out Library library)
         {
             Xml xml = new Xml();
-            long _st = Timer.getTime();
+            long time = Timer.getTime();
 
             library = new Library(name);
 
             if (xml.load(name) == 1)
             {
-                List<LibraryParameter> param_objects = new List<LibraryParameter>();
+                List<LibraryParameter> lib_params = new List<LibraryParameter>();
 
                 if (xml.getArg("version") != VERSION)
                 {
@@ -1014,11 +1014,11 @@ namespace DrabeRen.Framework.ParameterSpace
                 if (xml.isChild("parameter_collection") == 1)
                 {
                     Xml xml_collection = xml.getChild("parameter_collection");
-                    Xml xml_parames = xml_collection.getChild("child_parameters");
+                    Xml xml_params = xml_collection.getChild("child_parameters");
 
-                    for (int i = 0; i < xml_parames.getNumChildren(); i++)
+                    for (int i = 0; i < xml_params.getNumChildren(); i++)
                     {
-                        Xml item = xml_parames.getChild(i);
+                        Xml item = xml_params.getChild(i);
                         LibraryParameter parameter = new LibraryParameter();
 
                         //全部设置为不可删除工具箱的参数集
@@ -1028,7 +1028,7 @@ namespace DrabeRen.Framework.ParameterSpace
                         }
                         parameter.loadWorld(item);
 
-                        param_objects.Add(parameter);
+                        lib_params.Add(parameter);
 
                     }
                 }
@@ -1050,7 +1050,7 @@ namespace DrabeRen.Framework.ParameterSpace
                                 if (xml_obj.isArg("name") == 1)
                                 {
                                     //SetObject 的名称和Key在默认情况下相等
-                                    ((SerialObject)obj).Type = xml_obj.getArg("name");
+                                    obj.Type = xml_obj.getArg("name");
                                 }
                             }
                             else
@@ -1085,34 +1085,34 @@ namespace DrabeRen.Framework.ParameterSpace
 
                     for (int i = 0; i < xml_sets.getNumChildren(); i++)
                     {
-                        Xml xml_x_param = xml_sets.getChild(i);
+                        Xml xml_set = xml_sets.getChild(i);
 
-                        if (xml_x_param.getName() == "parameter_set")
+                        if (xml_set.getName() == "parameter_set")
                         {
-                            string set_name = xml_x_param.getArg("name");
-                            ParameterSet param = new ParameterSet();
+                            string set_name = xml_set.getArg("name");
+                            ParameterSet set = new ParameterSet();
 
-                            param.loadWorld(xml_x_param);
+                            set.loadWorld(xml_set);
 
-                            if (xml_x_param.isArg("size") == 1)
+                            if (xml_set.isArg("size") == 1)
                             {
 
-                                int _size = xml_x_param.getIntArg("size");
+                                int size = xml_set.getIntArg("size");
 
-                                int[] indexes = new int[_size];
+                                int[] indexes = new int[size];
 
-                                xml_x_param.getIntArrayArg("index", indexes, _size);
+                                xml_set.getIntArrayArg("index", indexes, size);
 
                                 foreach (int idx in indexes)
                                 {
-                                    param.Root.Add(param_objects[idx]);
+                                    set.Root.Add(lib_params[idx]);
                                 }
 
                             }
 
-                            for (int j = 0; j < param.Root.ObjectCount; j++)
+                            for (int j = 0; j < set.Root.ObjectCount; j++)
                             {
-                                var obj = param.Root.GetObject(j) as ParameterSetObject;
+                                var obj = set.Root.GetObject(j) as ParameterSetObject;
                                 if (obj != null)
                                 {
                                     obj.setLibrary(library.name);
@@ -1126,7 +1126,7 @@ namespace DrabeRen.Framework.ParameterSpace
                             else
                             {
 
-                                library.parameter_sets.Add(set_name, param);
+                                library.parameter_sets.Add(set_name, set);
                             }
                         }
 
@@ -1136,10 +1136,10 @@ namespace DrabeRen.Framework.ParameterSpace
                 }
                 lock (_lock_library)
                 {
-                    library_parameters.AddRange(param_objects);
+                    library_parameters.AddRange(lib_params);
                     libraries.Add(library);
                 }
-                Log.message("Loading \"{0}\" {1}ms\n", library.name, (Timer.getTime() - _st) / 1000);
+                Log.message("Loading \"{0}\" {1}ms\n", library.name, (Timer.getTime() - time) / 1000);
             }
             xml.destroyPtr();
             return true;
@@ -1149,10 +1149,10 @@ namespace DrabeRen.Framework.ParameterSpace
         {
             ThreadLoadData thread_data = param as ThreadLoadData;
 
-            bool b;
+            bool loaded;
             Library l;
             //load the library at last while the async_load_library has finished
-            b = load_library(thread_data.name, out l);
+            loaded = load_library(thread_data.name, out l);
 
 
             lock (_lock_library)
@@ -1162,7 +1162,7 @@ namespace DrabeRen.Framework.ParameterSpace
                 {
                     ParameterIsAsyncLoaded = true;
 
-                    if (b)
+                    if (loaded)
                         updateParameterNames();
                     
                 }
@@ -1179,12 +1179,12 @@ namespace DrabeRen.Framework.ParameterSpace
                 _parameter_loading_count = 0;
                 ParameterLoadedCount = 0;
                 Thread t = new Thread(process_library);
-                ThreadLoadData param = new ThreadLoadData();
-                param.name = library;
-                param.thread = t;
+                ThreadLoadData thread_data = new ThreadLoadData();
+                thread_data.name = library;
+                thread_data.thread = t;
                 // Listed before it starts, so a quick load still finds itself to remove.
                 _library_threads.Add(t);
-                t.Start(param);
+                t.Start(thread_data);
             }
         }
         #endregion

@@ -226,11 +226,11 @@ namespace DrabeRen.Framework.ParameterSpace
             Category = stream.readString2();
             Description = stream.readString2();
             parent_field_name = stream.readString2();
-            int flags = Convert.ToInt32(stream.readUChar());
+            int flags = stream.readUChar();
             read_only = (flags & 1) != 0;
             Removable = (flags & 2) != 0;
             Browsable = (flags & 4) != 0;
-            ValueType type = (ValueType)Convert.ToInt32(stream.readUChar());
+            ValueType type = (ValueType)stream.readUChar();
             if (type == ValueType.TypeParameterValue)
             {
                 ParameterValue v = DrabeRen.Common.Helpers.Serializer.RestoreObjectClass(stream) as ParameterValue;

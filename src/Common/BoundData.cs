@@ -41,14 +41,14 @@ namespace DrabeRen.Framework.Common
         /// <summary>
         /// Descends into object nodes and extern nodes, and collects every other node as a leaf.
         /// </summary>
-        private static void do_action(Node node, IList<Node> list)
+        private static void collect_nodes(Node node, IList<Node> list)
         {
             if (node.getType() == (int)ENUM_NODE_TYPE.NODE_TYPE_OBJECT ||
                 node.isExtern() == 1)
             {
                 for (int i = 0; i < node.getNumChildren(); i++)
                 {
-                    do_action(node.getChild(i), list);
+                    collect_nodes(node.getChild(i), list);
                 }
             }
             else
@@ -87,8 +87,8 @@ namespace DrabeRen.Framework.Common
         /// </summary>
         public static void getNodesBoundData(Node[] nodes, out float radius, out dvec3 center, out dvec3 max, out dvec3 min)
         {
-            dvec3 max_p = dvec3.INF;
-            dvec3 min_p = -dvec3.INF;
+            dvec3 min_p = dvec3.INF;
+            dvec3 max_p = -dvec3.INF;
 
             List<Node> all_nodes = new List<Node>();
 
@@ -98,21 +98,21 @@ namespace DrabeRen.Framework.Common
                 {
                     continue;
                 }
-                do_action(node, all_nodes);
+                collect_nodes(node, all_nodes);
             }
 
             foreach (var node in all_nodes)
             {
-                get_node_max_min(node, ref min_p, ref max_p);
+                get_node_max_min(node, ref max_p, ref min_p);
             }
 
-            if (MathLib.compare(max_p, dvec3.INF, 0.001)) { max_p = new dvec3(-25); }
-            if (MathLib.compare(min_p, -dvec3.INF, 0.001)) { min_p = new dvec3(25); }
+            if (MathLib.compare(min_p, dvec3.INF, 0.001)) { min_p = new dvec3(-25); }
+            if (MathLib.compare(max_p, -dvec3.INF, 0.001)) { max_p = new dvec3(25); }
 
-            center = (max_p + min_p) * 0.5;
-            radius = (float)MathLib.length(min_p - center);
-            min = max_p;
-            max = min_p;
+            center = (min_p + max_p) * 0.5;
+            radius = (float)MathLib.length(max_p - center);
+            min = min_p;
+            max = max_p;
         }
         public static void updateWorldBoundData()
         {
@@ -203,9 +203,9 @@ namespace DrabeRen.Framework.Common
                 return op.getRadiusMean();
             }
 
-            float tl = node.getBoundSphere().getRadius();
+            float radius = node.getBoundSphere().getRadius();
             // Radii below 1e-6 return 1, so callers never get a zero radius.
-            return tl < 0.000001f ? 1.0f : tl;
+            return radius < 0.000001f ? 1.0f : radius;
         }
 
         public static dmat4 getNodesWorldTransform(Node[] nodes, Node node, bool pivot_center)

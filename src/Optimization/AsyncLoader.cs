@@ -29,7 +29,7 @@ namespace DrabeRen.Framework.Optimization
 				var obj = Object.cast(node);
 				obj.hasRender();
 			}
-			if (node.getType() == 4) {
+			if (node.getType() == Node.REFERENCE) {
 				// Recurses into the referenced node and its direct children.
 				Node refer = NodeReference.cast(node).getNodeReference();
 				if (refer != null) {
@@ -64,9 +64,9 @@ namespace DrabeRen.Framework.Optimization
 			// Example: 3 loaded of 12 queued gives 25. With 10 loaded and 2 queued it gives
 			// 100·(1−2/10) = 80.
 			if (loaded < queued)
-				percent = 100.0 * ((double)loaded / (double)queued);
+				percent = 100.0 * ((double)loaded / queued);
 			else
-				percent = 100.0 * (1.0 - (double)queued / (double)loaded);
+				percent = 100.0 * (1.0 - (double)queued / loaded);
 
 			if (percent >= 100)
 				_progress.hide();
@@ -85,7 +85,7 @@ namespace DrabeRen.Framework.Optimization
 			_progress.create();
 			// Kept in a field so the delegate handed to the queue stays referenced.
 			callback = new AsyncQueue.AsyncQueueCallback(mesh_loaded);
-			AsyncQueue.get().addCallback(3, callback);
+			AsyncQueue.get().addCallback(AsyncQueue.ASYNC_QUEUE_CALLBACK_MESH, callback);
 		}
 
 		void Instance_EditorNodeReloadEvent()

@@ -169,7 +169,7 @@ namespace DrabeRen.Framework.Optimization
 
         int _avg_fps = 0, _last_fps = 60;
         int _fps_total = 0;//efficient value
-        Queue<int> fps_avg = new Queue<int>();//30 frames
+        Queue<int> recent_fps = new Queue<int>();//30 frames
 
         int _fps_bad = 0;
 
@@ -313,11 +313,11 @@ namespace DrabeRen.Framework.Optimization
 
             // Matrices that differ by less than 1e-3 count as unchanged, so tiny jitter does not
             // trigger optimization.
-            var bmvq = MathLib.compare(play.getIModelview(), this.old_imodelview, 1e-3);
+            var same_modelview = MathLib.compare(play.getIModelview(), this.old_imodelview, 1e-3);
             old_imodelview = play.getIModelview();
-            var bproj = MathLib.compare(play.getProjection(), this.old_projection, 1e-3);
+            var same_projection = MathLib.compare(play.getProjection(), this.old_projection, 1e-3);
             old_projection = play.getProjection();
-            return !(bmvq && bproj);
+            return !(same_modelview && same_projection);
         }
 
         /// <summary>
@@ -362,14 +362,14 @@ namespace DrabeRen.Framework.Optimization
             // Timer values are in microseconds. For example, a 50 000 µs render gives 1/0.05 = 20
             // fps. A delta of zero would divide by zero.
             _last_fps = (int)(1.0 / ((Timer.getTime() - _render_begin_time) / 1e6));
-            fps_avg.Enqueue(_last_fps);
+            recent_fps.Enqueue(_last_fps);
             _fps_total += _last_fps;
             // The queue keeps a running sum of the last 30 values, so the average costs O(1) per
             // frame instead of re-summing.
-            if (fps_avg.Count > 30) {
-                _fps_total -= fps_avg.Dequeue();
+            if (recent_fps.Count > 30) {
+                _fps_total -= recent_fps.Dequeue();
             }
-            _avg_fps = _fps_total / fps_avg.Count;
+            _avg_fps = _fps_total / recent_fps.Count;
         }
 
         private bool __fps_need_optimize()
@@ -542,17 +542,17 @@ namespace DrabeRen.Framework.Optimization
         {
             Clear();
             nodes_clear();
-            var world = Editor.get();
-            for (int i = 0; i < world.getNumNodes(); i++) {
-                node_added(world.getNode(i));
+            var editor = Editor.get();
+            for (int i = 0; i < editor.getNumNodes(); i++) {
+                node_added(editor.getNode(i));
             }
             reset_camera();
         }
 
         private void object_added(Object obj)
         {
-            var pos = obj.getWorldBoundSphere();
-            var r = pos.getRadius();
+            var bound = obj.getWorldBoundSphere();
+            var r = bound.getRadius();
             foreach (var grp in _opt_groups) {
                 // Removal must find the same group as the add did, so it uses the same radius
                 // rule. If the bound changed after the add, the entry is not found.
@@ -592,8 +592,8 @@ namespace DrabeRen.Framework.Optimization
 
         private void object_removed(Node node)
         {
-            var pos = node.getWorldBoundSphere();
-            var r = pos.getRadius();
+            var bound = node.getWorldBoundSphere();
+            var r = bound.getRadius();
             int flat = 0;
             foreach (var grp in _opt_groups) {
                 if (r < grp.radius) {

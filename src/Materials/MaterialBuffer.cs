@@ -100,7 +100,7 @@ namespace DrabeRen.Framework.Materials
             for (int i = 0; i < material.getNumTextures(); i++)
             {
                 // Only type 0 textures are captured, stored as their image name.
-                if (material.getTextureType(i) == 0)
+                if (material.getTextureType(i) == Material.MATERIAL_TEXTURE_IMAGE)
                 {
                     textures.Add(material.getTextureName(i), material.getImageTextureName(i));
                 }

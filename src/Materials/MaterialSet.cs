@@ -154,7 +154,7 @@ namespace DrabeRen.Framework.Materials
         {
             // Must match the clone naming in ApplyTemplateMaterial: original material name,
             // underscore, timestamp hash.
-            string state_hash_code = material + "_" + hash_code;
+            string clone_name = material + "_" + hash_code;
 
             Action<bool> set_material_action = (is_restore) =>
                {
@@ -162,7 +162,7 @@ namespace DrabeRen.Framework.Materials
                    {
                        Node node = Node.getNode(id);
 
-                       AssignNode(node, state_hash_code, TEMPLATE_STATE, is_restore);
+                       AssignNode(node, clone_name, TEMPLATE_STATE, is_restore);
                    }
                };
 
@@ -172,7 +172,7 @@ namespace DrabeRen.Framework.Materials
                 return;
             }
 
-            Material mat = DrabeRen.Materials.get().findMaterial(state_hash_code);
+            Material mat = DrabeRen.Materials.get().findMaterial(clone_name);
             if (mat != null && mat.checkPtr())
             {
                 set_material_action(false);
@@ -494,7 +494,7 @@ namespace DrabeRen.Framework.Materials
                     }
                 }
             }
-            else if (node.getType() == (int)NodeType.NODE_REFERENCE)
+            else if (node.getType() == NodeType.NODE_REFERENCE)
             {
                 // Only the outermost reference sets id, so nested references still report that top
                 // node.
@@ -601,7 +601,7 @@ namespace DrabeRen.Framework.Materials
                     }
                 }
             }
-            else if (node.getType() == (int)NodeType.NODE_REFERENCE)
+            else if (node.getType() == NodeType.NODE_REFERENCE)
             {
                 NodeReference node_ref = NodeReference.cast(node);
                 assign_node_reference(node_ref.getNodeReference(), material, state, is_restore, only_base, surfaces);

@@ -64,8 +64,8 @@ namespace DrabeRen.Framework.Nodes
             m_enodes.Remove(Node.getID());
             for (int i = 0; i < Node.getNumChildren(); ++i)
             {
-                ENode node = GetENode(Node.getChild(i).getID());
-                if (node != null) node.Dispose();
+                ENode child = GetENode(Node.getChild(i).getID());
+                if (child != null) child.Dispose();
             }
         }
 
@@ -105,13 +105,13 @@ namespace DrabeRen.Framework.Nodes
             source.Node = Node;
             Node = node;
 
-            List<Element> temp = source.LinkElements;
+            List<Element> elements = source.LinkElements;
             source.LinkElements = LinkElements;
-            LinkElements = temp;
+            LinkElements = elements;
 
-            List<GroupBase> temp2 = source.GroupElements;
+            List<GroupBase> groups = source.GroupElements;
             source.GroupElements = GroupElements;
-            GroupElements = temp2;
+            GroupElements = groups;
 
             // Throws if the node id is not cached.
             ENode mynode = m_enodes[Node.getID()];

@@ -31,28 +31,28 @@ namespace DrabeRen.Framework.Nodes
 
             for (int i = 0; i < property.getNumParameters(); i++)
             {
-                int t = property.getParameterType(i);
+                int parameter_type = property.getParameterType(i);
                 string name = property.getParameterName(i);
                 // The CLR type stored for each parameter records its kind, and Restore dispatches
                 // on that type. This is why a switch is stored as a List<int> and a mask as a
                 // uint: both stay distinct from a plain int.
-                if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_INT)
+                if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_INT)
                     parameters.Add(name, property.getParameterInt(i));
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_FLOAT)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_FLOAT)
                     parameters.Add(name, property.getParameterFloat(i));
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_TOGGLE)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_TOGGLE)
                     parameters.Add(name, property.getParameterToggle(i) == 1);
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_SWITCH)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_SWITCH)
                     parameters.Add(name, new List<int> { property.getParameterSwitch(i) });
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_STRING)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_STRING)
                     parameters.Add(name, property.getParameterString(i));
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_COLOR)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_COLOR)
                     parameters.Add(name, DrabeRen.Common.Helpers.ColorHelper.GetDrawingColor(property.getParameterColor(i)));
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_VECTOR3)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_VECTOR3)
                     parameters.Add(name, property.getParameterVec3(i));
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_VECTOR4)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_VECTOR4)
                     parameters.Add(name, property.getParameterVec4(i));
-                else if (t == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_MASK)
+                else if (parameter_type == (int)ENUM_PROPERTY_PARAMETER_TYPE.PROPERTY_PARAMETER_MASK)
                     parameters.Add(name, (uint)property.getParameterMask(i));
             }
         }

@@ -256,10 +256,10 @@ namespace DrabeRen.Framework.Common
                     }
                     else
                     {
-                        bool mi = clip_bound.inside(obj_bound.getMin()) == 1;
-                        bool ma = clip_bound.inside(obj_bound.getMax()) == 1;
+                        bool min_inside = clip_bound.inside(obj_bound.getMin()) == 1;
+                        bool max_inside = clip_bound.inside(obj_bound.getMax()) == 1;
 
-                        if (!mi || !ma)
+                        if (!min_inside || !max_inside)
                         {
                             need = true;
                         }
@@ -320,13 +320,13 @@ namespace DrabeRen.Framework.Common
                         break;
                 }
 
-                dmat4 percentZ = getSurfaceCenter(surface);
+                dmat4 surface_center = getSurfaceCenter(surface);
 
                 // Uses only the translation part of the face center as a multiplier on the table
                 // point, then keeps the coordinate of the face axis.
-                float val = surface == 0 || surface == 1 ? (float)(ZpairValues[percent] * percentZ).z :
-                    (surface == 2 || surface == 3 ? (float)(YpairValues[percent] * percentZ).y :
-                    (float)(XpairValues[percent] * percentZ).x);
+                float val = surface == 0 || surface == 1 ? (float)(ZpairValues[percent] * surface_center).z :
+                    (surface == 2 || surface == 3 ? (float)(YpairValues[percent] * surface_center).y :
+                    (float)(XpairValues[percent] * surface_center).x);
 
                 switch (surface)
                 {
@@ -811,38 +811,38 @@ namespace DrabeRen.Framework.Common
         {
             // Every vertex of the surface is moved to the new coordinate on that axis, and the
             // move is passed on to every face that shares the corner.
-            vec3 vMax = vec3.ZERO;
+            vec3 moved = vec3.ZERO;
 
             for (int i = 0; i < VERTEX_NUM; ++i)
             {
                 vec3 origin = static_mesh.getVertex(i, surface, 0);
 
-                vMax = origin;
+                moved = origin;
 
                 switch (surface)
                 {
                     case 0:
-                        vMax.z = is_edit ? (vMax.z - step) : step;
+                        moved.z = is_edit ? (moved.z - step) : step;
 
                         break;
                     case 1:
-                        vMax.z = is_edit ? (vMax.z + step) : step;
+                        moved.z = is_edit ? (moved.z + step) : step;
 
                         break;
                     case 2:
-                        vMax.y = is_edit ? (vMax.y - step) : step;
+                        moved.y = is_edit ? (moved.y - step) : step;
 
                         break;
                     case 3:
-                        vMax.y = is_edit ? (vMax.y + step) : step;
+                        moved.y = is_edit ? (moved.y + step) : step;
 
                         break;
                     case 4:
-                        vMax.x = is_edit ? (vMax.x - step) : step;
+                        moved.x = is_edit ? (moved.x - step) : step;
 
                         break;
                     case 5:
-                        vMax.x = is_edit ? (vMax.x + step) : step;
+                        moved.x = is_edit ? (moved.x + step) : step;
 
                         break;
                 }
@@ -850,9 +850,9 @@ namespace DrabeRen.Framework.Common
                 // Stops at the first vertex that has not moved, so flushMesh is skipped when
                 // nothing changed; also when it would land on a corner of the opposite face,
                 // since the corner map keeps one corner per position.
-                if (MathLib.compare(origin, vMax) || get_relevent(vMax) != null) return;
+                if (MathLib.compare(origin, moved) || get_relevent(moved) != null) return;
 
-                static_mesh.setVertex(i, vMax, surface, 0);
+                static_mesh.setVertex(i, moved, surface, 0);
 
                 List<vec3> arrays = get_relevent(origin);
                 if (arrays != null)
@@ -861,11 +861,11 @@ namespace DrabeRen.Framework.Common
                     {
                         vec3 v = arrays[j];
 
-                        static_mesh.setVertex((int)v.y, vMax, (int)v.x, 0);
+                        static_mesh.setVertex((int)v.y, moved, (int)v.x, 0);
                         static_mesh.updateSurfaceBounds((int)v.x);
                     }
 
-                    replace_vertex(origin, vMax);
+                    replace_vertex(origin, moved);
                 }
             }
 
@@ -1107,12 +1107,12 @@ namespace DrabeRen.Framework.Common
             {
                 Node node = Editor.get().getNode(i);
 
-                bb(node);
+                add_exclude_nodes(node);
             }
         }
 
         //区分小单元和模型
-        private void bb(Node node)
+        private void add_exclude_nodes(Node node)
         {
             // An object whose material has no "clipping" state cannot be clipped, so it is
             // excluded.
@@ -1136,11 +1136,11 @@ namespace DrabeRen.Framework.Common
                 // Walks the referenced node and its direct children.
                 Node refer_node = NodeReference.cast(node).getNodeReference();
 
-                bb(refer_node);
+                add_exclude_nodes(refer_node);
 
                 for (int i = 0; i < refer_node.getNumChildren(); i++)
                 {
-                    bb(refer_node.getChild(i));
+                    add_exclude_nodes(refer_node.getChild(i));
                 }
             }            
         }

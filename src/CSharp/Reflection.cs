@@ -121,9 +121,7 @@ namespace DrabeRen.Framework.CSharp
 
                         world_logic = logic;
 
-                        var bool_result = Engine.get().addWorldLogic(logic) == 1;
-
-                        if (bool_result == true)
+                        if (Engine.get().addWorldLogic(logic) == 1)
                             Log.message("+++++ CSharp.Reflection load {0} success. {1} +++++\n", assembly_name, DateTime.Now);
                         else
                             Log.error("+++++ CSharp.Reflection load {0} failed. {1} +++++\n", assembly_name, DateTime.Now);

@@ -260,7 +260,7 @@ namespace DrabeRen.Framework.Modules
 			}
 			catch (Exception e)
 			{
-				Log.error("{0} \n", (object)e.Message);
+				Log.error("{0} \n", e.Message);
 			}
 			return null;
 		}

@@ -44,7 +44,6 @@ namespace DrabeRen.Framework.DataExchange
 
         void Export_known_format(string file, string callback)
         {
-            string ext = System.IO.Path.GetExtension(file);
         }
 
         public string getSupportFormatsString()

@@ -69,7 +69,6 @@ namespace DrabeRen.Framework.DataExchange
             if (Path.GetExtension(file).ToLower() != ".dgproj")
                 return null;
 
-            string rootPath = Path.GetDirectoryName(file);
             load_state = LoadState.None;
             Xml xml = new Xml();
             ParametersManager.Library parametersLibrary = null;
@@ -153,7 +152,6 @@ namespace DrabeRen.Framework.DataExchange
             Node workNode = null;
             if (Path.GetExtension(file).ToLower() != ".vs3d")
                 return null;
-            string rootPath = Path.GetDirectoryName(file).Replace('\\','/');
             // The package must be registered before findPackage can return its ID.
             ProjectManager.Instance.Current.addPackage(file, "zip");
             int package_id = FileSystem.get().findPackage(file);

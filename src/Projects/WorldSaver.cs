@@ -138,7 +138,6 @@ namespace DrabeRen.Framework.Projects
                 mtl_list.Add(lib_name);
             }
 
-            var fs = FileSystem.get();
             foreach (var world_lib in mtl_list) {
                 var lib_idx = materials.findLibrary(world_lib);
                 if (lib_idx == -1) {

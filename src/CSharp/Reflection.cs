@@ -85,18 +85,18 @@ namespace DrabeRen.Framework.CSharp
             {
                 System.Reflection.Assembly assembly = null;
 
-                using (System.IO.FileStream streamReader = new System.IO.FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (System.IO.FileStream stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
-                    using (System.IO.BinaryReader binaryReader = new System.IO.BinaryReader(streamReader))
+                    using (System.IO.BinaryReader binaryReader = new System.IO.BinaryReader(stream))
                     {
                         // Loading from a byte array leaves the file on disk unlocked, so a rebuild
                         // can overwrite it.
-                        var bytes = binaryReader.ReadBytes((int)streamReader.Length);
+                        var bytes = binaryReader.ReadBytes((int)stream.Length);
                         binaryReader.Close();
                         assembly = System.Reflection.Assembly.Load(bytes);
                     }
 
-                    streamReader.Close();
+                    stream.Close();
                 }
 
                 if (assembly != null)

@@ -48,10 +48,10 @@ namespace DrabeRen.Framework.DataExchange
 
         public string getSupportFormatsString()
         {
-            var ret = getSupportFormats();
+            var formats = getSupportFormats();
             StringBuilder all = new StringBuilder();
             all.Append("模型文件|");
-            foreach (var format in ret)
+            foreach (var format in formats)
             {
                 all.Append('*');
                 all.Append(format);

@@ -33,7 +33,7 @@ namespace DrabeRen.Framework.Logics
         public static event Action WorldShutdownEvent;
 
         // Reference fields
-        private Input frameapp;
+        private Input input;
 
         // Methods
         public override void clear()
@@ -63,7 +63,7 @@ namespace DrabeRen.Framework.Logics
             PopupMessages.pluginInit();
             AsyncLoader.instance.init();
 
-            frameapp = new Input();
+            input = new Input();
 
             if (InitEvent != null) InitEvent();
             return 1;

@@ -514,11 +514,11 @@ namespace DrabeRen.Framework.Projects
             xml.save(_current.Proj, 0);
         }
 
-        private Project __load_local_project(string file, string unique_code)
+        private Project __load_local_project(string dir, string unique_code)
         {
             // Scans one project folder; the first .world file found names the project, and a
             // folder with none is skipped.
-            string[] files = Directory.GetFiles(file);
+            string[] files = Directory.GetFiles(dir);
             foreach (var f in files)
             {
                 if (Path.GetExtension(f).ToLower() == ".world")
@@ -706,9 +706,9 @@ namespace DrabeRen.Framework.Projects
             // Find is used only to run OpenProject on the first match; an unknown id does nothing.
             _projects.Find((p) =>
             {
-                bool b = p.UniqueId == UniqueId;
-                if (b) OpenProject(p);
-                return b;
+                bool found = p.UniqueId == UniqueId;
+                if (found) OpenProject(p);
+                return found;
             });
         }
 

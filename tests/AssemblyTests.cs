@@ -14,7 +14,7 @@ namespace DrabeRen.Tests
     {
         static EditorAssembly Asms => EditorAssembly.Instance;
 
-        // J12: an assembly world joins the scene and is listed; the save copies its file into
+        // An assembly world joins the scene and is listed; the save copies its file into
         // worlds/; after a delete the next save removes its file, package and libraries.
         [Fact]
         public void AnAssemblyIsListedCopiedIntoTheProjectAndRemovedAtTheSaveAfterItsDelete()

@@ -20,7 +20,7 @@ namespace DrabeRen.Tests
 
         static Node N(string name) => T4Project.N(name);
 
-        // J14: the world bounds come from the folder, blank and displayed-physics nodes of the scene
+        // The world bounds come from the folder, blank and displayed-physics nodes of the scene
         // (children too, objects themselves not, boxes past ±3000 not); the change is announced
         // with the radius. An empty scene gives the defaults without an event.
         [Fact]
@@ -65,7 +65,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J14: a selection's centre is the middle of its nodes' centres (bounds, else position, and
+        // A selection's centre is the middle of its nodes' centres (bounds, else position, and
         // always position for displayed-physics nodes), its radius a sphere around them; a node's
         // radius is its sphere's (particles: the mean particle radius; none: 1); the pivot
         // transform keeps the node's rotation and puts it at the selection's centre.

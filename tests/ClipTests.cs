@@ -61,7 +61,7 @@ namespace DrabeRen.Tests
                 Assert.True(MathLib.compare(new vec4(v[i], v[i + 1], v[i + 2], v[i + 3]), p[first + i / 4], 1e-4), p[first + i / 4].ToString());
         }
 
-        // J13: the view's section box, turned on, fits the world bounds, puts its six face planes into
+        // The view's section box, turned on, fits the world bounds, puts its six face planes into
         // every material with a clipping state and turns the state on; data nodes hide meanwhile;
         // switching to a view without the box turns it off.
         [Fact]
@@ -94,7 +94,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J13: a moved face moves its plane (a face set onto the opposite one stays); Excute hides
+        // A moved face moves its plane (a face set onto the opposite one stays); Excute hides
         // nodes wholly outside (getExcludeNodes also lists those partly inside), a later move shows
         // them again; a percent places a face along the fitted box (max faces from the other end,
         // less 0.01), out of range is ignored; clip properties move planes; the mask goes to the

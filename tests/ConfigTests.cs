@@ -12,7 +12,7 @@ namespace DrabeRen.Tests
         // Boot starts the editor with -editor_config tests_editor.cfg.
         static string CfgFile => Engine.get().getAppPath() + "tests_editor.cfg";
 
-        // J2: values of every listed type written at shutdown come back at the next init, a bool
+        // Values of every listed type written at shutdown come back at the next init, a bool
         // as a bool.
         [Fact]
         public void SettingsOfEveryTypeComeBackAfterARestart()
@@ -82,7 +82,7 @@ namespace DrabeRen.Tests
             Assert.Equal(2, Configs.Get("kept", 0));
         }
 
-        // J2: an editor hidden at shutdown starts hidden; shown again later, it starts shown.
+        // An editor hidden at shutdown starts hidden; shown again later, it starts shown.
         [Fact]
         public void AnEditorHiddenAtShutdownStartsHidden()
         {

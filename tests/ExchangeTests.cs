@@ -50,7 +50,7 @@ namespace DrabeRen.Tests
             Assert.Equal("", root.getChild(0).getData());
         }
 
-        // J17: a .vs3d package is imported as an assembly; its nodes get the library's sets named by
+        // A .vs3d package is imported as an assembly; its nodes get the library's sets named by
         // their "Hash:" data, also when it is imported again and its library is already loaded.
         [Fact]
         public void ImportingAVs3dPackageAddsItsWorldAsAnAssemblyWithItsParameterSets()
@@ -77,7 +77,7 @@ namespace DrabeRen.Tests
             });
         }
 
-        // J17: a .dgproj file names its world and parameter library.
+        // A .dgproj file names its world and parameter library.
         [Fact]
         public void ADgprojFileAddsItsWorldAsAnAssemblyWithItsParameterSets()
         {
@@ -95,7 +95,7 @@ namespace DrabeRen.Tests
             });
         }
 
-        // J17: a package without vs3d.dgproj still adds its world; each loader reads only its own
+        // A package without vs3d.dgproj still adds its world; each loader reads only its own
         // extension; a .dgproj whose world is missing gives no node, and one without a world lets
         // its library's thread end.
         [Fact]
@@ -124,7 +124,7 @@ namespace DrabeRen.Tests
             });
         }
 
-        // J17: .mesh/.node files (any case) go through the caller's function and then into the
+        // .mesh/.node files (any case) go through the caller's function and then into the
         // editor; an unknown extension returns null without calling it, and so does a .mesh without
         // a function. The dialog filter lists every format in "all files" (excluded ones left out)
         // and each on its own.
@@ -155,7 +155,7 @@ namespace DrabeRen.Tests
             });
         }
 
-        // J18: export hands the file and callback to the handler registered for its extension (in
+        // Export hands the file and callback to the handler registered for its extension (in
         // lower case; added again, the last handler wins) and lists the format beside .step; an
         // unknown extension does nothing.
         [Fact]

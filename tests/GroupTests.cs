@@ -16,7 +16,7 @@ namespace DrabeRen.Tests
         static int[] Sorted(IEnumerable<int> ids) => ids.OrderBy(i => i).ToArray();
         static int[] Ids(params string[] names) => names.Select(T3Project.Id).ToArray();
 
-        // J11: a group holds its nodes, spans their bounds, tags them with its shared parameter,
+        // A group holds its nodes, spans their bounds, tags them with its shared parameter,
         // hides them when unchecked, and comes back from the saved project.
         [Fact]
         public void AGroupHoldsTagsAndHidesItsNodesAndComesBackFromTheProject()

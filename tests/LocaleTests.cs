@@ -5,7 +5,7 @@ namespace DrabeRen.Tests
 {
     public class LocaleTests
     {
-        // J23: tokens found in editor/resources/locales/zh.locale are translated and joined,
+        // Tokens found in editor/resources/locales/zh.locale are translated and joined,
         // others come back unchanged; the localized attributes translate through the same table.
         [Fact]
         public void TokensInTheLocaleAreTranslatedOthersKept()

@@ -20,7 +20,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J21: the .mods models (a nested model as child) and view: on project save each writes
+        // The .mods models (a nested model as child) and view: on project save each writes
         // its own XML child, children first, and on open gets it back, preLoadProject before
         // loadProject. (Their boot order is checked by StartTests; other tests clear the calls.)
         [Fact]

@@ -41,7 +41,7 @@ namespace DrabeRen.Tests
         static string Shown() =>
             string.Join(",", All.Split(',').Where(n => Object.cast(T4Project.N(n)).isEnabled(0) == 1));
 
-        // J24, default settings (the frame time): keywords go through the .proj; fast frames hide
+        // Default settings (the frame time): keywords go through the .proj; fast frames hide
         // nothing; at a low frame rate while the camera moves, tracked objects out of view or far
         // off hide (not keyworded or large ones), and come back once it rests.
         [Fact]
@@ -75,7 +75,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J24, the app's frame rate: keywords added at run time count after UpdateOptimzation; a
+        // The app's frame rate: keywords added at run time count after UpdateOptimzation; a
         // removed node is not hidden, nor one added while only keyworded nodes count; Clear shows
         // all; real-time rendering shows all and stops the optimizer until it is off.
         [Fact]
@@ -117,7 +117,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J24: a node added as the world starts (as a module adds its own) is tracked once, so Clear
+        // A node added as the world starts (as a module adds its own) is tracked once, so Clear
         // shows it again; a hidden node taken out of the optimizer shows again, and the rest come
         // back once the camera rests.
         [Fact]
@@ -159,7 +159,7 @@ namespace DrabeRen.Tests
         static ProgressGuiHelper Progress =>
             (ProgressGuiHelper)typeof(AsyncLoader).GetField("_progress", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AsyncLoader.instance);
 
-        // J25: the world's meshes are created through the queue over several frames; the progress
+        // The world's meshes are created through the queue over several frames; the progress
         // follows it, and once it is empty the project is told the world is rendered.
         [Fact]
         public void LoadingProgressFollowsTheMeshQueueUntilTheWorldIsRendered()
@@ -182,7 +182,7 @@ namespace DrabeRen.Tests
             finally { T4Project.Done("t4-async"); }
         }
 
-        // J25: when meshes are made at once the world counts as rendered as soon as it is loaded.
+        // When meshes are made at once the world counts as rendered as soon as it is loaded.
         [Fact]
         public void WithMeshesMadeAtOnceTheWorldIsRenderedOnLoad()
         {

@@ -73,7 +73,7 @@ namespace DrabeRen.Tests
             return done;
         }
 
-        // J15: parameters made on nodes (a tree, a shared one) come back through node data and
+        // Parameters made on nodes (a tree, a shared one) come back through node data and
         // the .proj, children find their parent's, the shared one counts its nodes once each.
         [Fact]
         public void NodeParametersComeBackThroughNodeDataAndTheProj()
@@ -104,7 +104,7 @@ namespace DrabeRen.Tests
             finally { Close(); }
         }
 
-        // J15: "category:group:name" (or ##) builds the tree; one part goes to the default
+        // "category:group:name" (or ##) builds the tree; one part goes to the default
         // category; separators alone or a leaf on a group's path give nothing; a name is made
         // once; found by name or caption, exact or fuzzy; removing a leaf tells so, and an
         // emptied group goes with its leaf.
@@ -143,7 +143,7 @@ namespace DrabeRen.Tests
             Assert.Equal(2, set.Total);
         }
 
-        // J15: a shared parameter counts the nodes holding it; removing it from a node (by name,
+        // A shared parameter counts the nodes holding it; removing it from a node (by name,
         // or through a child node) lets that node go, and when the last one goes (clear) the
         // manager drops it.
         [Fact]
@@ -173,7 +173,7 @@ namespace DrabeRen.Tests
             finally { Close(); }
         }
 
-        // J15: the grid's descriptor of a parameter gives the parameter's attributes and its own,
+        // The grid's descriptor of a parameter gives the parameter's attributes and its own,
         // the same however often the grid asks.
         [Fact]
         public void AParameterDescriptorGivesTheSameAttributesEachTime()
@@ -190,7 +190,7 @@ namespace DrabeRen.Tests
 
         public class Tag : ParameterIdObject { }
 
-        // J15: a set's tree, values of each kind, flags and the objects that ask for it come back
+        // A set's tree, values of each kind, flags and the objects that ask for it come back
         // from a state Stream.
         [Fact]
         public void ParameterSetRoundTripsThroughAStateStream()
@@ -228,7 +228,7 @@ namespace DrabeRen.Tests
             Assert.Equal(7, ((Tag)root.GetObject(0)).id);
         }
 
-        // J16: a library file loads on its own thread and raises LoadCompleted; its set put on a
+        // A library file loads on its own thread and raises LoadCompleted; its set put on a
         // node shows in the grid and makes the node found by its parameters, with a table of
         // them; the parameters of a library that is not editable can't be removed; taking the
         // set off the node (by reference or by index) takes it out of the grid and the queries.
@@ -284,7 +284,7 @@ namespace DrabeRen.Tests
             public override void loadWorld(Xml xml) { In.Set(); Go.Wait(10000); base.loadWorld(xml); }
         }
 
-        // J16: clearing while a library still loads ends the load and leaves nothing for
+        // Clearing while a library still loads ends the load and leaves nothing for
         // getParameterSet to wait for.
         [Fact]
         public void ClearingWhileALibraryLoadsLeavesNothingToWaitFor()
@@ -300,7 +300,7 @@ namespace DrabeRen.Tests
             Assert.False(PM.isLibrary(file));
         }
 
-        // J16: a library file of another version is not added (LoadCompleted still comes).
+        // A library file of another version is not added (LoadCompleted still comes).
         [Fact]
         public void ALibraryOfABadVersionIsNotAdded()
         {
@@ -313,7 +313,7 @@ namespace DrabeRen.Tests
             Assert.Null(PM.getParameterSet("beam"));
         }
 
-        // J16: the project save rewrites an editable library (with the changes to its sets and
+        // The project save rewrites an editable library (with the changes to its sets and
         // its library parameters) and leaves the others; the next open loads both and puts the
         // sets back on their nodes.
         [Fact]
@@ -357,7 +357,7 @@ namespace DrabeRen.Tests
             Shared("等级", "1", 76001, 76003);
         }
 
-        // J16: each query operator picks the nodes whose value passes it (quotes trimmed).
+        // Each query operator picks the nodes whose value passes it (quotes trimmed).
         [Theory]
         [InlineData("Like", "'STEEL'", "76001 76002")]
         [InlineData("Not Like", "steel", "76003")]
@@ -386,7 +386,7 @@ namespace DrabeRen.Tests
             finally { Close(); }
         }
 
-        // J16: doQuery joins conditions with And or Or and gives nothing without parameters;
+        // doQuery joins conditions with And or Or and gives nothing without parameters;
         // findNodes matches by caption or by name and can skip hidden nodes; findParameters
         // matches by name; a parameter without a value is compared as empty.
         [Fact]

@@ -44,7 +44,7 @@ namespace DrabeRen.Tests
             Boot.Frames(2);
         }
 
-        // J3: storage folders holding a .world are listed, reserved names and bare folders are not;
+        // Storage folders holding a .world are listed, reserved names and bare folders are not;
         // the path goes to path.config and the next start (a fresh domain) lists from it.
         [Fact]
         public void StorageListsProjectFoldersAndIsRestoredAtTheNextStart()
@@ -79,7 +79,7 @@ namespace DrabeRen.Tests
             finally { PM.SetStoragePath(Boot.Storage, true); }
         }
 
-        // J3: a relative path not found from the working folder is taken from the assembly folder.
+        // A relative path not found from the working folder is taken from the assembly folder.
         [Fact]
         public void RelativeStorageIsResolvedAgainstTheAssemblyFolder()
         {
@@ -103,7 +103,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J4: a new project is made from the template world in <storage>/<id>/, becomes current and
+        // A new project is made from the template world in <storage>/<id>/, becomes current and
         // is listed; an id already listed is refused.
         [Fact]
         public void CreateProjectMakesTheFolderFromTheTemplate()
@@ -125,7 +125,7 @@ namespace DrabeRen.Tests
             finally { CloseAll(); }
         }
 
-        // J5: what a project saved (views, node parameters, module data) comes back when it is
+        // What a project saved (views, node parameters, module data) comes back when it is
         // opened, with the load events in order; the .proj is read on the loader thread.
         [Fact]
         public void OpenProjectBringsBackWhatWasSaved()
@@ -168,7 +168,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J6: saving writes the world under the project name, keeps the old .proj as .proj_, lets
+        // Saving writes the world under the project name, keeps the old .proj as .proj_, lets
         // editors, modules and ProjectSave subscribers write their parts, writes the thumbnail and
         // moves outside materials, textures, meshes and node references (with the meshes inside
         // them) and unsaved meshes into the project, where a reopen finds them.
@@ -225,7 +225,7 @@ namespace DrabeRen.Tests
             }
         }
 
-        // J7: the open project can't be deleted; another one is removed from disk and the list;
+        // The open project can't be deleted; another one is removed from disk and the list;
         // closing quits the world and leaves no current project.
         [Fact]
         public void DeleteRefusesTheOpenProjectAndCloseLeavesNone()
@@ -256,7 +256,7 @@ namespace DrabeRen.Tests
             finally { CloseAll(); }
         }
 
-        // J8: export zips the project folder with progress; a .pak imports under its file name,
+        // Export zips the project folder with progress; a .pak imports under its file name,
         // an existing id asks override (replaced only on yes), other files are refused.
         [Fact]
         public void ExportedPackageImportsAsAProject()

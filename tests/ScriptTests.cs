@@ -15,7 +15,7 @@ namespace DrabeRen.Tests
 
         static WorldLogic Script() => Engine.get().world_logics.SingleOrDefault(l => l.GetType().Name == "Main");
 
-        // J22: the template CSharp folder is copied into the project; the built script's Main is
+        // The template CSharp folder is copied into the project; the built script's Main is
         // registered on project load, and its Reload runs before a reload replaces it, once: a
         // project without scripts removes it for good.
         [Fact]

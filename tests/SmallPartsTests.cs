@@ -8,7 +8,7 @@ namespace DrabeRen.Tests
 {
     public class SmallPartsTests
     {
-        // J26: one wrapper per node id, gone when the world shuts down; Dispose drops the node's
+        // One wrapper per node id, gone when the world shuts down; Dispose drops the node's
         // children too (those with a wrapper); Copy swaps nodes, links and cache entries between
         // two wrappers.
         [Fact]
@@ -43,7 +43,7 @@ namespace DrabeRen.Tests
             Assert.Null(ENode.GetENode(qid));
         }
 
-        // J26: a variable tells its listeners of every value set, the same value again included.
+        // A variable tells its listeners of every value set, the same value again included.
         [Fact]
         public void AVariableTellsEveryValueSet()
         {
@@ -57,7 +57,7 @@ namespace DrabeRen.Tests
             Assert.Equal(5, v.GetValue());
         }
 
-        // J26: a category takes elements as its children and passes its check state down to them;
+        // A category takes elements as its children and passes its check state down to them;
         // a view category shows no check box, a dummy element starts with no parent.
         [Fact]
         public void ACategoryPassesItsCheckStateToItsElements()

@@ -8,7 +8,7 @@ namespace DrabeRen.Tests
 
     public class StartTests
     {
-        // J1: the start program boots, loads the -mod_cfg modules, runs frames, takes typed
+        // The start program boots, loads the -mod_cfg modules, runs frames, takes typed
         // commands and on quit shuts down in order, writing the editor config.
         [Fact]
         public void TheProgramRunsTypedCommandsAndShutsDownOnQuit()

@@ -55,7 +55,7 @@ namespace DrabeRen.Tests
     {
         static EditorView3D Views => EditorView3D.Instance;
 
-        // J9: each view keeps its hidden nodes and render settings; switching saves the outgoing
+        // Each view keeps its hidden nodes and render settings; switching saves the outgoing
         // view and restores the incoming one (the end event names both), and views and categories
         // come back from the .proj.
         [Fact]
@@ -181,7 +181,7 @@ namespace DrabeRen.Tests
         const string AsmProj = "<Project version=\"1.0\"><elements><editor name=\"assemblies\"><root id=\"93100\"/><editor>" +
             "<assembly name=\"asm\" nid=\"93001\"><file>/worlds/asm.world</file></assembly></editor></editor></elements></Project>";
 
-        // J10: hiding disables the picked nodes and tells the tree (Update) which elements are
+        // Hiding disables the picked nodes and tells the tree (Update) which elements are
         // hidden; isolating sends the isolated tree (Reset), and resetElement ends it.
         [Fact]
         public void HideAndIsolateSwitchNodesAndTellTheElementTree()

@@ -22,15 +22,15 @@ namespace DrabeRen.Tests
             string dir = Boot.Root + "t3asm/";
             Directory.CreateDirectory(dir);
             File.WriteAllText(dir + "main.world", "<world version=\"1\"><material_library>asm.mat</material_library>" +
-                "<node type=\"0\" name=\"asm\"><data>isRoot</data>" + T3Project.Box("part", 4) + "</node></world>");
+                "<node type=\"0\" name=\"asm\"><data>isRoot</data>" + NewProject.Box("part", 4) + "</node></world>");
             File.WriteAllText(dir + "asm.mat", "<materials version=\"1\"/>");
             using (var zip = ZipFile.Open(dir + "asm.vs3d", ZipArchiveMode.Create)) zip.CreateEntryFromFile(dir + "main.world", "main.world");
-            T3Project.Run("t3-asm", T3Project.Box("floor", 0), () =>
+            NewProject.Run("t3-asm", NewProject.Box("floor", 0), () =>
             {
                 Node root = null;
                 var asm = Asms.LoadAssemblyWorld(dir + "main.world", "asm", dir + "asm.vs3d", ref root);
                 Assert.Equal("asm", root.getName());
-                Assert.Equal(root.getID(), T3Project.N("part").getParent().getID());
+                Assert.Equal(root.getID(), NewProject.N("part").getParent().getID());
                 Assert.Same(asm, Asms.GetAssemblyByLinkNodeID(root.getID()));
                 Assert.Equal(asm.ID, Asms.GetAssemblyByFile(dir + "asm.vs3d"));
                 asm.AsmLibrary = "asm.mat";
@@ -41,7 +41,7 @@ namespace DrabeRen.Tests
                 Assert.True(File.Exists(copy));
                 Assert.Equal("/worlds/asm.vs3d", asm.File);
 
-                T3Project.Reopen("t3-asm");
+                NewProject.Reopen("t3-asm");
                 asm = (EditorAssembly.ElementAssembly)Element.GetElement(Asms.GetAssemblyByFile("/worlds/asm.vs3d"));
                 Assert.Equal("asm", asm.RenderNode.getName());
                 Assert.NotEqual(-1, FileSystem.get().findPackage(copy));
@@ -67,7 +67,7 @@ namespace DrabeRen.Tests
             string dir = Boot.Root + "t3asm2/";
             Directory.CreateDirectory(dir);
             File.WriteAllText(dir + "main.world", "<world version=\"1\"><node type=\"0\" name=\"r\"><data>isRoot</data></node></world>");
-            T3Project.Run("t3-asmkeep", T3Project.Box("floor", 0), () =>
+            NewProject.Run("t3-asmkeep", NewProject.Box("floor", 0), () =>
             {
                 Node root = null;
                 var first = Asms.LoadAssemblyWorld(dir + "main.world", "a1", dir + "main.world", ref root);
@@ -101,7 +101,7 @@ namespace DrabeRen.Tests
             File.WriteAllText(dir + "worlds/sub/x.dgproj", "<dgproj/>");
             const string proj = "<Project version=\"1.0\"><elements><editor name=\"assemblies\"><root id=\"93200\"/><editor>" +
                 "<assembly name=\"gone\" node_id=\"93299\" read_only=\"0\"><file>/worlds/gone.world</file></assembly></editor></editor></elements></Project>";
-            T3Project.Run("t3-asmown", T3Project.Box("floor", 0), () =>
+            NewProject.Run("t3-asmown", NewProject.Box("floor", 0), () =>
             {
                 Assert.False(Asms.GetAll().Single().ReadOnly);
                 Node r1 = null, r2 = null;

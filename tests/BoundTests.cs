@@ -18,7 +18,7 @@ namespace DrabeRen.Tests
         static void Same(double x, double y, double z, dvec3 v) =>
             Assert.True(MathLib.compare(new dvec3(x, y, z), v, 1e-5), v.ToString());
 
-        static Node N(string name) => T4Project.N(name);
+        static Node N(string name) => HandMadeProject.N(name);
 
         // The world bounds come from the folder, blank and displayed-physics nodes of the scene
         // (children too, objects themselves not, boxes past ±3000 not); the change is announced
@@ -26,7 +26,7 @@ namespace DrabeRen.Tests
         [Fact]
         public void WorldBoundsComeFromTheScenesBoundingNodes()
         {
-            T4Project.Open("t4-bounds", World);
+            HandMadeProject.Open("t4-bounds", World);
             float told = -1;
             BoundData.WorldBoundChangedEventHandler on = r => told = r;
             BoundData.WorldBoundChangedEvent += on;
@@ -52,7 +52,7 @@ namespace DrabeRen.Tests
                 Same(-25, -25, -25, min);
 
                 told = -1;
-                T4Project.Done("t4-bounds");
+                HandMadeProject.Done("t4-bounds");
                 BoundData.updateWorldBoundData();
                 Assert.Equal(50, BoundData.WorldRadius);
                 Same(0, 0, 0, BoundData.WorldCenter);
@@ -61,7 +61,7 @@ namespace DrabeRen.Tests
             finally
             {
                 BoundData.WorldBoundChangedEvent -= on;
-                if (ProjectManager.Instance.FindProject("t4-bounds") != null) T4Project.Done("t4-bounds");
+                if (ProjectManager.Instance.FindProject("t4-bounds") != null) HandMadeProject.Done("t4-bounds");
             }
         }
 
@@ -72,7 +72,7 @@ namespace DrabeRen.Tests
         [Fact]
         public void SelectionCentreRadiusAndPivot()
         {
-            T4Project.Open("t4-centre", World);
+            HandMadeProject.Open("t4-centre", World);
             try
             {
                 Node[] sel = { N("k"), N("f") };
@@ -90,7 +90,7 @@ namespace DrabeRen.Tests
                 Same(-1, 0, 0, t.getColumn3(1));
                 Same(7, 7, 7, BoundData.getNodesWorldTransform(sel, N("turned"), false).getColumn3(3));
             }
-            finally { T4Project.Done("t4-centre"); }
+            finally { HandMadeProject.Done("t4-centre"); }
         }
     }
 }

@@ -9,8 +9,8 @@ namespace DrabeRen.Tests
 {
     using File = System.IO.File;
 
-    /// <summary>T4's scenes: a project folder made by hand (world plus files beside it), opened as the UI does.</summary>
-    internal static class T4Project
+    /// <summary>A project folder made by hand (world plus files beside it), opened as the UI does.</summary>
+    internal static class HandMadeProject
     {
         public static string Box(string name, string bounds) =>
             $"<node type=\"10\" name=\"{name}\"><bounds>{bounds}</bounds><surface name=\"s\"/></node>";
@@ -67,7 +67,7 @@ namespace DrabeRen.Tests
         [Fact]
         public void TheViewsSectionBoxClipsMaterialsWithItsFaces()
         {
-            T4Project.Open("t4-clip", World, Files);
+            HandMadeProject.Open("t4-clip", World, Files);
             try
             {
                 BoundData.updateWorldBoundData();
@@ -75,22 +75,22 @@ namespace DrabeRen.Tests
                 view.Clip = true;
                 Assert.Equal(1, Cut.getState(Cut.findState("clipping")));
                 Planes(0, 0, 0, -1, 4.1f, 0, 0, 1, 0.1f, 0, -1, 0, 4.1f, 0, 1, 0, 0.1f, -1, 0, 0, 10.1f, 1, 0, 0, 0.1f);
-                Assert.Equal(0, T4Project.N("d").isEnabled());
+                Assert.Equal(0, HandMadeProject.N("d").isEnabled());
 
                 // A view without the box turns clipping off; coming back brings the box back.
                 EditorView3D.Instance.addView(View3D.ViewType.Perspective, "", "plain");
-                Assert.Equal(new[] { 0, 1 }, new[] { Cut.getState(Cut.findState("clipping")), T4Project.N("d").isEnabled() });
+                Assert.Equal(new[] { 0, 1 }, new[] { Cut.getState(Cut.findState("clipping")), HandMadeProject.N("d").isEnabled() });
                 EditorView3D.Instance.setView(view);
                 Planes(0, 0, 0, -1, 4.1f, 0, 0, 1, 0.1f, 0, -1, 0, 4.1f, 0, 1, 0, 0.1f, -1, 0, 0, 10.1f, 1, 0, 0, 0.1f);
 
                 view.Clip = false;
                 Assert.Equal(0, Cut.getState(Cut.findState("clipping")));
-                Assert.Equal(1, T4Project.N("d").isEnabled());
+                Assert.Equal(1, HandMadeProject.N("d").isEnabled());
             }
             finally
             {
                 Clip.instance.setEnabled(false);
-                T4Project.Done("t4-clip");
+                HandMadeProject.Done("t4-clip");
             }
         }
 
@@ -102,9 +102,9 @@ namespace DrabeRen.Tests
         [Fact]
         public void FacesPercentsAndPropertiesMoveThePlanesAndHideWhatIsOutside()
         {
-            T4Project.Open("t4-clip-rules", World + T4Project.Box("a", "1 1 1 2 2 2") + T4Project.Box("b", "7 1 1 8 2 2") +
-                T4Project.Box("c", "4 1 1 6 2 2"), Files);
-            Node a = T4Project.N("a"), b = T4Project.N("b");
+            HandMadeProject.Open("t4-clip-rules", World + HandMadeProject.Box("a", "1 1 1 2 2 2") + HandMadeProject.Box("b", "7 1 1 8 2 2") +
+                HandMadeProject.Box("c", "4 1 1 6 2 2"), Files);
+            Node a = HandMadeProject.N("a"), b = HandMadeProject.N("b");
             View3D view = EditorView3D.Instance.CurrentView;
             try
             {
@@ -116,7 +116,7 @@ namespace DrabeRen.Tests
                 Planes(4, -1, 0, 0, 5);
                 Assert.Equal(new[] { "b", "c" }, Clip.instance.getExcludeNodes().Select(n => n.getName()).OrderBy(s => s));
                 Clip.instance.Excute();
-                Assert.Equal(new[] { 1, 0, 1 }, new[] { a.isEnabled(), b.isEnabled(), T4Project.N("c").isEnabled() });
+                Assert.Equal(new[] { 1, 0, 1 }, new[] { a.isEnabled(), b.isEnabled(), HandMadeProject.N("c").isEnabled() });
 
                 Clip.instance.setByPercent(0, 25);
                 Planes(0, 0, 0, -1, 1.49f);
@@ -142,7 +142,7 @@ namespace DrabeRen.Tests
             {
                 Clip.instance.setMask(0x10110100);
                 Clip.instance.setEnabled(false);
-                T4Project.Done("t4-clip-rules");
+                HandMadeProject.Done("t4-clip-rules");
             }
         }
     }

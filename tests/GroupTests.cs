@@ -10,21 +10,21 @@ namespace DrabeRen.Tests
     public class GroupTests
     {
         static EditorGroups Groups => EditorGroups.instance;
-        static readonly string Abc = T3Project.Box("a", 0) + T3Project.Box("b", 4) + T3Project.Box("c", 9);
+        static readonly string Abc = NewProject.Box("a", 0) + NewProject.Box("b", 4) + NewProject.Box("c", 9);
         static SharedParameter Tag(string key) => ParametersManager.instance.getSharedParameter(key);
         static int[] On(params int[] ids) => ids.Select(i => Node.getNode(i).isEnabled()).ToArray();
         static int[] Sorted(IEnumerable<int> ids) => ids.OrderBy(i => i).ToArray();
-        static int[] Ids(params string[] names) => names.Select(T3Project.Id).ToArray();
+        static int[] Ids(params string[] names) => names.Select(NewProject.Id).ToArray();
 
         // A group holds its nodes, spans their bounds, tags them with its shared parameter,
         // hides them when unchecked, and comes back from the saved project.
         [Fact]
         public void AGroupHoldsTagsAndHidesItsNodesAndComesBackFromTheProject()
         {
-            T3Project.Run("t3-groups", Abc, () =>
+            NewProject.Run("t3-groups", Abc, () =>
             {
                 int[] ab = Ids("a", "b");
-                int c = T3Project.Id("c");
+                int c = NewProject.Id("c");
                 foreach (int id in ab) ParametersManager.instance.createParameters(Node.getNode(id));
                 GroupCategory floors = Groups.AddCategory("floors");
                 Group g = Groups.AddGroup("f1", ab, floors.ID);
@@ -36,7 +36,7 @@ namespace DrabeRen.Tests
                 Assert.Equal(new[] { 0, 0, 1 }, On(ab[0], ab[1], c));
 
                 ProjectManager.Instance.Save();
-                T3Project.Reopen("t3-groups");
+                NewProject.Reopen("t3-groups");
                 g = Groups.GetGroupCategoryByName("floors").GetGroupByName("f1");
                 Assert.Equal(ab, Sorted(g.nodeList));
                 Assert.False(g.CheckState);
@@ -52,9 +52,9 @@ namespace DrabeRen.Tests
         [Fact]
         public void AGroupNameAddedAgainInItsPlaceGivesTheSameGroup()
         {
-            T3Project.Run("t3-groupnames", Abc, () =>
+            NewProject.Run("t3-groupnames", Abc, () =>
             {
-                int a = T3Project.Id("a"), b = T3Project.Id("b");
+                int a = NewProject.Id("a"), b = NewProject.Id("b");
                 GroupCategory x = Groups.AddCategory("x"), y = Groups.AddCategory("y");
                 Assert.Same(x, Groups.AddCategory("x"));
                 Group g = Groups.AddGroup("g", a, x.ID);
@@ -74,7 +74,7 @@ namespace DrabeRen.Tests
 
                 Groups.AddGroup("empty", new int[0]);
                 ProjectManager.Instance.Save();
-                T3Project.Reopen("t3-groupnames");
+                NewProject.Reopen("t3-groupnames");
                 Assert.Equal(new[] { "empty0", "g2", "g2" }, Groups.GroupElements.OfType<Group>()
                     .Where(e => e.ParentID == Groups.GetRootID()).Select(e => e.Name + e.nodeList.Count).OrderBy(n => n));
             });
@@ -85,9 +85,9 @@ namespace DrabeRen.Tests
         [Fact]
         public void SelectingAGroupGivesItsNodesAndUncheckedGroupsHideNewNodes()
         {
-            T3Project.Run("t3-groupsel", Abc, () =>
+            NewProject.Run("t3-groupsel", Abc, () =>
             {
-                int a = T3Project.Id("a"), b = T3Project.Id("b"), c = T3Project.Id("c");
+                int a = NewProject.Id("a"), b = NewProject.Id("b"), c = NewProject.Id("c");
                 GroupCategory cat = Groups.AddCategory("sel");
                 Group g1 = Groups.AddGroup("g1", new[] { a, b }, cat.ID), g2 = Groups.AddGroup("g2", c, cat.ID);
                 Assert.Equal(new[] { a, b }, Sorted(Groups.SetGroupSelected(new[] { b })));
@@ -108,9 +108,9 @@ namespace DrabeRen.Tests
         [Fact]
         public void DeletedGroupsShowAndUntagTheirNodesAndEmptyCategoriesGo()
         {
-            T3Project.Run("t3-groupdel", Abc, () =>
+            NewProject.Run("t3-groupdel", Abc, () =>
             {
-                int a = T3Project.Id("a"), b = T3Project.Id("b");
+                int a = NewProject.Id("a"), b = NewProject.Id("b");
                 foreach (int id in new[] { a, b }) ParametersManager.instance.createParameters(Node.getNode(id));
                 GroupCategory c1 = Groups.AddCategory("c1"), c2 = Groups.AddCategory("c2");
                 Group g1 = Groups.AddGroup("g1", a, c1.ID), g2 = Groups.AddGroup("g2", b, c2.ID);

@@ -16,8 +16,8 @@ namespace DrabeRen.Tests
         // Camera at the origin looking down -z: "near" is in view and close, "back" behind it,
         // "far" in view but far off, "big" is too large to be tracked.
         const string All = "near,back,skip_back,far,big";
-        static readonly string World = T4Project.Box("near", "-0.5 -0.5 -1 0.5 0.5 0") + T4Project.Box("back", "-0.5 -0.5 4.5 0.5 0.5 5.5") +
-            T4Project.Box("skip_back", "-0.5 -0.5 4.5 0.5 0.5 5.5") + T4Project.Box("far", "-0.5 -0.5 -100.5 0.5 0.5 -99.5") + T4Project.Box("big", "-5 -5 5 5 5 15");
+        static readonly string World = HandMadeProject.Box("near", "-0.5 -0.5 -1 0.5 0.5 0") + HandMadeProject.Box("back", "-0.5 -0.5 4.5 0.5 0.5 5.5") +
+            HandMadeProject.Box("skip_back", "-0.5 -0.5 4.5 0.5 0.5 5.5") + HandMadeProject.Box("far", "-0.5 -0.5 -100.5 0.5 0.5 -99.5") + HandMadeProject.Box("big", "-5 -5 5 5 5 15");
 
         static FPSOptimizer Opt => FPSOptimizer.Instance;
 
@@ -39,7 +39,7 @@ namespace DrabeRen.Tests
         }
 
         static string Shown() =>
-            string.Join(",", All.Split(',').Where(n => Object.cast(T4Project.N(n)).isEnabled(0) == 1));
+            string.Join(",", All.Split(',').Where(n => Object.cast(HandMadeProject.N(n)).isEnabled(0) == 1));
 
         // Default settings (the frame time): keywords go through the .proj; fast frames hide
         // nothing; at a low frame rate while the camera moves, tracked objects out of view or far
@@ -48,13 +48,13 @@ namespace DrabeRen.Tests
         public void OutOfViewObjectsHideWhileTheCameraMovesSlowlyAndComeBack()
         {
             OSRender.RTR = false;
-            T4Project.Open("t4-fps", World);
+            HandMadeProject.Open("t4-fps", World);
             try
             {
                 Opt.AddKeywords("project", "skip");
                 ProjectManager.Instance.Save();
                 ProjectManager.Instance.Close();
-                T4Project.Reopen("t4-fps");
+                HandMadeProject.Reopen("t4-fps");
                 Assert.Equal(new[] { "skip" }, Opt.ProjectKeywords);
 
                 Boot.Frames(2);
@@ -71,7 +71,7 @@ namespace DrabeRen.Tests
             finally
             {
                 PlayerHelper.getPlayer().setWorldTransform(dmat4.IDENTITY);
-                T4Project.Done("t4-fps");
+                HandMadeProject.Done("t4-fps");
             }
         }
 
@@ -82,16 +82,16 @@ namespace DrabeRen.Tests
         public void RemovedNodesRealTimeRenderingAndClearStopTheHiding()
         {
             OSRender.RTR = false;
-            T4Project.Open("t4-fps-rules", World);
+            HandMadeProject.Open("t4-fps-rules", World);
             try
             {
                 Opt.UseAppFps = true;
                 Opt.UpdateOptimzation();
                 Opt.AddKeywords("project", "skip");
                 Opt.UpdateOptimzation();
-                Opt.RemoveNode(T4Project.N("back"));
+                Opt.RemoveNode(HandMadeProject.N("back"));
                 Opt.ExcludeOrUseOnlyNodesWithKeywords = false;
-                Opt.AddNode(T4Project.N("back"));
+                Opt.AddNode(HandMadeProject.N("back"));
                 Move(0.5f, 3, 150);
                 Assert.Equal("near,back,skip_back,big", Shown());
                 Opt.Clear();
@@ -113,7 +113,7 @@ namespace DrabeRen.Tests
                 Opt.UseAppFps = false;
                 Opt.ExcludeOrUseOnlyNodesWithKeywords = true;
                 PlayerHelper.getPlayer().setWorldTransform(dmat4.IDENTITY);
-                T4Project.Done("t4-fps-rules");
+                HandMadeProject.Done("t4-fps-rules");
             }
         }
 
@@ -124,26 +124,26 @@ namespace DrabeRen.Tests
         public void NodesAddedAtLoadAreTrackedOnceAndRemovingAHiddenNodeKeepsTheRestore()
         {
             string extra = Boot.Root + "t4-extra.world";
-            System.IO.File.WriteAllText(extra, "<world version=\"1\">" + T4Project.Box("extra", "-0.5 -0.5 6.5 0.5 0.5 7.5") + "</world>");
+            System.IO.File.WriteAllText(extra, "<world version=\"1\">" + HandMadeProject.Box("extra", "-0.5 -0.5 6.5 0.5 0.5 7.5") + "</world>");
             Action add = () => DrabeRen.World.get().addWorld(extra);
             OSRender.RTR = false;
-            T4Project.Open("t4-fps-once", World);
+            HandMadeProject.Open("t4-fps-once", World);
             try
             {
                 ProjectManager.Instance.Save();
                 ProjectManager.Instance.Close();
                 VIS3DEditorLogic.WorldInitEvent += add;
-                try { T4Project.Reopen("t4-fps-once"); }
+                try { HandMadeProject.Reopen("t4-fps-once"); }
                 finally { VIS3DEditorLogic.WorldInitEvent -= add; }
                 Boot.Frames(2);
                 Move(0.5f, 5, 150);
-                Assert.Equal(0, Object.cast(T4Project.N("extra")).isEnabled(0));
+                Assert.Equal(0, Object.cast(HandMadeProject.N("extra")).isEnabled(0));
                 Opt.Clear();
-                Assert.Equal(1, Object.cast(T4Project.N("extra")).isEnabled(0));
+                Assert.Equal(1, Object.cast(HandMadeProject.N("extra")).isEnabled(0));
 
                 Move(0.6f, 5, 150);
                 Assert.Equal("near,big", Shown());
-                Opt.RemoveNode(T4Project.N("back"));
+                Opt.RemoveNode(HandMadeProject.N("back"));
                 Assert.Equal("near,back,big", Shown());
                 for (int i = 0; i < 300 && Shown() != All; i++) { Boot.Frames(); Thread.Sleep(10); }
                 Assert.Equal(All, Shown());
@@ -152,7 +152,7 @@ namespace DrabeRen.Tests
             finally
             {
                 PlayerHelper.getPlayer().setWorldTransform(dmat4.IDENTITY);
-                T4Project.Done("t4-fps-once");
+                HandMadeProject.Done("t4-fps-once");
             }
         }
 
@@ -166,7 +166,7 @@ namespace DrabeRen.Tests
         {
             Boot.Frames();
             string meshes = string.Concat(Enumerable.Range(1, 5).Select(i => "<node type=\"10\" name=\"m" + i + "\" mesh=\"m.mesh\"/>"));
-            T4Project.Open("t4-async", meshes, "m.mesh", "<mesh><surface name=\"s\"><vertices>0 0 0</vertices></surface></mesh>");
+            HandMadeProject.Open("t4-async", meshes, "m.mesh", "<mesh><surface name=\"s\"><vertices>0 0 0</vertices></surface></mesh>");
             try
             {
                 Assert.False(ProjectManager.Instance.IsWorldAllRendered);
@@ -179,7 +179,7 @@ namespace DrabeRen.Tests
                 Assert.Equal(100, Progress.Progress);
                 Assert.False(Progress.Visible);
             }
-            finally { T4Project.Done("t4-async"); }
+            finally { HandMadeProject.Done("t4-async"); }
         }
 
         // When meshes are made at once the world counts as rendered as soon as it is loaded.
@@ -189,13 +189,13 @@ namespace DrabeRen.Tests
             Console.get().setInt("render_manager_create_meshes", 1);
             try
             {
-                T4Project.Open("t4-sync", World);
+                HandMadeProject.Open("t4-sync", World);
                 Assert.True(ProjectManager.Instance.IsWorldAllRendered);
             }
             finally
             {
                 Console.get().setInt("render_manager_create_meshes", 0);
-                T4Project.Done("t4-sync");
+                HandMadeProject.Done("t4-sync");
             }
         }
     }

@@ -14,8 +14,8 @@ namespace DrabeRen.Tests
         [Fact]
         public void NodeWrappersAreCachedPerIdAndDroppedWithTheWorld()
         {
-            T4Project.Open("t4-enode", "<node name=\"p\"><node name=\"c\"/><node name=\"bare\"/></node><node name=\"q\"/>");
-            Node p = T4Project.N("p"), c = T4Project.N("c"), q = T4Project.N("q");
+            HandMadeProject.Open("t4-enode", "<node name=\"p\"><node name=\"c\"/><node name=\"bare\"/></node><node name=\"q\"/>");
+            Node p = HandMadeProject.N("p"), c = HandMadeProject.N("c"), q = HandMadeProject.N("q");
             int qid = q.getID();
             try
             {
@@ -39,7 +39,7 @@ namespace DrabeRen.Tests
                 Assert.Same(ep, ENode.GetENode(q.getID()));
                 element.Dispose();
             }
-            finally { T4Project.Done("t4-enode"); }
+            finally { HandMadeProject.Done("t4-enode"); }
             Assert.Null(ENode.GetENode(qid));
         }
 

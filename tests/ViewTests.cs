@@ -9,8 +9,8 @@ namespace DrabeRen.Tests
 {
     using File = System.IO.File;
 
-    /// <summary>T3's projects: a new project whose world holds the given nodes, opened.</summary>
-    internal static class T3Project
+    /// <summary>A new project whose world holds the given nodes, opened.</summary>
+    internal static class NewProject
     {
         public static string Box(string name, int x) => $"<node type=\"10\" name=\"{name}\"><bounds>{x} 0 0 {x + 1} 1 1</bounds></node>";
 
@@ -61,9 +61,9 @@ namespace DrabeRen.Tests
         [Fact]
         public void ViewsKeepHiddenNodesAndRenderSettingsThroughSwitchesAndAReopenedProject()
         {
-            T3Project.Run("t3-views", T3Project.Box("a", 0) + T3Project.Box("b", 2), () =>
+            NewProject.Run("t3-views", NewProject.Box("a", 0) + NewProject.Box("b", 2), () =>
             {
-                Node a = T3Project.N("a"), b = T3Project.N("b");
+                Node a = NewProject.N("a"), b = NewProject.N("b");
                 View3D first = Views.CurrentView;
                 Assert.Equal("默认视图", first.Name);
                 EditorManager.instance.hideNodesPicked(new[] { a.getID() });
@@ -86,8 +86,8 @@ namespace DrabeRen.Tests
                 Assert.Equal(1f, Render.get().getBackgroundColor().x);
 
                 ProjectManager.Instance.Save();
-                T3Project.Reopen("t3-views");
-                a = T3Project.N("a"); b = T3Project.N("b");
+                NewProject.Reopen("t3-views");
+                a = NewProject.N("a"); b = NewProject.N("b");
                 Assert.Equal("默认视图", Views.CurrentView.Name);
                 Assert.Equal(new[] { "plans", "三维" }, Views.GetAllCategory().Select(c => c.Name).OrderBy(n => n));
                 Assert.Equal(new[] { 0, 1 }, new[] { a.isEnabled(), b.isEnabled() });
@@ -106,7 +106,7 @@ namespace DrabeRen.Tests
         [Fact]
         public void TheCurrentViewStaysAndACategoryGoesWithItsLastView()
         {
-            T3Project.Run("t3-viewdel", T3Project.Box("a", 0), () =>
+            NewProject.Run("t3-viewdel", NewProject.Box("a", 0), () =>
             {
                 var em = EditorManager.instance;
                 int deleted = 0;
@@ -145,10 +145,10 @@ namespace DrabeRen.Tests
         [Fact]
         public void AViewKeepsItsIsolation()
         {
-            T3Project.Run("t3-viewiso", T3Project.Box("a", 0) + T3Project.Box("b", 4), () =>
+            NewProject.Run("t3-viewiso", NewProject.Box("a", 0) + NewProject.Box("b", 4), () =>
             {
                 var em = EditorManager.instance;
-                int a = T3Project.Id("a"), resets = 0;
+                int a = NewProject.Id("a"), resets = 0;
                 View3D first = Views.CurrentView;
                 em.isolateNodesPicked(new[] { a });
                 Action reset = () => resets++;
@@ -166,7 +166,7 @@ namespace DrabeRen.Tests
                 Assert.Same(first, Views.CurrentView);
 
                 ProjectManager.Instance.Save();
-                T3Project.Reopen("t3-viewiso");
+                NewProject.Reopen("t3-viewiso");
                 Assert.Equal("默认视图", Views.CurrentView.Name);
                 Assert.Equal(View3D.ViewMode.ISOLATE, Views.viewMode);
                 Views.setView(Views.GetAll().OfType<View3D>().First(v => v.Name == "plain"));
@@ -186,11 +186,11 @@ namespace DrabeRen.Tests
         [Fact]
         public void HideAndIsolateSwitchNodesAndTellTheElementTree()
         {
-            T3Project.Run("t3-hide", AsmWorld, () =>
+            NewProject.Run("t3-hide", AsmWorld, () =>
             {
                 var em = EditorManager.instance;
                 var asm = EditorAssembly.Instance.GetAssemblyByLinkNodeID(93001);
-                Node root = Node.getNode(93001), loose = T3Project.N("loose");
+                Node root = Node.getNode(93001), loose = NewProject.N("loose");
                 var state = EditorManager.State.Add;
                 var told = new Element[0];
                 Action<IList<EditorManager.GroupElements>, EditorManager.State> tell = (g, st) => { state = st; told = g.SelectMany(x => x.GElements).ToArray(); };
@@ -198,7 +198,7 @@ namespace DrabeRen.Tests
                 try
                 {
                     em.hideNodesPicked(new[] { 93001 });
-                    Assert.Equal(new[] { 0, 0 }, new[] { root.isEnabled(), T3Project.N("p").isEnabled() });
+                    Assert.Equal(new[] { 0, 0 }, new[] { root.isEnabled(), NewProject.N("p").isEnabled() });
                     Assert.False(asm.CheckState);
                     Assert.Equal(EditorManager.State.Update, state);
                     Assert.Equal(new Element[] { asm }, told);
@@ -227,11 +227,11 @@ namespace DrabeRen.Tests
         [Fact]
         public void IsolationLimitsWhatHideResetAndElementChecksSwitch()
         {
-            T3Project.Run("t3-isohide", AsmWorld, () =>
+            NewProject.Run("t3-isohide", AsmWorld, () =>
             {
                 var em = EditorManager.instance;
                 var asm = EditorAssembly.Instance.GetAssemblyByLinkNodeID(93001);
-                Node root = Node.getNode(93001), p = T3Project.N("p"), loose = T3Project.N("loose");
+                Node root = Node.getNode(93001), p = NewProject.N("p"), loose = NewProject.N("loose");
                 em.hideNodesPicked(new[] { p.getID(), loose.getID() });
                 em.isolateNodesPicked(new[] { p.getID() });
                 em.resetHide();

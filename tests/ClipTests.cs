@@ -134,7 +134,7 @@ namespace DrabeRen.Tests
 
                 Clip.instance.setMask(5);
                 Object box = Object.cast(Clip.instance.getClipNode());
-                Assert.All(Enumerable.Range(0, 6), i => Assert.Equal(5, box.getIntersectionMask(i)));
+                Assert.All(Enumerable.Range(0, Clip.SURFACE_NUM), i => Assert.Equal(5, box.getIntersectionMask(i)));
                 view.Clip = false;
                 Assert.Equal(new[] { 1, 1 }, new[] { a.isEnabled(), b.isEnabled() });
             }

@@ -18,15 +18,15 @@ namespace DrabeRen.Tests
         static void Same(double x, double y, double z, dvec3 v) =>
             Assert.True(MathLib.compare(new dvec3(x, y, z), v, 1e-5), v.ToString());
 
-        static Node N(string name) => T4Project.N(name);
+        static Node N(string name) => HandMadeProject.N(name);
 
-        // J14: the world bounds come from the folder, blank and displayed-physics nodes of the scene
+        // The world bounds come from the folder, blank and displayed-physics nodes of the scene
         // (children too, objects themselves not, boxes past ±3000 not); the change is announced
         // with the radius. An empty scene gives the defaults without an event.
         [Fact]
         public void WorldBoundsComeFromTheScenesBoundingNodes()
         {
-            T4Project.Open("t4-bounds", World);
+            HandMadeProject.Open("t4-bounds", World);
             float told = -1;
             BoundData.WorldBoundChangedEventHandler on = r => told = r;
             BoundData.WorldBoundChangedEvent += on;
@@ -52,7 +52,7 @@ namespace DrabeRen.Tests
                 Same(-25, -25, -25, min);
 
                 told = -1;
-                T4Project.Done("t4-bounds");
+                HandMadeProject.Done("t4-bounds");
                 BoundData.updateWorldBoundData();
                 Assert.Equal(50, BoundData.WorldRadius);
                 Same(0, 0, 0, BoundData.WorldCenter);
@@ -61,18 +61,18 @@ namespace DrabeRen.Tests
             finally
             {
                 BoundData.WorldBoundChangedEvent -= on;
-                if (ProjectManager.Instance.FindProject("t4-bounds") != null) T4Project.Done("t4-bounds");
+                if (ProjectManager.Instance.FindProject("t4-bounds") != null) HandMadeProject.Done("t4-bounds");
             }
         }
 
-        // J14: a selection's centre is the middle of its nodes' centres (bounds, else position, and
+        // A selection's centre is the middle of its nodes' centres (bounds, else position, and
         // always position for displayed-physics nodes), its radius a sphere around them; a node's
         // radius is its sphere's (particles: the mean particle radius; none: 1); the pivot
         // transform keeps the node's rotation and puts it at the selection's centre.
         [Fact]
         public void SelectionCentreRadiusAndPivot()
         {
-            T4Project.Open("t4-centre", World);
+            HandMadeProject.Open("t4-centre", World);
             try
             {
                 Node[] sel = { N("k"), N("f") };
@@ -90,7 +90,7 @@ namespace DrabeRen.Tests
                 Same(-1, 0, 0, t.getColumn3(1));
                 Same(7, 7, 7, BoundData.getNodesWorldTransform(sel, N("turned"), false).getColumn3(3));
             }
-            finally { T4Project.Done("t4-centre"); }
+            finally { HandMadeProject.Done("t4-centre"); }
         }
     }
 }

@@ -9,8 +9,8 @@ namespace DrabeRen.Tests
 {
     using File = System.IO.File;
 
-    /// <summary>T4's scenes: a project folder made by hand (world plus files beside it), opened as the UI does.</summary>
-    internal static class T4Project
+    /// <summary>A project folder made by hand (world plus files beside it), opened as the UI does.</summary>
+    internal static class HandMadeProject
     {
         public static string Box(string name, string bounds) =>
             $"<node type=\"10\" name=\"{name}\"><bounds>{bounds}</bounds><surface name=\"s\"/></node>";
@@ -61,13 +61,13 @@ namespace DrabeRen.Tests
                 Assert.True(MathLib.compare(new vec4(v[i], v[i + 1], v[i + 2], v[i + 3]), p[first + i / 4], 1e-4), p[first + i / 4].ToString());
         }
 
-        // J13: the view's section box, turned on, fits the world bounds, puts its six face planes into
+        // The view's section box, turned on, fits the world bounds, puts its six face planes into
         // every material with a clipping state and turns the state on; data nodes hide meanwhile;
         // switching to a view without the box turns it off.
         [Fact]
         public void TheViewsSectionBoxClipsMaterialsWithItsFaces()
         {
-            T4Project.Open("t4-clip", World, Files);
+            HandMadeProject.Open("t4-clip", World, Files);
             try
             {
                 BoundData.updateWorldBoundData();
@@ -75,26 +75,26 @@ namespace DrabeRen.Tests
                 view.Clip = true;
                 Assert.Equal(1, Cut.getState(Cut.findState("clipping")));
                 Planes(0, 0, 0, -1, 4.1f, 0, 0, 1, 0.1f, 0, -1, 0, 4.1f, 0, 1, 0, 0.1f, -1, 0, 0, 10.1f, 1, 0, 0, 0.1f);
-                Assert.Equal(0, T4Project.N("d").isEnabled());
+                Assert.Equal(0, HandMadeProject.N("d").isEnabled());
 
                 // A view without the box turns clipping off; coming back brings the box back.
                 EditorView3D.Instance.addView(View3D.ViewType.Perspective, "", "plain");
-                Assert.Equal(new[] { 0, 1 }, new[] { Cut.getState(Cut.findState("clipping")), T4Project.N("d").isEnabled() });
+                Assert.Equal(new[] { 0, 1 }, new[] { Cut.getState(Cut.findState("clipping")), HandMadeProject.N("d").isEnabled() });
                 EditorView3D.Instance.setView(view);
                 Planes(0, 0, 0, -1, 4.1f, 0, 0, 1, 0.1f, 0, -1, 0, 4.1f, 0, 1, 0, 0.1f, -1, 0, 0, 10.1f, 1, 0, 0, 0.1f);
 
                 view.Clip = false;
                 Assert.Equal(0, Cut.getState(Cut.findState("clipping")));
-                Assert.Equal(1, T4Project.N("d").isEnabled());
+                Assert.Equal(1, HandMadeProject.N("d").isEnabled());
             }
             finally
             {
                 Clip.instance.setEnabled(false);
-                T4Project.Done("t4-clip");
+                HandMadeProject.Done("t4-clip");
             }
         }
 
-        // J13: a moved face moves its plane (a face set onto the opposite one stays); Excute hides
+        // A moved face moves its plane (a face set onto the opposite one stays); Excute hides
         // nodes wholly outside (getExcludeNodes also lists those partly inside), a later move shows
         // them again; a percent places a face along the fitted box (max faces from the other end,
         // less 0.01), out of range is ignored; clip properties move planes; the mask goes to the
@@ -102,9 +102,9 @@ namespace DrabeRen.Tests
         [Fact]
         public void FacesPercentsAndPropertiesMoveThePlanesAndHideWhatIsOutside()
         {
-            T4Project.Open("t4-clip-rules", World + T4Project.Box("a", "1 1 1 2 2 2") + T4Project.Box("b", "7 1 1 8 2 2") +
-                T4Project.Box("c", "4 1 1 6 2 2"), Files);
-            Node a = T4Project.N("a"), b = T4Project.N("b");
+            HandMadeProject.Open("t4-clip-rules", World + HandMadeProject.Box("a", "1 1 1 2 2 2") + HandMadeProject.Box("b", "7 1 1 8 2 2") +
+                HandMadeProject.Box("c", "4 1 1 6 2 2"), Files);
+            Node a = HandMadeProject.N("a"), b = HandMadeProject.N("b");
             View3D view = EditorView3D.Instance.CurrentView;
             try
             {
@@ -116,7 +116,7 @@ namespace DrabeRen.Tests
                 Planes(4, -1, 0, 0, 5);
                 Assert.Equal(new[] { "b", "c" }, Clip.instance.getExcludeNodes().Select(n => n.getName()).OrderBy(s => s));
                 Clip.instance.Excute();
-                Assert.Equal(new[] { 1, 0, 1 }, new[] { a.isEnabled(), b.isEnabled(), T4Project.N("c").isEnabled() });
+                Assert.Equal(new[] { 1, 0, 1 }, new[] { a.isEnabled(), b.isEnabled(), HandMadeProject.N("c").isEnabled() });
 
                 Clip.instance.setByPercent(0, 25);
                 Planes(0, 0, 0, -1, 1.49f);
@@ -134,7 +134,7 @@ namespace DrabeRen.Tests
 
                 Clip.instance.setMask(5);
                 Object box = Object.cast(Clip.instance.getClipNode());
-                Assert.All(Enumerable.Range(0, 6), i => Assert.Equal(5, box.getIntersectionMask(i)));
+                Assert.All(Enumerable.Range(0, Clip.SURFACE_NUM), i => Assert.Equal(5, box.getIntersectionMask(i)));
                 view.Clip = false;
                 Assert.Equal(new[] { 1, 1 }, new[] { a.isEnabled(), b.isEnabled() });
             }
@@ -142,7 +142,7 @@ namespace DrabeRen.Tests
             {
                 Clip.instance.setMask(0x10110100);
                 Clip.instance.setEnabled(false);
-                T4Project.Done("t4-clip-rules");
+                HandMadeProject.Done("t4-clip-rules");
             }
         }
     }

@@ -8,14 +8,14 @@ namespace DrabeRen.Tests
 {
     public class SmallPartsTests
     {
-        // J26: one wrapper per node id, gone when the world shuts down; Dispose drops the node's
+        // One wrapper per node id, gone when the world shuts down; Dispose drops the node's
         // children too (those with a wrapper); Copy swaps nodes, links and cache entries between
         // two wrappers.
         [Fact]
         public void NodeWrappersAreCachedPerIdAndDroppedWithTheWorld()
         {
-            T4Project.Open("t4-enode", "<node name=\"p\"><node name=\"c\"/><node name=\"bare\"/></node><node name=\"q\"/>");
-            Node p = T4Project.N("p"), c = T4Project.N("c"), q = T4Project.N("q");
+            HandMadeProject.Open("t4-enode", "<node name=\"p\"><node name=\"c\"/><node name=\"bare\"/></node><node name=\"q\"/>");
+            Node p = HandMadeProject.N("p"), c = HandMadeProject.N("c"), q = HandMadeProject.N("q");
             int qid = q.getID();
             try
             {
@@ -39,11 +39,11 @@ namespace DrabeRen.Tests
                 Assert.Same(ep, ENode.GetENode(q.getID()));
                 element.Dispose();
             }
-            finally { T4Project.Done("t4-enode"); }
+            finally { HandMadeProject.Done("t4-enode"); }
             Assert.Null(ENode.GetENode(qid));
         }
 
-        // J26: a variable tells its listeners of every value set, the same value again included.
+        // A variable tells its listeners of every value set, the same value again included.
         [Fact]
         public void AVariableTellsEveryValueSet()
         {
@@ -57,7 +57,7 @@ namespace DrabeRen.Tests
             Assert.Equal(5, v.GetValue());
         }
 
-        // J26: a category takes elements as its children and passes its check state down to them;
+        // A category takes elements as its children and passes its check state down to them;
         // a view category shows no check box, a dummy element starts with no parent.
         [Fact]
         public void ACategoryPassesItsCheckStateToItsElements()

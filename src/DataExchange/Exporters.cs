@@ -44,15 +44,14 @@ namespace DrabeRen.Framework.DataExchange
 
         void Export_known_format(string file, string callback)
         {
-            string ext = System.IO.Path.GetExtension(file);
         }
 
         public string getSupportFormatsString()
         {
-            var ret = getSupportFormats();
+            var formats = getSupportFormats();
             StringBuilder all = new StringBuilder();
             all.Append("模型文件|");
-            foreach (var format in ret)
+            foreach (var format in formats)
             {
                 all.Append('*');
                 all.Append(format);

@@ -1075,8 +1075,6 @@ namespace DrabeRen.Framework.ParameterSpace
                 }
 
                 //到此位置这个Library的加载工作已经基本完成
-                double per = (double)(this.ParameterLoadedCount + 1) / (double)(_parameter_loading_count + 1) * 100.0;
-                
                 if (xml.isChild("parameter_sets") == 1)
                 {
                     library.parameter_sets = new Dictionary<string, ParameterSet>();

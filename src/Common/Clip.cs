@@ -628,7 +628,7 @@ namespace DrabeRen.Framework.Common
 
         private void get_vertex(vec3 v, vec3 relevent)
         {
-            string str = v.ToString(); ;
+            string str = v.ToString();
             if (vertics_map.ContainsKey(str))
             {
                 List<vec3> lists = vertics_map[str];

@@ -28,8 +28,7 @@ namespace DrabeRen.Tests
             try { body(ProjectManager.Instance.Current.Directory); }
             finally
             {
-                ProjectManager.Instance.Close();
-                ProjectManager.Instance.DeleteProject(ProjectManager.Instance.FindProject(id));
+                HandMadeProject.Done(id);
             }
         }
 

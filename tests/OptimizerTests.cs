@@ -41,6 +41,15 @@ namespace DrabeRen.Tests
         static string Shown() =>
             string.Join(",", All.Split(',').Where(n => Object.cast(HandMadeProject.N(n)).isEnabled(0) == 1));
 
+        // With the camera at rest every hidden object comes back and the frame is no longer
+        // optimized.
+        static void AllShownAtRest()
+        {
+            for (int i = 0; i < 300 && Shown() != All; i++) { Boot.Frames(); Thread.Sleep(10); }
+            Assert.Equal(All, Shown());
+            Assert.False(FPSOptimizer.IsFrameOptimized);
+        }
+
         // Default settings (the frame time): keywords go through the .proj; fast frames hide
         // nothing; at a low frame rate while the camera moves, tracked objects out of view or far
         // off hide (not keyworded or large ones), and come back once it rests.
@@ -64,9 +73,7 @@ namespace DrabeRen.Tests
                 Assert.Equal("near,skip_back,big", Shown());
                 Assert.True(FPSOptimizer.IsFrameOptimized);
 
-                for (int i = 0; i < 300 && Shown() != All; i++) { Boot.Frames(); Thread.Sleep(10); }
-                Assert.Equal(All, Shown());
-                Assert.False(FPSOptimizer.IsFrameOptimized);
+                AllShownAtRest();
             }
             finally
             {
@@ -145,9 +152,7 @@ namespace DrabeRen.Tests
                 Assert.Equal("near,big", Shown());
                 Opt.RemoveNode(HandMadeProject.N("back"));
                 Assert.Equal("near,back,big", Shown());
-                for (int i = 0; i < 300 && Shown() != All; i++) { Boot.Frames(); Thread.Sleep(10); }
-                Assert.Equal(All, Shown());
-                Assert.False(FPSOptimizer.IsFrameOptimized);
+                AllShownAtRest();
             }
             finally
             {

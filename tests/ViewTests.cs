@@ -29,8 +29,7 @@ namespace DrabeRen.Tests
             }
             finally
             {
-                ProjectManager.Instance.Close();
-                ProjectManager.Instance.DeleteProject(ProjectManager.Instance.FindProject(id));
+                HandMadeProject.Done(id);
             }
         }
 
@@ -41,12 +40,7 @@ namespace DrabeRen.Tests
             Assert.Equal(id, ProjectManager.Instance.CurrentID);
         }
 
-        public static Node N(string name)
-        {
-            for (int i = 0; i < Editor.get().getNumNodes(); i++)
-                if (Editor.get().getNode(i).getName() == name) return Editor.get().getNode(i);
-            return null;
-        }
+        public static Node N(string name) => HandMadeProject.N(name);
 
         public static int Id(string name) => N(name).getID();
     }
